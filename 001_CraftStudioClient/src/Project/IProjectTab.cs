@@ -1,0 +1,8 @@
+namespace CraftStudio.Project {
+	/**
+	 * Any special behaviors a tab in a specific panel may have.
+	 **/
+	interface IProjectTab {
+		void OnClosed();
+	}
+}
