@@ -1,0 +1,9 @@
+namespace CraftStudioCommon.Network
+{
+    public enum MessageRoomType : byte
+    {
+        HomeTab,
+        Administrator,
+        Asset,
+    }
+}

@@ -1,0 +1,9 @@
+namespace CraftStudioCommon
+{
+    public enum TextAlignment : byte
+    {
+        Left,
+        Center,
+        Right,
+    }
+}
