@@ -1,6 +1,6 @@
-using CraftStudio.Common;
+
 using Microsoft.Xna.Framework;
-using NDesk.Options;
+using Mono.Options;
 using NuclearWinter;
 using System;
 using System.IO.Pipes;
@@ -40,7 +40,7 @@ namespace CraftStudio
                                 "CraftStudioServerManager",
                                 PipeDirection.In,
                                 maxNumberOfServerInstances: 1,
-                                transmissionMode: PipeTransmissionMode.Message,
+                                transmissionMode: PipeTransmissionMode.Byte,
                                 options: PipeOptions.Asynchronous);
                             MonitorPipe(pipeServer, b => application.HandlePipeMessage(b));
 
