@@ -1,6 +1,6 @@
 namespace CraftStudio {
 	enum ClientPipeMessageType {
-		Open,		//Open new project with specified path.
-		Activate,	//Ask client to focus window (if there is one).
+		OpenURI,	//Open new project with specified path.
+		BringToFront,	//Ask client to focus window (if there is one).
 	}
 }

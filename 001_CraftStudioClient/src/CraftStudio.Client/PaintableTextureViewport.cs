@@ -10,8 +10,6 @@ using NuclearWinter.Events;
 using NuclearWinter.Network;
 
 using CraftStudioCommon;
-using CraftStudioCommon.GameData;
-using CraftStudioCommon.RenderData;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -917,7 +915,7 @@ namespace CraftStudio.Project
                 }
                 else
                 {
-                    var image = Image.FromStream(stream);
+                    var image = System.Drawing.Image.FromStream(stream);
 
                     var image2 = new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb);
                     using (var gfx = System.Drawing.Graphics.FromImage(image2))

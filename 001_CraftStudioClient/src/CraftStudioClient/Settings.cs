@@ -6,7 +6,6 @@ using System.IO;
 using NuclearWinter;
 using NuclearWinter.Windows.Forms;
 using CraftStudioCommon;
-using CraftStudio.Client;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter.Input;
 using CraftStudioCommon.Serialization;

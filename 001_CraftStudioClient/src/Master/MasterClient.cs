@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using CraftStudioCommon.Chat;
 using CraftStudioCommon.Project;
 using CraftStudioMasterCommon;
 using CraftStudioMasterCommon.Network;
 using Lidgren.Network;
 using CraftStudioCommon;
-using CraftStudioCommon.Security;
 using CraftStudio.Project;
 
 
@@ -124,7 +122,7 @@ namespace CraftStudio
             uint uiResolveTicket = muiActiveResolveTicket;
             try
 			{
-				const string strSentinelAddress = "master-server.example";
+				string strSentinelAddress = Environment.GetEnvironmentVariable("CRAFTSTUDIO_MASTER_HOST") ?? "master-server.example";
 				var sentinelPort = 4231;
 				
                 NetUtility.ResolveAsync(strSentinelAddress, sentinelPort, delegate (IPEndPoint _serverEndPoint)

@@ -1,5 +1,4 @@
 using System;
-using CraftStudio.Project.Script.Scene;
 using CraftStudioCommon.ProjectData;
 using Microsoft.Xna.Framework;
 using NuclearWinter.UI;

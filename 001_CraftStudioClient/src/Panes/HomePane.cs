@@ -5,8 +5,6 @@ using System.Net;
 using System.Text;
 using CraftStudio.i18n;
 using CraftStudio.Store;
-using CraftStudio.UI;
-using CraftStudio.Util;
 using CraftStudioMasterCommon;
 using CraftStudioMasterCommon.Store;
 using Microsoft.Xna.Framework;

@@ -378,6 +378,7 @@ namespace CraftStudio.Popups {
             Button closeButton = new Button(base.Screen, Common.Close, null, Anchor.Top, "", null) {
                 ClickHandler = e => {
                     base.Dismiss();
+                    base.Manager.Game.SaveSettings();
                 }
             };
             buttonGroup.AddChild(closeButton);

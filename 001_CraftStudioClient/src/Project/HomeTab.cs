@@ -28,7 +28,7 @@ namespace CraftStudio.Project
 		AssetPreviewPanel mAssetPreview;
 		Splitter mContentSplitter;
 		OTRichTextEditor mWhiteboardEditor;
-		Document mWhiteboardDocument;
+		CraftStudioCommon.ProjectData.Document mWhiteboardDocument;
 		DocTransform mPendingTransform;
 		DocTransform mInflightTransform;
 		
@@ -209,8 +209,9 @@ namespace CraftStudio.Project
 		private void OnOwnRoleUpdated(ProjectMember.MemberRole _role)
 		{
 			switch (_role) {
-				case ProjectMember.MemberRole.Artist:
-				case ProjectMember.MemberRole.Programmer:
+				case ProjectMember.MemberRole.Member:
+				case ProjectMember.MemberRole.Moderator:
+				case ProjectMember.MemberRole.Administrator:
 					mWhiteboardEditor.IsReadOnly = false;
 					break;
 				default:
@@ -366,7 +367,7 @@ namespace CraftStudio.Project
 		public void OnWhiteboardDataReceived(byte[] _data)
 		{
 			ClearWhiteboardData();
-			mWhiteboardDocument = (Document)Asset.Deserialize(65535, _data, true);
+			mWhiteboardDocument = (CraftStudioCommon.ProjectData.Document)Asset.Deserialize(65535, _data, true);
 			mPendingTransform = new DocTransform(mWhiteboardDocument.LatestStateIndex);
 			mWhiteboardEditor.ReplaceContent(mWhiteboardDocument.Content);
 		}

@@ -1,6 +1,5 @@
 using System;
 using CraftStudio.Panes;
-using CraftStudio.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearWinter.UI;

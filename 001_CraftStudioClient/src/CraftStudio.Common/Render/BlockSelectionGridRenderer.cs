@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Graphics;
 using CraftStudio.Render.Primitives;
 using CraftStudio.Project.Map;
 using CraftStudio.Render.Map;
-using CraftStudioCommon.ProjectData.Map;
 using NuclearWinter;
 
 namespace CraftStudio.Render

@@ -23,16 +23,16 @@ namespace CraftStudio.Project
 					mAssetPreviewSpinningWheel;
 		IAssetDataProvider
 					mAssetDataProvider;
-		Map			mPreviewedMap;
+		CraftStudioCommon.ProjectData.Map			mPreviewedMap;
 		BoxGroup	mAnimControlsGroup;
 		Slider		mAnimFrameSlider;
 		Label		mAnimFrameLabel;
 		Button		mPlayOrPauseButton;
-		ModelAnimation
+		CraftStudioCommon.ProjectData.ModelAnimation
 					mModelAnimation;
 		ModelAnimationPlayback
 					mAnimationPlayback;
-		Model		mModelForAnimationPreview;
+		CraftStudioCommon.ProjectData.Model		mModelForAnimationPreview;
 		NodeTree<ModelNode>
 					mAnimatedNodeTree;
 
@@ -274,7 +274,7 @@ namespace CraftStudio.Project
 			switch ((ProjectEntryType)_assetData[0])
 			{
 				case ProjectEntryType.Model:
-					Model model = (Model)Asset.Deserialize(_uiAssetId, _assetData);
+					CraftStudioCommon.ProjectData.Model model = (CraftStudioCommon.ProjectData.Model)Asset.Deserialize(_uiAssetId, _assetData);
 					MemoryStream textureStream = new MemoryStream(model.Texture.RawData);
 					Texture2D texture = Texture2D.FromStream(mManager.Game.GraphicsDevice, textureStream);
 					textureStream.Dispose();
@@ -299,7 +299,7 @@ namespace CraftStudio.Project
 					break;
 
 				case ProjectEntryType.Map:
-					mPreviewedMap = (Map)Asset.Deserialize(_uiAssetId, _assetData);
+					mPreviewedMap = (CraftStudioCommon.ProjectData.Map)Asset.Deserialize(_uiAssetId, _assetData);
 					mPreviewedMap.SetupEmptyChunks();
 
 					if (mPreviewedMap.TileSetId != ushort.MaxValue)
@@ -311,14 +311,14 @@ namespace CraftStudio.Project
 					break;
 
 				case ProjectEntryType.Script:
-					Script script = (Script)Asset.Deserialize(_uiAssetId, _assetData);
+					CraftStudioCommon.ProjectData.Script script = (CraftStudioCommon.ProjectData.Script)Asset.Deserialize(_uiAssetId, _assetData);
 					mTextArea.ReplaceContent(script.Content);
 
 					HideAssetPreviewSpinningWheel();
 					break;
 
 				case ProjectEntryType.ModelAnimation:
-					mModelAnimation = (ModelAnimation)Asset.Deserialize(_uiAssetId, _assetData);
+					mModelAnimation = (CraftStudioCommon.ProjectData.ModelAnimation)Asset.Deserialize(_uiAssetId, _assetData);
 					mAnimationPlayback = new ModelAnimationPlayback(mModelAnimation);
 					ActiveAnimationFrameIndex = 0;
 					IsAnimationPlaying = false;
@@ -362,7 +362,7 @@ namespace CraftStudio.Project
 			muiPreviewTileSetDataTicketId = ushort.MaxValue;
 
 			MapRenderer = new MapRenderer(Renderer, mPreviewedMap);
-			MapRenderer.TileSet = (TileSet)Asset.Deserialize(_uiTileSetId, _data);
+			MapRenderer.TileSet = (CraftStudioCommon.ProjectData.TileSet)Asset.Deserialize(_uiTileSetId, _data);
 
 			MemoryStream textureStream = new MemoryStream(MapRenderer.TileSet.Texture.RawData);
 			MapRenderer.TileSetTexture = Texture2D.FromStream(mManager.Game.GraphicsDevice, textureStream);
@@ -400,7 +400,7 @@ namespace CraftStudio.Project
 
 			muiModelForAnimationPreviewAssetDataTicketId = ushort.MaxValue;
 
-			mModelForAnimationPreview = (Model)Asset.Deserialize(_uiAssetId, _assetData);
+			mModelForAnimationPreview = (CraftStudioCommon.ProjectData.Model)Asset.Deserialize(_uiAssetId, _assetData);
 		}
 
 		private void UpdateAnimationDurationUI()

@@ -1,15 +1,10 @@
 using System;
 using System.IO;
 using Lidgren.Network;
-using CraftStudio.Data;
 using CraftStudio.Render;
-using CraftStudio.RuntimeCommon;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearWinter.UI;
-using CraftStudio.Fonts;
-using CraftStudio.Util;
-using CraftStudio.Common.Physics;
 
 namespace CraftStudio.Project
 {
@@ -58,7 +53,7 @@ namespace CraftStudio.Project
 			bool bLast = miPosition + _iLength >= Data.Length;
 			int iRead = Math.Min(_iLength, Data.Length - miPosition);
 
-			_msg.Write((Byte) MessageType.ASSET_UPLOAD);
+			_msg.Write((Byte) CraftStudioCommon.Network.ClientMessageType.AssetUploadChunk);
 			_msg.Write(AssetId);
 			_msg.Write(Data, miPosition, iRead);
             miPosition += iRead;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CraftStudio.Panes;
 using CraftStudioCommon;
 using CraftStudioCommon.Network;
-using CraftStudioMasterCommon.Exceptions;
 using Lidgren.Network;
 
 namespace CraftStudio.Project
@@ -88,7 +87,7 @@ namespace CraftStudio.Project
         public void OnAssetMessageReceived(ServerMessageType _msgType,
                                            NetIncomingMessage _msg)
         {
-            if (mbHasReceivedAsset == true)
+            if (mbHasReceivedAsset == true || _msgType == ServerMessageType.ChatMessage)
             {
                 ApplyAssetMessage(_msgType, _msg);
                 return;

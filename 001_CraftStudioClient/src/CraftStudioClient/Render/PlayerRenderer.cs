@@ -3,9 +3,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearWinter;
 using NuclearWinter.UI;
-using CraftStudio.Scripting;
 using Microsoft.Xna.Framework.Input;
-using CraftStudio.Fonts;
 using CraftStudio.Project;
 using CraftStudio.Render.Primitives;
 
@@ -17,13 +15,13 @@ namespace CraftStudio.Render
 		public Quaternion			Orientation;
 
 		string			mstrText;
-		Box				mCube;
+		CraftStudio.Render.Primitives.Box				mCube;
         
         public PlayerRenderer(Renderer _renderer, string _strText)
 			: base(_renderer)
 		{
 			mstrText = _strText;
-            mCube = new Box(Vector3.One, Vector2.One * 0.8f);
+            mCube = new CraftStudio.Render.Primitives.Box(Vector3.One, Vector2.One * 0.8f);
 		}
 
         public override bool RayHitTest(Ray _ray, out float _fDistance, out Vector3 _vNormal)

@@ -2,17 +2,9 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using NuclearWinter.UI;
-using CraftStudio.UI.Inventory;
 using NuclearWinter.Animation;
-using CraftStudio.UI.Input;
-using CraftStudio.Project.Mesh;
-using CraftStudio.Message.Server;
-using CraftStudio.Input;
-using CraftStudio.UI;
 using Microsoft.Xna.Framework.Graphics;
-using CraftStudio.MasterCommon;
 using CraftStudio.Project.Font;
-using CraftStudio.Common.VisualScripting;
 using CraftStudio.Project.Script.Visual;
 
 namespace CraftStudio.Project.Script

@@ -6,7 +6,7 @@ using System.IO.Pipes;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using NDesk.Options;
+using Mono.Options;
 using NuclearWinter;
 
 namespace CraftStudio

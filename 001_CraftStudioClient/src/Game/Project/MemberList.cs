@@ -1,8 +1,7 @@
 namespace CraftStudio.Project
 {
     using System.Collections.Generic;
-    using CraftStudio.Network;
-    using CraftStudio.Panes;
+        using CraftStudio.Panes;
     using CraftStudioCommon;
     using CraftStudioCommon.ProjectData;
     using CraftStudioCommon.ProjectData.Components;

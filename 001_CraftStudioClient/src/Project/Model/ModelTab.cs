@@ -7,7 +7,6 @@ using CraftStudio.Render;
 using CraftStudio.Render.Model;
 using CraftStudio.i18n;
 using CraftStudioCommon;
-using CraftStudioCommon.Json;
 using CraftStudioCommon.ProjectData;
 using CraftStudioCommon.Xna;
 using Microsoft.Xna.Framework;
@@ -213,9 +212,9 @@ namespace CraftStudio.Project.Model
 			{
 				mActiveTransformMode = value;
 
-				Group parent = null;
+				NuclearWinter.UI.Group parent = null;
 				if (mCurrentTransformGroup != null && mCurrentTransformGroup.Parent != null) {
-					parent = (Group) mCurrentTransformGroup.Parent;
+					parent = (NuclearWinter.UI.Group) mCurrentTransformGroup.Parent;
 					parent.RemoveChild (mCurrentTransformGroup);
 				}
 
@@ -274,9 +273,9 @@ namespace CraftStudio.Project.Model
 		internal Slider PaintBrushSizeSlider;
 		private ModelTextureViewport mPaintableTextureViewport;
 
-		private Group mAnimationGroup;
+		private NuclearWinter.UI.Group mAnimationGroup;
 		private Splitter mAnimTransformAndListSplitter;
-		public ModelAnimation ActiveAnimation;
+		public CraftStudioCommon.ProjectData.ModelAnimation ActiveAnimation;
 
 		private bool mbIsAnimationPlaying;
 		public bool HasTransformHandles

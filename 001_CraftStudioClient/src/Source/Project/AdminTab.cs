@@ -8,9 +8,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
 using NuclearWinter.UI;
-using CraftStudio.Common;
 using CraftStudio.Project;
-using CraftStudio.PropertyGridView;
 using CraftStudio.Project.Popups;
 using CraftStudioCommon;
 using CraftStudioCommon.Project;
@@ -1171,7 +1169,7 @@ namespace CraftStudio.Project
             MemoryStream lInputMemoryStream = new MemoryStream(_data);
 
             this.mPackageZipFile.AddEntry(System.IO.Path.Combine(strFolderPath, strAssetFilename), lInputMemoryStream);
-            Map lMap = lAsset as Map;
+            CraftStudioCommon.ProjectData.Map lMap = lAsset as CraftStudioCommon.ProjectData.Map;
             if (lMap != null)  // Send map chunks
             {
                 lMap.SetupEmptyChunks();
@@ -1458,7 +1456,7 @@ namespace CraftStudio.Project
                 using (BinaryWriter lMemoryStreamWriter = new BinaryWriter(lMemoryStream))
                 {
                     lSourceAsset.Serialize(lMemoryStreamWriter);
-                    Map lSourceMap = lSourceAsset as Map;
+                    CraftStudioCommon.ProjectData.Map lSourceMap = lSourceAsset as CraftStudioCommon.ProjectData.Map;
                     if (lSourceMap != null)  // Add map chunk data
                     {
                         this.mPackageZipFile[System.IO.Path.Combine(strFolderPath, strAssetFilename + "chunks")].Extract(lMemoryStream);

@@ -9,9 +9,7 @@ using CraftStudio.Popups;
 using CraftStudio.i18n;
 using NuclearWinter;
 using NuclearWinter.UI;
-using NuclearWinter.UI.Button;
-using NuclearWinter.UI.TextArea;
-using CraftStudioCommon.Crypto;
+using static NuclearWinter.UI.Button;
 using CraftStudioCommon.Network;
 using CraftStudioCommon;
 using CraftStudioMasterCommon;
@@ -30,7 +28,7 @@ namespace CraftStudio
         public HomePane HomePane { get; private set; }
         public CommunityPane CommunityPane { get; private set; }
         public Dictionary<Guid, ProjectPane> ProjectPanes { get; private set; }
-        public Client QueryClient { get; private set; }
+        public CraftStudio.Project.Client QueryClient { get; private set; }
 
         public Texture2D GameIconTex { get; private set; }
         public Texture2D MovieIconTex { get; private set; }
@@ -122,7 +120,7 @@ namespace CraftStudio
         {
             LoadResources();
 
-            QueryClient = new Client(null, Game);
+            QueryClient = new CraftStudio.Project.Client(null, Game);
 
             BrowseServerPopup = new BrowseServerPopup(this);
             AddFriendOrGroupPopup = new AddFriendOrGroupPopup(this);

@@ -9,17 +9,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
-using CraftStudio.IO;
-using CraftStudio.Project.ProjectEntries;
-using CraftStudio.Tool;
 using CraftStudioCommon;
-using CraftStudioCommon.Helpers;
 using CraftStudioCommon.Network;
 using CraftStudioCommon.Project;
 using CraftStudioCommon.ProjectData;
 using CraftStudioCommon.ProjectData.Components;
-using CraftStudioCommon.ProjectData.Components.Camera;
-using CraftStudioCommon.ProjectData.Components.Physics;
+using static CraftStudioCommon.ProjectData.Components.Camera;
+using static CraftStudioCommon.ProjectData.Components.Physics;
 using CraftStudioCommon.Serialization;
 using CraftStudioMasterCommon;
 using NuclearOT;
@@ -32,6 +28,7 @@ namespace CraftStudio.Project
         private const float            sfIntroductionTimeout = 1.0f;
         public const int               StreamingChannelIndex = 1;
         public const int               ChatChannelIndex = 2;
+        public const ushort            InvalidTicketId = 65535;
 
         public Action<bool>            ConnectedHandler;
         public Action<string,bool>     DisconnectedHandler;
@@ -97,7 +94,7 @@ namespace CraftStudio.Project
             return uiId;
         }
 
-        public void Connect(string _strHostname, int _iPort, Guid? _projectGuid)
+        public void Connect(string _strHostname, int _iPort, Guid? _projectGuid = null)
         {
             mbWasConnected = false;
 
@@ -863,7 +860,7 @@ namespace CraftStudio.Project
 
                                     Action<ushort, ushort> createUploadTicketCallback;
                                     if (mTicketDispenser.TryConsumeTicket<Action<ushort, ushort>>(uiRequestTicketId, out createUploadTicketCallback))
-                                        createUploadTicketCallback(uiEntryId, uiRevisionId);
+                                        createUploadTicketCallback(uiRequestTicketId, uiEntryId);
                                     break;
                                 }
                             case ServerMessageType.MapStreamingChunks:
@@ -891,9 +888,9 @@ namespace CraftStudio.Project
                                     ushort uiProjectId = im.ReadUInt16();
                                     uint uiError = im.ReadUInt32();
 
-                                    Action<ushort, uint> entryTicketRequestFailedCallback;
-                                    if (mTicketDispenser.TryConsumeTicket<Action<ushort, uint>>(uiTicketId, out entryTicketRequestFailedCallback))
-                                        entryTicketRequestFailedCallback(uiProjectId, uiError);
+                                    object entryTicketRequestFailedCallback;
+                                    if (mTicketDispenser.TryConsumeTicket<object>(uiTicketId, out entryTicketRequestFailedCallback) && entryTicketRequestFailedCallback is Action<ushort, uint>)
+                                        ((Action<ushort, uint>)entryTicketRequestFailedCallback)(uiProjectId, uiError);
                                     break;
                                 }
                             default:
@@ -1235,19 +1232,19 @@ namespace CraftStudio.Project
 
             switch (_type)
             {
-                case ProjectEntryType.Model:
+                case ProjectEntryType.Map:
                     {
                         ushort uiTemplateId = (ushort)_data;
                         msg.Write(uiTemplateId);
                         break;
                     }
-                case ProjectEntryType.Asset:
+                case ProjectEntryType.TileSet:
                     {
                         ushort uiAssetId = (ushort)_data;
                         msg.Write(uiAssetId);
                         break;
                     }
-                case ProjectEntryType.TileSet:
+                case ProjectEntryType.Script:
                     {
                         bool bFull = (bool)_data;
                         msg.Write(bFull);
@@ -1380,7 +1377,7 @@ namespace CraftStudio.Project
             mClient.SendMessage(msg, NetDeliveryMethod.ReliableOrdered);
         }
 
-        public void SubscribeToRoom(MessageRoomType _roomType, ushort _uiChannelId)
+        public void SubscribeToRoom(MessageRoomType _roomType, ushort _uiChannelId = ushort.MaxValue)
         {
             NetOutgoingMessage msg = mClient.CreateMessage();
             msg.Write((byte)ClientMessageType.Subscribe);
@@ -1494,7 +1491,7 @@ namespace CraftStudio.Project
             mClient.SendMessage(msg, NetDeliveryMethod.ReliableOrdered);
         }
 
-        public void SetNodeParent(ushort _uiAssetId, ushort _uiNodeId, ushort _uiParentNodeId, ushort _uiInsertIndex, bool _bKeepLocalTransform)
+        public void SetNodeParent(ushort _uiAssetId, ushort _uiNodeId, ushort _uiParentNodeId, ushort _uiInsertIndex, bool _bKeepLocalTransform = false)
         {
             NetOutgoingMessage msg = mClient.CreateMessage();
             msg.Write((byte)ClientMessageType.SetNodeParent);

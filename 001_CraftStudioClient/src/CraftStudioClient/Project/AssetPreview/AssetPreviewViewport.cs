@@ -8,9 +8,7 @@ using Microsoft.Xna.Framework.Graphics;
 using CraftStudioCommon.Xna;
 using CraftStudioRuntimeCommon;
 using CraftStudio.Render.Map;
-using CraftStudioCommon.Map;
 using CraftStudio.Project.Map;
-using CraftStudio.Data;
 
 namespace CraftStudio.Project
 {

@@ -109,7 +109,7 @@ namespace CraftStudio.Project.Map
             switch (mMapTab.ActiveMappingTool)
             {
                 case MapTab.MappingTool.Block:
-                    mMapTab.MapRenderer.HasHighlightedCube = mMapTab.MapRenderer.RayIntersects(mLastScreenRay, mMapTab.Map.Chunks, ref mMapTab.MapRenderer.HighlightedBlockPosition, ref mMapTab.MapRenderer.TargetBlockPosition, out fIntersectionDistance, out vIntersectionPoint);
+                    mMapTab.MapRenderer.HasHighlightedCube = mMapTab.MapRenderer.RayIntersects(mLastScreenRay, mMapTab.Map.Chunks, out mMapTab.MapRenderer.HighlightedBlockPosition, out mMapTab.MapRenderer.TargetBlockPosition, out fIntersectionDistance, out vIntersectionPoint);
                     if (mMapTab.MapRenderer.HasHighlightedCube)
                     {
                         mMapTab.MapRenderer.HasHighlightedCube = fIntersectionDistance <= fMaxDistanceFromCamera * mMapTab.MapRenderer.TileSet.TileSize * Block.VectorSize;

@@ -3,11 +3,10 @@ using System.Collections.Generic;
 using Lidgren.Network;
 using CraftStudioCommon;
 using CraftStudioCommon.ProjectData;
-using CraftStudioCommon.Utils;
 using CraftStudio.Panes;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using NDesk.Options;
+using Mono.Options;
 using NuclearWinter.UI;
 
 namespace CraftStudio.Project
@@ -138,7 +137,7 @@ namespace CraftStudio.Project
             var user = ProjectPane.Project.MembersById[_uiMemberId];
             var row = new ListViewRow(new ListViewCell[] {
                 new ListViewTextCell(mUserListView, ""),
-                new ListViewImageCell(mUserListView, ProjectPane.Manager.MemberPresenceIcons[(int)MemberPresence.Idle]),
+                new ListViewImageCell(mUserListView, ProjectPane.Manager.MemberPresenceIcons[(int)ProjectMember.MemberPresence.Idle]),
                 new ListViewTextCell(mUserListView, user.Username) }, _uiMemberId);
             maUserRowsByMemberId[_uiMemberId] = row;
             mUserListView.Rows.Add(row);

@@ -1,13 +1,11 @@
 using System;
 using System.Linq;
 using System.Text;
-using CraftStudioCommon.Rendering;
 using CraftStudioCommon.ProjectData;
 using Microsoft.Xna.Framework;
 using CraftStudio.Render.Model;
 using CraftStudio.Render;
 using CraftStudio.Render.Map.Blocks;
-using CraftStudioCommon.ProjectData.Media;
 
 namespace CraftStudio.Project.Model
 {

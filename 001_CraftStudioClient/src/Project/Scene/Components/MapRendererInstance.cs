@@ -20,7 +20,7 @@ namespace CraftStudio.Project.Scene.Components {
 		public CraftStudio.Render.Map.MapRenderer MapRenderer { get; private set; }
 
 		private Label mMapNameLabel;
-		private Map mMap;
+		private CraftStudioCommon.ProjectData.Map mMap;
 		private IntVector3 mvPreviousProximityCubeCenterChunk;
 		private ushort muiMapStreamingChannelId = ushort.MaxValue;
 
@@ -199,7 +199,7 @@ namespace CraftStudio.Project.Scene.Components {
 				return;
 			}
 
-			mMap = (Map)Asset.Deserialize(_uiAssetId, _data, true);
+			mMap = (CraftStudioCommon.ProjectData.Map)Asset.Deserialize(_uiAssetId, _data, true);
 			mMap.SetupEmptyChunks();
 			MapRenderer = new CraftStudio.Render.Map.MapRenderer(NodeInstance.SceneTab.Renderer, mMap);
 			MapRenderer.Opacity = Component.Opacity;
@@ -213,10 +213,10 @@ namespace CraftStudio.Project.Scene.Components {
 		}
 
 		private void RequestTileSet(ushort _uiTileSetId) {
-			NodeInstance.SceneTab.ProjectPane.Client.DownloadAsset(_uiTileSetId, null, (_uiAssetId, _uiRevisionId, _data, _uiTicketId) => OnTileSetReceived((TileSet)Asset.Deserialize(_uiAssetId, _data, true)));
+			NodeInstance.SceneTab.ProjectPane.Client.DownloadAsset(_uiTileSetId, null, (_uiAssetId, _uiRevisionId, _data, _uiTicketId) => OnTileSetReceived((CraftStudioCommon.ProjectData.TileSet)Asset.Deserialize(_uiAssetId, _data, true)));
 		}
 
-		private void OnTileSetReceived(TileSet _tileSet) {
+		private void OnTileSetReceived(CraftStudioCommon.ProjectData.TileSet _tileSet) {
 			if(NodeInstance.IsDisposed) {
 				return;
 			}

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using NuclearWinter.Animation;
 using NuclearWinter.UI;
-using NDesk.Options;
+using Mono.Options;
 using Lidgren.Network;
 using CraftStudioCommon;
 using CraftStudio.i18n;
@@ -22,7 +22,7 @@ namespace CraftStudio.Project.Scene.Components
 
         public ScriptedBehavior Component { get; private set; }
 
-        Script mScript;
+        CraftStudioCommon.ProjectData.Script mScript;
 
         NuclearWinter.UI.Group mGroup;
         BoxGroup mScriptPropertiesSectionBoxGroup;
@@ -393,7 +393,7 @@ namespace CraftStudio.Project.Scene.Components
                 return;
             }
 
-            mScript = (Script)Script.Deserialize(_uiAssetId, _data, true);
+            mScript = (CraftStudioCommon.ProjectData.Script)Asset.Deserialize(_uiAssetId, _data, true);
 
             if (mGroup != null)
             {

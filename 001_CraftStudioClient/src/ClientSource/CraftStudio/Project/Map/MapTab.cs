@@ -15,7 +15,6 @@ using CraftStudio.Project.Popups;
 using CraftStudio.Project.TileSet;
 using CraftStudio.Render;
 using CraftStudio.Render.Camera;
-using CraftStudio.Render.Keyframe;
 using CraftStudio.Render.Map;
 using CraftStudio.Render.Map.Blocks;
 using CraftStudio.Render.Model;
@@ -62,7 +61,8 @@ namespace CraftStudio.Project.Map
 		{
 			Block,
 			Select,
-			Move
+			Move,
+			Paint = Block
 		}
 		public CraftStudioCommon.ProjectData.Map		Map { get; private set; }
 		public CraftStudioCommon.ProjectData.TileSet	ActiveTileSet { get; private set; }
@@ -381,7 +381,7 @@ namespace CraftStudio.Project.Map
 			Label blockUnwrapModeLabel = new Label(NotebookTab.Screen, Common.BlockUnwrapMode, Anchor.Center);
 			blockUnwrapModeBoxGroup.AddChild(blockUnwrapModeLabel);
 			List<DropDownItem> unwrapModeItems = new List<DropDownItem>();
-			foreach (string strUnwrapMode in Enum.GetNames(typeof(BlockUVUnwrapMode)))
+			foreach (string strUnwrapMode in new[] { "Collapsed", "Full", "Custom" })
 				unwrapModeItems.Add(new DropDownItem(NotebookTab.Screen, Common.ResourceManager.GetString("BlockUnwrapMode" + strUnwrapMode, Common.Culture), null));
 			mBlockUnwrapModeDropDownBox = new DropDownBox(NotebookTab.Screen, unwrapModeItems, 0);
 			mBlockUnwrapModeDropDownBox.ChangeHandler = OnChangeBlockTypeUnwrapMode;

@@ -9,7 +9,6 @@ namespace CraftStudio.Project.Map
 
     using NuclearWinter.UI;
 
-    using CraftStudioCommon = CraftStudio.Common;
     using CraftStudioRender = CraftStudio.Render;
 
     internal class MapBlockSelectionViewport : CustomViewport

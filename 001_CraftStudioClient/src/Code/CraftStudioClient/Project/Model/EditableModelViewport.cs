@@ -5,7 +5,6 @@ namespace CraftStudio.Project.Model
     using Microsoft.Xna.Framework.Input;
 
     using CraftStudioClient = CraftStudio.CraftStudioClient;
-    using CraftStudioCommon = CraftStudio.Common;
     using CraftStudioRender = CraftStudio.Render;
 
     internal class EditableModelViewport : AssetViewport

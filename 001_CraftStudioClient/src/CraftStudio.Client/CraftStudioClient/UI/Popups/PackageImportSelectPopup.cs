@@ -205,8 +205,8 @@ namespace CraftStudio.Project.Popups
         {
             ProjectAssetEntry entry = (ProjectAssetEntry)mDataPackage.EntriesById[_uiAssetId];
             
-            string strFileName = entry.Id.ToString() + "." + ProjectData.Asset.AssetTypeExtensions[entry.Type];
-            string strFilePath = System.IO.Path.Combine("Assets", ProjectData.Asset.AssetTypeDirectories[entry.Type]);
+            string strFileName = entry.Id.ToString() + "." + CraftStudioCommon.ProjectData.Asset.AssetTypeExtensions[entry.Type];
+            string strFilePath = System.IO.Path.Combine("Assets", CraftStudioCommon.ProjectData.Asset.AssetTypeDirectories[entry.Type]);
 
             // Retrieve file from zip
             byte[] arrData;
@@ -224,8 +224,8 @@ namespace CraftStudio.Project.Popups
         public UInt16 CreateMapStreamingChannel(UInt16 _uiMapId, UInt16 _uiRevisionId, IntVector3 _chunkCubeCenter, IntVector3 _chunkCubeDistance, Action<IntVector3, byte[], UInt32> _callback)
         {
             // download the chunks file
-            string strFileName = _uiMapId.ToString() + "." + ProjectData.Asset.AssetTypeExtensions[ProjectEntryType.Map] + "chunks";
-            string strFilePath = System.IO.Path.Combine("Assets", ProjectData.Asset.AssetTypeDirectories[ProjectEntryType.Map]);
+            string strFileName = _uiMapId.ToString() + "." + CraftStudioCommon.ProjectData.Asset.AssetTypeExtensions[ProjectEntryType.Map] + "chunks";
+            string strFilePath = System.IO.Path.Combine("Assets", CraftStudioCommon.ProjectData.Asset.AssetTypeDirectories[ProjectEntryType.Map]);
 
             // read and deserialize stream directly from zip file
             MapChunks chunks = new MapChunks();

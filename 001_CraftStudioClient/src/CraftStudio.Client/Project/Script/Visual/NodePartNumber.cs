@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearWinter.UI;
 using Microsoft.Xna.Framework;
-using CraftStudio.Project.Script.Visual.Actions;
 using CraftStudioCommon.ProjectData;
 using System.Globalization;
 

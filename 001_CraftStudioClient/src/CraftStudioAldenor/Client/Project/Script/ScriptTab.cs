@@ -10,11 +10,12 @@ using CraftStudioCommon.ProjectData;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using NDesk.Options;
+using Mono.Options;
 using NuclearOT;
 using NuclearWinter.UI;
 using Color = Microsoft.Xna.Framework.Color;
 using Texture2D = Microsoft.Xna.Framework.Graphics.Texture2D;
+using Group = NuclearWinter.UI.Group;
 
 namespace CraftStudio.Project.Script
 {
@@ -282,11 +283,11 @@ namespace CraftStudio.Project.Script
 			propertyNameEditBox.Text = _property.PropertyName;
 			propertyNameEditBox.TextInsertedHandler = (EditBox _editBox, int _iIndex, string _str) =>
 			{
-				SetScriptPropertyName(_property);
+				ProjectPane.Client.SetScriptPropertyName(Script.Id, _property.Id, _editBox.Text.Insert(_iIndex, _str));
 			};
 			propertyNameEditBox.TextRemovedHandler = (EditBox _editBox, int _iIndex, int _iLength) =>
 			{
-				SetScriptPropertyName(_property);
+				ProjectPane.Client.SetScriptPropertyName(Script.Id, _property.Id, _editBox.Text.Remove(_iIndex, _iLength));
 			};
 			propertyBoxGroup.AddChild(propertyNameEditBox, true);
 
@@ -335,12 +336,12 @@ namespace CraftStudio.Project.Script
 						if (_index == 0)
 						{
 							ProjectPane.Client.SetScriptPropertyDefaultValue(Script.Id, _property.Id,
-							                                                 new ScriptPropertyValue(true));
+							                                                 true);
 						}
 						else
 						{
 							ProjectPane.Client.SetScriptPropertyDefaultValue(Script.Id, _property.Id,
-							                                                 new ScriptPropertyValue(false));
+							                                                 false);
 						}
 					};
 
@@ -356,24 +357,24 @@ namespace CraftStudio.Project.Script
 					propertyDefaultEditBox.TextInsertedHandler = (EditBox _editBox, int _iIndex, string _str) =>
 					{
 						double fValue;
-						if (!Double.TryParse(propertyDefaultEditBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fValue))
+						if (!Double.TryParse(_editBox.Text.Insert(_iIndex, _str), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fValue))
 						{
 							return;
 						}
 
 						ProjectPane.Client.SetScriptPropertyDefaultValue(Script.Id, _property.Id,
-						                                                 new ScriptPropertyValue(fValue));
+						                                                 fValue);
 					};
 					propertyDefaultEditBox.TextRemovedHandler = (EditBox _editBox, int _iIndex, int _iLength) =>
 					{
 						double fValue;
-						if (!Double.TryParse(propertyDefaultEditBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fValue))
+						if (!Double.TryParse(_editBox.Text.Remove(_iIndex, _iLength), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fValue))
 						{
 							return;
 						}
 
 						ProjectPane.Client.SetScriptPropertyDefaultValue(Script.Id, _property.Id,
-						                                                 new ScriptPropertyValue(fValue));
+						                                                 fValue);
 					};
 					maScriptPropertyDefaultStringEditBoxes[_property.Id] = propertyDefaultEditBox;
 					break;
@@ -389,12 +390,12 @@ namespace CraftStudio.Project.Script
 					propertyDefaultStringEditBox.TextInsertedHandler = (EditBox _editBox, int _iIndex, string _str) =>
 					{
 						ProjectPane.Client.SetScriptPropertyDefaultValue(Script.Id, _property.Id,
-						                                                 new ScriptPropertyValue(propertyDefaultStringEditBox.Text));
+						                                                 _editBox.Text.Insert(_iIndex, _str));
 					};
 					propertyDefaultStringEditBox.TextRemovedHandler = (EditBox _editBox, int _iIndex, int _iLength) =>
 					{
 						ProjectPane.Client.SetScriptPropertyDefaultValue(Script.Id, _property.Id,
-						                                                 new ScriptPropertyValue(propertyDefaultStringEditBox.Text));
+						                                                 _editBox.Text.Remove(_iIndex, _iLength));
 					};
 					maScriptPropertyDefaultStringEditBoxes[_property.Id] = propertyDefaultStringEditBox;
 					break;

@@ -647,7 +647,7 @@ namespace CraftStudio
 			}
 		}
 
-		public void UpdateProjectMetadata(Project _project)
+		public void UpdateProjectMetadata(CraftStudioCommon.ProjectData.Project _project)
 		{
 			ProjectListEntry	projectEntry = mManager.Game.ProjectEntriesByGuid[_project.GUID];
 			projectEntry.CachedType = _project.Type;

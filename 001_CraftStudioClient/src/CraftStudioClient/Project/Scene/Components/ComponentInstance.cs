@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
-using CraftStudio.Common;
 using CraftStudio.Project.Scene.Components;
 using NuclearWinter;
 using NuclearWinter.UI;

@@ -584,7 +584,7 @@ namespace CraftStudio.Project.Scene.Components
                     maBoxSizeEditBoxes[ 1 ].Text = Math.Round( Component.BoxSize.Y, 6, MidpointRounding.AwayFromZero ).ToString( CultureInfo.InvariantCulture.NumberFormat );
                     maBoxSizeEditBoxes[ 2 ].Text = Math.Round( Component.BoxSize.Z, 6, MidpointRounding.AwayFromZero ).ToString( CultureInfo.InvariantCulture.NumberFormat );
                 }
-                mBVPrimitive = new Box( Component.BoxSize );
+                mBVPrimitive = new CraftStudio.Render.Primitives.Box( Component.BoxSize );
             }
         }
 
@@ -750,11 +750,13 @@ namespace CraftStudio.Project.Scene.Components
                     break;
 
                 case Physics.MessageType.SetFreezePosition:
+                    _msg.ReadByte();
                     int iPositionAxis = _msg.ReadByte();
                     UpdateFreezePositions( iPositionAxis );
                     break;
 
                 case Physics.MessageType.SetFreezeRotation:
+                    _msg.ReadByte();
                     int iRotationAxis = _msg.ReadByte();
                     UpdateFreezeRotations( iRotationAxis );
                     break;

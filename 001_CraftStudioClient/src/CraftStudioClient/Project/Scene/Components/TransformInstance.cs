@@ -9,7 +9,6 @@ using NuclearWinter.SerializationIL;
 using CraftStudioCommon.Xna;
 using CraftStudioCommon.ProjectData;
 using NuclearWinter;
-using CraftStudioCommon.Events;
 using Lidgren.Network;
 using Microsoft.Xna.Framework;
 using CraftStudio.Panes;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using CraftStudio.Common;
 using NuclearWinter.UI;
 using Microsoft.Xna.Framework;
 using NuclearWinter;
@@ -53,6 +52,8 @@ namespace CraftStudio.Project.Script.Visual
     }
 
     protected abstract void ComputeEmptyContentSize();
+
+    public virtual void OnValueUpdated(object _value, bool _bUpdatedByMe) { }
 
     protected override void UpdateContentSize()
     {

@@ -15,11 +15,11 @@ namespace CraftStudio.Project.Script.Visual
 
         public override bool AcceptsNodePiece { get { return mbAcceptsNodePiece; } }
 
-        public NodePartStringDropDownBox(VisualScriptEditor _editor, byte _uiHoleIndex, ScriptNodeHoleString _holeValue, KeyValuePair<string, string>[] _aItems) : this(_editor, _uiHoleIndex, _holeValue.RawValue, _aItems)
+        public NodePartStringDropDownBox(VisualScriptEditor _editor, byte _uiHoleIndex, ScriptNodeHoleString _holeValue, params KeyValuePair<string, string>[] _aItems) : this(_editor, _uiHoleIndex, _holeValue.RawValue, _aItems)
         {
             mbAcceptsNodePiece = true;
         }
-        public NodePartStringDropDownBox(VisualScriptEditor _editor, byte _uiHoleIndex, string _strValue, KeyValuePair<string, string>[] _aItems) : base(_editor, _uiHoleIndex)
+        public NodePartStringDropDownBox(VisualScriptEditor _editor, byte _uiHoleIndex, string _strValue, params KeyValuePair<string, string>[] _aItems) : base(_editor, _uiHoleIndex)
         {
             mbAcceptsNodePiece = false;
             List<DropDownItem> items = new List<DropDownItem>();

@@ -24,7 +24,7 @@ namespace CraftStudio.Project.Scene.Components
     public CraftStudioCommon.ProjectData.Components.TextRenderer Component { get; private set; }
     public CraftStudio.Render.Font.TextRenderer TextRenderer { get; private set; }
 
-    Font mFont;
+    CraftStudioCommon.ProjectData.Font mFont;
 
     Label mFontNameLabel;
     EditBox mTextEditBox;
@@ -258,7 +258,7 @@ namespace CraftStudio.Project.Scene.Components
           if (NodeInstance.SceneTab.ProjectPane.Project.EntriesById.TryGetValue(Component.FontId, out assetEntry) && !assetEntry.IsTrashed)
           {
             strFontName = NodeInstance.SceneTab.ProjectPane.Project.EntriesById[Component.FontId].Name;
-            mFontNameLabel.ClickHandler = (e) => { NodeInstance.SceneTab.ProjectPane.OpenAssetTab(assetEntry); };
+            mFontNameLabel.ClickHandler = (e) => { NodeInstance.SceneTab.ProjectPane.OpenAssetTab((ProjectAssetEntry)assetEntry); };
           }
         }
 
@@ -305,7 +305,7 @@ namespace CraftStudio.Project.Scene.Components
 
       ClearFont();
 
-      mFont = (Font)Asset.Deserialize(_uiAssetId, _data, true);
+      mFont = (CraftStudioCommon.ProjectData.Font)Asset.Deserialize(_uiAssetId, _data, true);
 
       Texture2D texture = NodeInstance.SceneTab.TextureCache.GetTexture(mFont.Id, mFont.Texture.RawData);
 

@@ -5,7 +5,6 @@ using System.IO;
 using CraftStudio.Project;
 using CraftStudio.Render.Camera;
 using CraftStudio.Render.Model;
-using CraftStudio.UI;
 
 
 

@@ -80,7 +80,7 @@ namespace CraftStudio.Render.Scene
 
 		public override Matrix ComputeDragMatrix(bool _bApplyLocalRotation, bool _bApplyPivotOffset)
 		{
-			NSS.Transform transform = mSceneTab.SelectedSceneNode.Transform;
+			NSS.Components.Transform transform = mSceneTab.SelectedSceneNode.Transform;
 
 			Matrix mtx = (_bApplyLocalRotation ? Matrix.CreateFromQuaternion(transform.Orientation) : Matrix.Identity) *
 						 Matrix.CreateTranslation(transform.Position);

@@ -5,35 +5,16 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using CraftStudio.Project.Model.Animation;
-using CraftStudio.Project.Model.Animation.Snap;
-using CraftStudio.Project.Model.Snap;
-using CraftStudio.Project.Model.UV.Snap;
 using CraftStudio.Render.Map.Blocks;
 using CraftStudio.Render.Model;
-using CraftStudio.Render.Model.Events;
-using CraftStudio.Utilities;
 using CraftStudioCommon;
-using CraftStudioCommon.Net.ModelManager.Events.Animation;
-using CraftStudioCommon.Net.ModelManager.Events.Character;
-using CraftStudioCommon.Net.ModelManager.Events.Model.Events;
 using CraftStudioCommon.ProjectData;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearWinter;
 using NuclearWinter.UI;
-using CraftStudioCommon.Utilities;
 using CraftStudio.i18n;
-using CraftStudio.Project.Events;
-using CraftStudio.Project.Model.Events;
-using CraftStudio.Project.UI;
 using CraftStudio.Render.Map;
-using CraftStudio.Utilities.Events;
-using CraftStudioCommon.Net.Events;
-using CraftStudio.Project.Events.Snap;
-using CraftStudio.Project.Project;
-using CraftStudio.Project.Project.Events;
-using CraftStudio.Project.Project.Events.Snap;
 
 namespace CraftStudio.Project.Model
 {
@@ -412,10 +393,10 @@ namespace CraftStudio.Project.Model
 
                     ProjectPane.Client.CreateNode(AssetEntry.Id, ushort.MaxValue, strName, vPosition, delegate(ushort _uiNodeId, ushort _uiCommandId)
                     {
-                        ProjectPane.Client.SetModelNodeOrientation(AssetEntry.Id, _uiNodeId, qOrientation);
-                        ProjectPane.Client.SetModelNodeSize(AssetEntry.Id, _uiNodeId, vSize);
+                        ProjectPane.Client.SetNodeOrientation(AssetEntry.Id, _uiNodeId, qOrientation);
+                        ProjectPane.Client.SetModelBlockSize(AssetEntry.Id, _uiNodeId, vSize);
                         ProjectPane.Client.SetModelNodePivotOffset(AssetEntry.Id, _uiNodeId, vPivotOffset);
-                        ProjectPane.Client.SetModelNodeUVOffset(AssetEntry.Id, _uiNodeId, vUVOffset);
+                        ProjectPane.Client.SetModelBlockUVQuadOffset(AssetEntry.Id, _uiNodeId, 0, vUVOffset);
                     });
                 }
             }
@@ -488,7 +469,7 @@ namespace CraftStudio.Project.Model
 
                 strConstructor += "       " + strBlockDef + " = new ModelRenderer( this, " + _node.UVOffset.X + ", " + _node.UVOffset.Y + " );" + "\n";
                 strConstructor += "       " + strBlockDef + ".Add" + (!_node.IsMirrored ? "" : "Mirror") + "Box( (float)" + _node.PivotOffset.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", (float)" + _node.PivotOffset.Y.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", (float)" + _node.PivotOffset.Z.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + _node.Size.X + ", " + _node.Size.Y + ", " + _node.Size.Z + ", par1 );\n";
-                strConstructor += "       setRotation( " + strBlockDef + ", " + ((float)Math.PI * _node.Orientation.Pitch / 180.0f).ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + (-(float)Math.PI * _node.Orientation.Yaw / 180.0f).ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + (-(float)Math.PI * _node.Orientation.Roll / 180.0f).ToString(System.Globalization.CultureInfo.InvariantCulture) + " );\n\n";
+                strConstructor += "       setRotation( " + strBlockDef + ", " + ((float)Math.PI * CraftStudioCommon.Xna.MathExtensions.ToEulerAngles(_node.Orientation).X / 180.0f).ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + (-(float)Math.PI * CraftStudioCommon.Xna.MathExtensions.ToEulerAngles(_node.Orientation).Y / 180.0f).ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + (-(float)Math.PI * CraftStudioCommon.Xna.MathExtensions.ToEulerAngles(_node.Orientation).Z / 180.0f).ToString(System.Globalization.CultureInfo.InvariantCulture) + " );\n\n";
 
                 if (_node.UVQuadOffsets.Length == 6)
                 {

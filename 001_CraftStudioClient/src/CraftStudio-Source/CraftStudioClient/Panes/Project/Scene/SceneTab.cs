@@ -8,7 +8,6 @@ using CraftStudioCommon;
 using CraftStudioCommon.Network;
 using CraftStudioCommon.ProjectData;
 using CraftStudioCommon.ProjectData.Components;
-using CraftStudioCommon.ProjectData.NodeTreeComparers;
 using CraftStudioCommon.Serialization;
 using Lidgren.Network;
 using Lidgren.Network.Xna;
@@ -132,11 +131,11 @@ namespace CraftStudio.Project.Scene
                     if (_target != null)
                     {
                         ushort uiParentId = (ushort)_target.Tag;
-                        ProjectPane.Client.SetNodeParent(AssetEntry.Id, uiAssetId, uiParentId, (ushort)_iIndex);
+                        ProjectPane.Client.SetNodeParent(AssetEntry.Id, uiAssetId, uiParentId, (ushort)_iIndex, false);
                     }
                     else
                     {
-                        ProjectPane.Client.SetNodeParent(AssetEntry.Id, uiAssetId, 65535, (ushort)_iIndex);
+                        ProjectPane.Client.SetNodeParent(AssetEntry.Id, uiAssetId, 65535, (ushort)_iIndex, false);
                     }
                     return false;
                 };

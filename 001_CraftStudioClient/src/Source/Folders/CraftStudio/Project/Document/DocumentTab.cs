@@ -3,7 +3,6 @@ using CraftStudio.Panes;
 using CraftStudioCommon;
 using CraftStudioCommon.Network;
 using CraftStudioCommon.ProjectData;
-using CraftStudioCommon.Util;
 using Lidgren.Network;
 using NuclearOT;
 using NuclearWinter.Animation;

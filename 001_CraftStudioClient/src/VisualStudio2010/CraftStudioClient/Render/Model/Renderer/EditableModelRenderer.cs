@@ -120,7 +120,7 @@ namespace CraftStudio.Render.Model
                     break;
                 case TransformMode.Scale:
                 case TransformMode.Extrud:
-                case TransformMode.Stretch:
+                case TransformMode.Pivot:
                     _gizmoMatrix = globalOrientationMatrix * Matrix.CreateTranslation(_blockMatrix.Translation);
                     break;
                 default:

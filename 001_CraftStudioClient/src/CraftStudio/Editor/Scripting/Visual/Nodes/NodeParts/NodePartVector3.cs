@@ -1,10 +1,7 @@
 using NuclearWinter.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using CraftStudio.Project.Script.Visual.NodeHoleValues;
 using CraftStudioCommon.ProjectData;
-using CraftStudio.Component;
-using CraftStudio.Component.Widget.Editor;
 
 namespace CraftStudio.Project.Script.Visual
 {
