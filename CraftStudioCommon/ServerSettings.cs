@@ -8,11 +8,10 @@ namespace CraftStudioCommon
     public class ServerSettings
     {
         public const ushort CurrentFormatVersion = 1;
-        public const int DefaultPort = 4232;
         public const int RecommendedStreamingQueueSize = 50;
         public const int UnlimitedStreamingQueueSize = 0;
 
-        public int Port = DefaultPort;
+        public int Port = 4232;
         public bool ClientAuthentication;
         public int StreamingQueueSize = RecommendedStreamingQueueSize;
         public List<string> Administrators = new List<string>();

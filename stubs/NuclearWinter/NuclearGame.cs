@@ -120,29 +120,46 @@ namespace NuclearWinter
         }
     }
 
-    // One instance per program: the first holder of the named mutex has the handle
+    // One instance per program and user: the first holder of the named mutex (and, as Mono's named mutexes are per process, of a locked file in the user's application data folder) has the handle
     public class ApplicationMutex : IDisposable
     {
         readonly Mutex mMutex;
+        readonly System.IO.FileStream mLockStream;
+        bool mbOwnsMutex;
         public bool HasHandle { get; private set; }
 
         public ApplicationMutex()
         {
             string strName = "NuclearWinter-" + (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(ApplicationMutex).Assembly).GetName().Name;
             mMutex = new Mutex(false, strName);
+            try { mbOwnsMutex = mMutex.WaitOne(0, false); }
+            catch(AbandonedMutexException) { mbOwnsMutex = true; }
+            if(!mbOwnsMutex) return;
             try
             {
-                HasHandle = mMutex.WaitOne(0, false);
-            }
-            catch(AbandonedMutexException)
-            {
+                string strFolder = NuclearGame.ApplicationDataFolderPath;
+                if(string.IsNullOrEmpty(strFolder)) strFolder = System.IO.Path.GetTempPath();
+                System.IO.Directory.CreateDirectory(strFolder);
+                mLockStream = new System.IO.FileStream(System.IO.Path.Combine(strFolder, strName + ".lock"), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
+                mLockStream.Lock(0, 1);
                 HasHandle = true;
+            }
+            catch(System.IO.IOException)
+            {
+                if(mLockStream != null) mLockStream.Dispose();
+                mLockStream = null;
             }
         }
 
         public void Dispose()
         {
-            if(HasHandle) mMutex.ReleaseMutex();
+            if(mLockStream != null)
+            {
+                try { mLockStream.Unlock(0, 1); } catch(System.IO.IOException) { }
+                mLockStream.Dispose();
+            }
+            if(mbOwnsMutex) mMutex.ReleaseMutex();
+            mbOwnsMutex = false;
             HasHandle = false;
             mMutex.Close();
         }

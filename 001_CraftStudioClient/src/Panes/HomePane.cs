@@ -188,7 +188,7 @@ namespace CraftStudio.Panes
                     mUserPicture.Stretch = true;
                     imgSurroundPanel.AddChild(mUserPicture);
 
-                    mUserPicture.ClickHandler = (Image e) => System.Diagnostics.Process.Start("http://games-portal.example/account");
+                    mUserPicture.ClickHandler = (Image e) => CraftStudioClient.OpenURL("http://games-portal.example/account");
                 }
 
                 var accountBoxGroup = new BoxGroup(Screen, Orientation.Horizontal, 0, Anchor.Start) { AnchoredRect = AnchoredRect.CreateTopAnchored(65, 0, 5, 20) };
@@ -222,7 +222,7 @@ namespace CraftStudio.Panes
                     getPremiumButton.TextColor = Color.White;
                     getPremiumButton.Padding = new Box(0, 5);
                     getPremiumButton.Font = Manager.Game.MediumBoldFont;
-                    getPremiumButton.ClickHandler = (Button e) => System.Diagnostics.Process.Start("http://games-portal.example/purchase");
+                    getPremiumButton.ClickHandler = (Button e) => CraftStudioClient.OpenURL("http://games-portal.example/purchase");
 
                     mPremiumBoxGroup = new BoxGroup(Screen, Orientation.Horizontal, 0, Anchor.End) { AnchoredRect = AnchoredRect.CreateTopRightAnchored(-10, -10, 200, 40) };
                     mPremiumBoxGroup.AddChild(getPremiumButton);
@@ -234,13 +234,13 @@ namespace CraftStudio.Panes
                 var navBar = new GridGroup(Screen, 2, 2) { AnchoredRect = AnchoredRect.CreateTopRightAnchored(5, 5, 260, 80) };
                 AddChild(navBar);
 
-                var forumsButton = new Button(Screen, Common.ForumsLinkText) { ClickHandler = (Button e) => System.Diagnostics.Process.Start(Common.ForumsAddress) };
+                var forumsButton = new Button(Screen, Common.ForumsLinkText) { ClickHandler = (Button e) => CraftStudioClient.OpenURL(Common.ForumsAddress) };
                 navBar.AddChildAt(forumsButton, 0, 0);
 
-                var blogButton = new Button(Screen, Common.BlogLinkText) { ClickHandler = (Button e) => System.Diagnostics.Process.Start("http://blog.games-maker.example/") };
+                var blogButton = new Button(Screen, Common.BlogLinkText) { ClickHandler = (Button e) => CraftStudioClient.OpenURL("http://blog.games-maker.example/") };
                 navBar.AddChildAt(blogButton, 1, 0);
 
-                var cStudioButton = new Button(Screen, "games-portal.example") { ClickHandler = (Button e) => System.Diagnostics.Process.Start("http://games-portal.example") };
+                var cStudioButton = new Button(Screen, "games-portal.example") { ClickHandler = (Button e) => CraftStudioClient.OpenURL("http://games-portal.example") };
                 navBar.AddChildAt(cStudioButton, 0, 1);
 
                 {
@@ -249,19 +249,19 @@ namespace CraftStudio.Panes
                     {
                         var style = Manager.Content.Load<Texture2D>("Sprites/Menu/Icons/Social/Facebook");
                         var toolTip = Common.FacebookPage;
-                        var button = new Button(Screen, "", style, Anchor.Center, toolTip) { IconColor = Color.Black * 0.3f, ClickHandler = (Button e) => System.Diagnostics.Process.Start("https://www.facebook.com/ExampleGameMakers") };
+                        var button = new Button(Screen, "", style, Anchor.Center, toolTip) { IconColor = Color.Black * 0.3f, ClickHandler = (Button e) => CraftStudioClient.OpenURL("https://www.facebook.com/ExampleGameMakers") };
                         boxGroup.AddChild(button, true);
                     }
                     {
                         var style = Manager.Content.Load<Texture2D>("Sprites/Menu/Icons/Social/Twitter");
                         var toolTip = Common.TwitterPage;
-                        var button = new Button(Screen, "", style, Anchor.Center, toolTip) { IconColor = Color.Black * 0.3f, ClickHandler = (Button e) => System.Diagnostics.Process.Start("https://twitter.com/ExampleGameMakers") };
+                        var button = new Button(Screen, "", style, Anchor.Center, toolTip) { IconColor = Color.Black * 0.3f, ClickHandler = (Button e) => CraftStudioClient.OpenURL("https://twitter.com/ExampleGameMakers") };
                         boxGroup.AddChild(button, true);
                     }
                     {
                         var style = Manager.Content.Load<Texture2D>("Sprites/Menu/Icons/Social/GooglePlus");
                         var toolTip = Common.GooglePlusPage;
-                        var button = new Button(Screen, "", style, Anchor.Center, toolTip) { IconColor = Color.Black * 0.3f, ClickHandler = (Button e) => System.Diagnostics.Process.Start("https://plus.google.com/+ExampleGameMakers") };
+                        var button = new Button(Screen, "", style, Anchor.Center, toolTip) { IconColor = Color.Black * 0.3f, ClickHandler = (Button e) => CraftStudioClient.OpenURL("https://plus.google.com/+ExampleGameMakers") };
                         boxGroup.AddChild(button, true);
                     }
                 }

@@ -4,13 +4,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Lidgren.Network;
 using Microsoft.Xna.Framework;
 using NuclearWinter.UI;
 using NuclearOT;
 using CraftStudio.i18n;
-using CraftStudio.Popups;
 using CraftStudio.Project;
 using CraftStudio.Project.Popups;
 using CraftStudioCommon;
@@ -221,6 +219,25 @@ namespace CraftStudio.Panes
             {
                 ((IProjectTab)_tab.Tag).OnClosed();
             }
+        }
+
+        protected override void OnKeyPress(Microsoft.Xna.Framework.Input.Keys _key)
+        {
+            if (Manager.Game.InputMgr.IsShortcutKeyDown())
+            {
+                if (_key == Microsoft.Xna.Framework.Input.Keys.OemQuotes)
+                {
+                    Manager.ToggleMainMenu();
+                    return;
+                }
+                if (_key == Microsoft.Xna.Framework.Input.Keys.O && Manager.TopMostPopup == null && HasReceivedProjectEntryList)
+                {
+                    SearchAssetPopup.Open();
+                    return;
+                }
+            }
+
+            base.OnKeyPress(_key);
         }
 
         public void ChangeUnreadMessageCount(int _iUnreadCount)
@@ -872,15 +889,19 @@ namespace CraftStudio.Panes
             }
             if (_roomType != MessageRoomType.Asset) return;
 
+            // A member listed twice (a stale connection on the server) counts once
+            Dictionary<ushort, AssetSubscriber> subscribers = new Dictionary<ushort, AssetSubscriber>();
+            foreach (AssetSubscriber subscriber in _lSubscribers) subscribers[subscriber.MemberId] = subscriber;
+
             AssetChannel channel;
             if (AssetChannels.TryGetValue(_uiChannelId, out channel))
             {
-                AssetSubscribersByChannel[_uiChannelId] = _lSubscribers.ToDictionary(_subscriber => _subscriber.MemberId);
-                channel.OnSubscriberListReceived(_lSubscribers);
+                AssetSubscribersByChannel[_uiChannelId] = subscribers;
+                channel.OnSubscriberListReceived(subscribers.Values);
             }
             if (IsListedAsset(_uiChannelId))
             {
-                List<ushort> luiMemberIds = _lSubscribers.Select(_subscriber => _subscriber.MemberId).ToList();
+                List<ushort> luiMemberIds = subscribers.Keys.ToList();
                 HomeTab.OnAssetSubscriberListReceived(_uiChannelId, luiMemberIds);
                 AdminTab.OnAssetSubscriberListReceived(_uiChannelId, luiMemberIds);
             }
@@ -890,14 +911,14 @@ namespace CraftStudio.Panes
         {
             if (_roomType == MessageRoomType.Administrator)
             {
-                AdminTab.OnModeratorSubscribed(new AssetSubscriber(_uiMemberId));
+                if (IsModerator) AdminTab.OnModeratorSubscribed(new AssetSubscriber(_uiMemberId));
                 return;
             }
             if (_roomType != MessageRoomType.Asset) return;
 
             Dictionary<ushort, AssetSubscriber> subscribers;
             AssetChannel channel;
-            if (AssetSubscribersByChannel.TryGetValue(_uiChannelId, out subscribers) && AssetChannels.TryGetValue(_uiChannelId, out channel))
+            if (AssetSubscribersByChannel.TryGetValue(_uiChannelId, out subscribers) && !subscribers.ContainsKey(_uiMemberId) && AssetChannels.TryGetValue(_uiChannelId, out channel))
             {
                 AssetSubscriber subscriber = new AssetSubscriber(_uiMemberId);
                 subscribers[_uiMemberId] = subscriber;
@@ -914,7 +935,7 @@ namespace CraftStudio.Panes
         {
             if (_roomType == MessageRoomType.Administrator)
             {
-                AdminTab.OnModeratorUnsubscribed(_uiMemberId);
+                if (IsModerator) AdminTab.OnModeratorUnsubscribed(_uiMemberId);
                 return;
             }
             if (_roomType != MessageRoomType.Asset) return;
@@ -927,6 +948,15 @@ namespace CraftStudio.Panes
             {
                 HomeTab.OnAssetUnsubscribed(_uiChannelId, _uiMemberId);
                 AdminTab.OnAssetUnsubscribed(_uiChannelId, _uiMemberId);
+            }
+        }
+
+        bool IsModerator
+        {
+            get
+            {
+                ProjectMember member;
+                return Project.MembersById.TryGetValue(Client.MemberId, out member) && (member.Role == ProjectMember.MemberRole.Moderator || member.Role == ProjectMember.MemberRole.Administrator);
             }
         }
 

@@ -45,12 +45,18 @@ namespace NuclearWinter.Input
         public ShortcutKey ActiveShortcutKey = ShortcutKey.Both;
         public bool IsMouseCaptured { get; private set; }
 
-        // Filled from the form's events between two updates
-        public List<System.Windows.Forms.Keys> JustPressedOSKeys { get; private set; }
-        public List<char> EnteredText { get; private set; }
+        // Key presses and characters typed since the previous update, in order, with the modifier keys held then
+        internal struct KeyEvent
+        {
+            public bool IsChar;
+            public char Char;
+            public System.Windows.Forms.Keys Key;
+            public System.Windows.Forms.Keys Modifiers;
+        }
+        internal List<KeyEvent> KeyEvents { get; private set; }
+        internal System.Windows.Forms.Keys DispatchModifiers;
 
-        readonly List<System.Windows.Forms.Keys> mlPendingOSKeys = new List<System.Windows.Forms.Keys>();
-        readonly List<char> mlPendingText = new List<char>();
+        readonly List<KeyEvent> mlPendingKeyEvents = new List<KeyEvent>();
         readonly bool[] mabPendingPressed = new bool[3];
         readonly bool[] mabPendingReleased = new bool[3];
         readonly bool[] mabJustPressed = new bool[3];
@@ -61,12 +67,11 @@ namespace NuclearWinter.Input
         {
             mGame = _game;
             KeyboardState = new KeyboardInfo();
-            JustPressedOSKeys = new List<System.Windows.Forms.Keys>();
-            EnteredText = new List<char>();
+            KeyEvents = new List<KeyEvent>();
 
             var form = _game.Form;
-            form.KeyDown += (object _sender, System.Windows.Forms.KeyEventArgs _e) => { lock(mLock) mlPendingOSKeys.Add(_e.KeyCode); };
-            form.KeyPress += (object _sender, System.Windows.Forms.KeyPressEventArgs _e) => { if(!char.IsControl(_e.KeyChar)) lock(mLock) mlPendingText.Add(_e.KeyChar); };
+            form.KeyDown += (object _sender, System.Windows.Forms.KeyEventArgs _e) => { lock(mLock) mlPendingKeyEvents.Add(new KeyEvent { Key = _e.KeyCode, Modifiers = _e.Modifiers }); };
+            form.KeyPress += (object _sender, System.Windows.Forms.KeyPressEventArgs _e) => { if(!char.IsControl(_e.KeyChar)) lock(mLock) mlPendingKeyEvents.Add(new KeyEvent { IsChar = true, Char = _e.KeyChar, Modifiers = System.Windows.Forms.Control.ModifierKeys }); };
             form.MouseDown += (object _sender, System.Windows.Forms.MouseEventArgs _e) => { int i = ButtonIndex(_e.Button); if(i >= 0) lock(mLock) mabPendingPressed[i] = true; };
             form.MouseUp += (object _sender, System.Windows.Forms.MouseEventArgs _e) => { int i = ButtonIndex(_e.Button); if(i >= 0) lock(mLock) mabPendingReleased[i] = true; };
         }
@@ -96,10 +101,8 @@ namespace NuclearWinter.Input
 
             lock(mLock)
             {
-                JustPressedOSKeys = new List<System.Windows.Forms.Keys>(mlPendingOSKeys);
-                mlPendingOSKeys.Clear();
-                EnteredText = new List<char>(mlPendingText);
-                mlPendingText.Clear();
+                KeyEvents = new List<KeyEvent>(mlPendingKeyEvents);
+                mlPendingKeyEvents.Clear();
                 for(int i = 0; i < 3; i++)
                 {
                     mabJustPressed[i] = mabPendingPressed[i];
@@ -108,11 +111,11 @@ namespace NuclearWinter.Input
                 }
             }
             KeyboardState.RepeatedKeys.Clear();
-            foreach(var osKey in JustPressedOSKeys) KeyboardState.RepeatedKeys.Add(ToXnaKey(osKey));
+            foreach(var keyEvent in KeyEvents) if(!keyEvent.IsChar) KeyboardState.RepeatedKeys.Add(ToXnaKey(keyEvent.Key));
         }
 
         // WinForms key codes are XNA's, except the generic modifier keys
-        public static Keys ToXnaKey(System.Windows.Forms.Keys _osKey)
+        internal static Keys ToXnaKey(System.Windows.Forms.Keys _osKey)
         {
             switch(_osKey & System.Windows.Forms.Keys.KeyCode)
             {
@@ -123,11 +126,18 @@ namespace NuclearWinter.Input
             }
         }
 
-        public bool WasMouseButtonJustPressed(int _iButton) { return _iButton >= 0 && _iButton < 3 && mabJustPressed[_iButton]; }
-        public bool WasMouseButtonJustReleased(int _iButton) { return _iButton >= 0 && _iButton < 3 && mabJustReleased[_iButton]; }
+        internal bool WasMouseButtonJustPressed(int _iButton) { return _iButton >= 0 && _iButton < 3 && mabJustPressed[_iButton]; }
+        internal bool WasMouseButtonJustReleased(int _iButton) { return _iButton >= 0 && _iButton < 3 && mabJustReleased[_iButton]; }
+
+        // Shift held now, or when the key being dispatched was pressed
+        internal bool IsShiftDown
+        {
+            get { return KeyboardState.Native.IsKeyDown(Keys.LeftShift) || KeyboardState.Native.IsKeyDown(Keys.RightShift) || (DispatchModifiers & System.Windows.Forms.Keys.Shift) != 0; }
+        }
 
         public bool IsShortcutKeyDown()
         {
+            if((DispatchModifiers & System.Windows.Forms.Keys.Control) != 0) return true;
             var native = KeyboardState.Native;
             switch(ActiveShortcutKey)
             {

@@ -30,7 +30,7 @@ namespace NuclearWinter.UI
         public DropDownItem SelectedItem { get { return miSelectedItemIndex >= 0 && miSelectedItemIndex < Items.Count ? Items[miSelectedItemIndex] : null; } }
         public Texture2D ButtonFrame;
         public Action<DropDownBox> ChangeHandler;
-        public bool IsOpen { get; private set; }
+        internal bool IsOpen { get; private set; }
         int miHoveredItemIndex = -1;
         public override bool CanFocus { get { return true; } }
 
@@ -161,9 +161,11 @@ namespace NuclearWinter.UI
         public Widget SecondPane { get { return mSecondPane; } set { SetPane(ref mSecondPane, value); } }
         public int FirstPaneMinSize = 100;
         public int SecondPaneMinSize = 100;
-        public int SplitterOffset = 200;
+        int miSplitterOffset = 200;
+        bool mbOffsetSet;
+        public int SplitterOffset { get { return miSplitterOffset; } set { miSplitterOffset = value; mbOffsetSet = true; } }
         public bool Enabled = true;
-        public bool IsCollapsed { get; private set; }
+        internal bool IsCollapsed { get; private set; }
         bool mbDragging;
         int miDragOffset;
         Rectangle mHandleRect;
@@ -182,21 +184,30 @@ namespace NuclearWinter.UI
         }
 
         bool Horizontal { get { return mDirection == Direction.Left || mDirection == Direction.Right; } }
-        bool FirstAtEnd { get { return mDirection == Direction.Right || mDirection == Direction.Down; } }
+        // The first pane is on the left / at the top. The offset is the size of the first pane, except with Up (and when no
+        // offset was given) where it is the size of the second pane (e.g. a chat under or beside an editor)
+        bool SizesSecondPane { get { return mDirection == Direction.Up || !mbOffsetSet; } }
 
-        public void ToggleCollapse() { if(mbCollapsible || true) IsCollapsed = !IsCollapsed; }
+        public void ToggleCollapse() { IsCollapsed = !IsCollapsed; }
+
+        protected internal override bool OnMouseDoubleClick(Point _hitPoint)
+        {
+            if(!mbCollapsible || !mHandleRect.Contains(_hitPoint)) return false;
+            ToggleCollapse();
+            return true;
+        }
 
         public override void DoLayout(Rectangle _rect)
         {
             base.DoLayout(_rect);
             int iSize = Screen.Style.SplitterSize;
             int iTotal = Horizontal ? _rect.Width : _rect.Height;
-            int iOffset = IsCollapsed ? 0 : Math.Max(FirstPaneMinSize, Math.Min(SplitterOffset, iTotal - iSize - SecondPaneMinSize));
-            if(!IsCollapsed && iOffset < 0) iOffset = 0;
+            int iWanted = SizesSecondPane ? iTotal - iSize - (mbOffsetSet ? miSplitterOffset : Math.Max(SecondPaneMinSize, Horizontal ? 300 : 200)) : miSplitterOffset;
+            int iOffset = IsCollapsed ? 0 : Math.Max(0, Math.Max(FirstPaneMinSize, Math.Min(iWanted, iTotal - iSize - SecondPaneMinSize)));
             if(mFirstPane == null) iOffset = 0;
-            int iFirstStart = FirstAtEnd ? iTotal - iOffset : 0;
-            int iHandleStart = FirstAtEnd ? iTotal - iOffset - iSize : iOffset;
-            int iSecondStart = FirstAtEnd ? 0 : iOffset + iSize;
+            int iFirstStart = 0;
+            int iHandleStart = iOffset;
+            int iSecondStart = iOffset + iSize;
             int iSecondSize = Math.Max(0, iTotal - iOffset - iSize);
             if(mFirstPane == null) { iSecondStart = 0; iSecondSize = iTotal; }
             if(Horizontal)
@@ -242,7 +253,8 @@ namespace NuclearWinter.UI
             IsCollapsed = false;
             int iPos = (Horizontal ? _hitPoint.X - LayoutRect.X : _hitPoint.Y - LayoutRect.Y) - miDragOffset;
             int iTotal = Horizontal ? LayoutRect.Width : LayoutRect.Height;
-            SplitterOffset = FirstAtEnd ? iTotal - iPos - Screen.Style.SplitterSize : iPos;
+            mbOffsetSet = true;
+            miSplitterOffset = SizesSecondPane ? iTotal - iPos - Screen.Style.SplitterSize : iPos;
         }
 
         protected internal override void OnMouseUp(Point _hitPoint, int _iButton) { mbDragging = false; }
@@ -270,7 +282,7 @@ namespace NuclearWinter.UI
     public class Notebook : Widget
     {
         public List<NotebookTab> Tabs { get; private set; }
-        public NotebookTab ActiveTab { get; private set; }
+        internal NotebookTab ActiveTab { get; private set; }
         public Action<NotebookTab> TabClosedHandler;
         int miActiveIndex;
 
@@ -432,7 +444,7 @@ namespace NuclearWinter.UI
             if(!IsPinned)
             {
                 var closeTex = Screen.Style.NotebookStyle.TabClose;
-                if(closeTex != null) Screen.Game.SpriteBatch.Draw(closeTex, new Rectangle(mCloseRect.Center.X - closeTex.Width / 2, mCloseRect.Center.Y - closeTex.Height / 2, closeTex.Width, closeTex.Height), Color.White);
+                if(closeTex != null) Screen.Game.SpriteBatch.Draw(closeTex, new Rectangle(mCloseRect.Center.X - Math.Min(16, closeTex.Width) / 2, mCloseRect.Center.Y - Math.Min(16, closeTex.Height) / 2, Math.Min(16, closeTex.Width), Math.Min(16, closeTex.Height)), Color.White);
                 else TextDrawer.Draw(Screen, Screen.Style.SmallFont ?? Screen.Style.MediumFont, "x", mCloseRect, Anchor.Center, Screen.Style.DefaultTextColor);
             }
         }

@@ -50,11 +50,10 @@ namespace NuclearWinter.UI
         public UIFont Font;
         public bool EnableScrolling = true;
         public bool CanBeEscapeCleared;
-        public bool SelectOnFocus;
 
-        public int CaretOffset { get; private set; }
-        public int SelectionOffset { get; private set; }
-        public bool HasSelection { get { return CaretOffset != SelectionOffset; } }
+        internal int CaretOffset { get; private set; }
+        internal int SelectionOffset { get; private set; }
+        internal bool HasSelection { get { return CaretOffset != SelectionOffset; } }
         int SelectionStart { get { return Math.Min(CaretOffset, SelectionOffset); } }
         int SelectionEnd { get { return Math.Max(CaretOffset, SelectionOffset); } }
 
@@ -160,14 +159,14 @@ namespace NuclearWinter.UI
         //----------------------------------------------------------------------
         protected internal override void OnTextEntered(char _char)
         {
-            if(IsReadOnly || Screen.Game.InputMgr.IsShortcutKeyDown()) return;
+            if(IsReadOnly) return;
             InsertText(_char.ToString());
         }
 
         protected internal override void OnKeyPress(Keys _key)
         {
             var input = Screen.Game.InputMgr;
-            bool bShift = input.KeyboardState.Native.IsKeyDown(Keys.LeftShift) || input.KeyboardState.Native.IsKeyDown(Keys.RightShift);
+            bool bShift = input.IsShiftDown;
             bool bCtrl = input.IsShortcutKeyDown();
             switch(_key)
             {
@@ -251,7 +250,7 @@ namespace NuclearWinter.UI
             Screen.Focus(this);
             if(bHadFocus || !HasSelection)
             {
-                bool bShift = Screen.Game.InputMgr.KeyboardState.Native.IsKeyDown(Keys.LeftShift) || Screen.Game.InputMgr.KeyboardState.Native.IsKeyDown(Keys.RightShift);
+                bool bShift = Screen.Game.InputMgr.IsShiftDown;
                 MoveCaret(OffsetFromPoint(_hitPoint), bShift);
             }
             mbSelecting = true;

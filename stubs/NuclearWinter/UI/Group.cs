@@ -47,7 +47,6 @@ namespace NuclearWinter.UI
         }
 
         public Widget GetChild(int _iIndex) { return mlChildren[_iIndex]; }
-        public int ChildCount { get { return mlChildren.Count; } }
         internal IEnumerable<Widget> Children { get { return mlChildren; } }
 
         protected Rectangle InnerRect { get { return Padding.Shrink(LayoutRect); } }
@@ -304,7 +303,7 @@ namespace NuclearWinter.UI
             int iHandleHeight = Math.Max(20, _area.Height * _area.Height / Math.Max(1, iContent));
             int iY = _area.Y + (Max == 0 ? 0 : (int)((_area.Height - iHandleHeight) * LerpOffset / Max));
             var scrollbarTex = mParent.Screen.Style.VerticalScrollbar;
-            int iWidth = scrollbarTex != null ? scrollbarTex.Width : 10;
+            int iWidth = scrollbarTex != null ? Math.Min(scrollbarTex.Width, 16) : 10;
             return new Rectangle(_area.Right - iWidth - 2, iY, iWidth, iHandleHeight);
         }
 
@@ -341,7 +340,7 @@ namespace NuclearWinter.UI
 
         internal void OnMouseWheel(int _iDelta)
         {
-            Offset = Math.Min(Math.Max(0, Offset - _iDelta / 120 * 3 * 20), Max);
+            Offset = Math.Min(Math.Max(0, Offset - _iDelta * 60 / 120), Max);
             ScrollToBottom = false;
         }
 
@@ -386,6 +385,7 @@ namespace NuclearWinter.UI
         {
             base.DoLayout(_rect);
             if(!EnableScrolling) return;
+            UpdateContentSize();
             int iBottom = LayoutRect.Y;
             foreach(var child in mlChildren) iBottom = Math.Max(iBottom, child.LayoutRect.Bottom + (int)Scrollbar.LerpOffset);
             int iContent = iBottom - LayoutRect.Y + Padding.Bottom;

@@ -66,7 +66,7 @@ namespace NuclearWinter.UI
             Top = _iTop; Right = _iRight; Bottom = _iBottom; Left = _iLeft;
         }
 
-        public Rectangle Shrink(Rectangle _rect)
+        internal Rectangle Shrink(Rectangle _rect)
         {
             return new Rectangle(_rect.X + Left, _rect.Y + Top, Math.Max(0, _rect.Width - Horizontal), Math.Max(0, _rect.Height - Vertical));
         }
@@ -88,8 +88,8 @@ namespace NuclearWinter.UI
 
         public static AnchoredRect Full { get { return CreateFull(); } }
 
-        public bool HasWidth { get { return !(Left.HasValue && Right.HasValue); } }
-        public bool HasHeight { get { return !(Top.HasValue && Bottom.HasValue); } }
+        internal bool HasWidth { get { return !(Left.HasValue && Right.HasValue); } }
+        internal bool HasHeight { get { return !(Top.HasValue && Bottom.HasValue); } }
 
         public static AnchoredRect CreateFull() { return new AnchoredRect(0, 0, 0, 0, 0, 0); }
         public static AnchoredRect CreateFull(int _iValue) { return new AnchoredRect(_iValue, _iValue, _iValue, _iValue, 0, 0); }
@@ -105,7 +105,7 @@ namespace NuclearWinter.UI
         public static AnchoredRect CreateCentered(int _iWidth, int _iHeight) { return new AnchoredRect(null, null, null, null, _iWidth, _iHeight); }
 
         // Places a rectangle of this anchoring inside _parent
-        public Rectangle Resolve(Rectangle _parent)
+        internal Rectangle Resolve(Rectangle _parent)
         {
             int iX, iW, iY, iH;
             Axis(_parent.X, _parent.Width, Left, Right, Width, out iX, out iW);

@@ -107,7 +107,7 @@ namespace NuclearWinter.UI
         }
     }
 
-    public class ListViewColumn
+    internal class ListViewColumn
     {
         public string Header;
         public int Width;
@@ -116,7 +116,7 @@ namespace NuclearWinter.UI
 
     public class ListView : Widget
     {
-        public List<ListViewColumn> Columns { get; private set; }
+        internal List<ListViewColumn> Columns { get; private set; }
         public List<ListViewRow> Rows { get; private set; }
         public List<Button> ActionButtons { get; private set; }
         public int ActionButtonsColumn = -1;
@@ -330,6 +330,14 @@ namespace NuclearWinter.UI
             }
             mDraggedRow = null;
             if(!LayoutRect.Contains(_hitPoint)) return;
+            if(DisplayColumnHeaders && _hitPoint.Y < RowsArea.Y)
+            {
+                var inner = Padding.Shrink(LayoutRect);
+                var columns = ColumnRects(new Rectangle(inner.X, inner.Y, inner.Width, Style.RowHeight));
+                int iColumn = columns.FindIndex(x => x.Contains(_hitPoint));
+                if(iColumn >= 0) SortByColumn(iColumn);
+                return;
+            }
             int iRow = RowIndexAt(_hitPoint);
             if(iRow >= 0 && iRow < Rows.Count)
             {
@@ -337,6 +345,19 @@ namespace NuclearWinter.UI
                 if(SelectHandler != null) SelectHandler(this);
             }
             else if(NewRowText != null && iRow == Rows.Count && NewRowClickedHandler != null) NewRowClickedHandler(this);
+        }
+
+        // Clicking a column header sorts the rows by that column's text (clicking again reverses the order)
+        int miSortColumn = -1;
+        bool mbSortDescending;
+        void SortByColumn(int _iColumn)
+        {
+            mbSortDescending = miSortColumn == _iColumn && !mbSortDescending;
+            miSortColumn = _iColumn;
+            Func<ListViewRow, string> key = x => _iColumn < x.Cells.Length && x.Cells[_iColumn] != null ? x.Cells[_iColumn].Text ?? "" : "";
+            var lSorted = mbSortDescending ? Rows.OrderByDescending(key, StringComparer.CurrentCultureIgnoreCase).ToList() : Rows.OrderBy(key, StringComparer.CurrentCultureIgnoreCase).ToList();
+            Rows.Clear();
+            Rows.AddRange(lSorted);
         }
 
         protected internal override bool OnMouseDoubleClick(Point _hitPoint)

@@ -398,6 +398,7 @@ namespace NuclearWinter.UI
         {
             if(IsReadOnly) return;
             if(TextBlocks.Count == 0) TextBlocks.Add(new TextBlock(this, ""));
+            Caret.Clamp();
             DeleteSelection();
             var lines = _strText.Replace("\r", "").Split('\n');
             for(int i = 0; i < lines.Length; i++)
@@ -456,15 +457,16 @@ namespace NuclearWinter.UI
 
         protected internal override void OnTextEntered(char _char)
         {
-            if(IsReadOnly || Screen.Game.InputMgr.IsShortcutKeyDown()) return;
+            if(IsReadOnly) return;
             InsertText(_char.ToString());
         }
 
         protected internal override void OnKeyPress(Keys _key)
         {
             var input = Screen.Game.InputMgr;
-            bool bShift = input.KeyboardState.Native.IsKeyDown(Keys.LeftShift) || input.KeyboardState.Native.IsKeyDown(Keys.RightShift);
+            bool bShift = input.IsShiftDown;
             bool bCtrl = input.IsShortcutKeyDown();
+            Caret.Clamp();
             if(TextBlocks.Count == 0) { if(!IsReadOnly && (_key == Keys.Enter)) InsertText("\n"); else base.OnKeyPress(_key); return; }
             int iBlock = Caret.EndTextBlockIndex, iOffset = Caret.EndOffset;
             var block = TextBlocks[iBlock];
@@ -525,7 +527,7 @@ namespace NuclearWinter.UI
             Screen.Focus(this);
             int iBlock, iOffset;
             HitText(_hitPoint, out iBlock, out iOffset);
-            bool bShift = Screen.Game.InputMgr.KeyboardState.Native.IsKeyDown(Keys.LeftShift) || Screen.Game.InputMgr.KeyboardState.Native.IsKeyDown(Keys.RightShift);
+            bool bShift = Screen.Game.InputMgr.IsShiftDown;
             Move(iBlock, iOffset, bShift);
             mbSelecting = true;
             return true;

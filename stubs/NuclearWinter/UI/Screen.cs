@@ -17,8 +17,8 @@ namespace NuclearWinter.UI
         public Widget FocusedWidget { get; private set; }
         public Widget HoveredWidget { get; private set; }
         public bool IsActive { get { return Game.IsActive; } }
-        public int Width { get { return Game.GraphicsDevice.Viewport.Width; } }
-        public int Height { get { return Game.GraphicsDevice.Viewport.Height; } }
+        internal int Width { get { return Game.GraphicsDevice.Viewport.Width; } }
+        internal int Height { get { return Game.GraphicsDevice.Viewport.Height; } }
 
         internal readonly List<Popup> PopupStack = new List<Popup>();
 
@@ -54,7 +54,7 @@ namespace NuclearWinter.UI
         }
 
         //----------------------------------------------------------------------
-        public void DoLayout()
+        internal void DoLayout()
         {
             var rect = ScreenRect;
             Root.DoLayout(rect);
@@ -119,20 +119,27 @@ namespace NuclearWinter.UI
             if(iWheel != 0 && HoveredWidget != null) HoveredWidget.OnMouseWheel(point, iWheel);
 
             // Keyboard goes to the focused widget, kept inside the top-most popup
-            foreach(var osKey in input.JustPressedOSKeys)
+            foreach(var keyEvent in input.KeyEvents)
             {
-                var key = NuclearWinter.Input.InputManager.ToXnaKey(osKey);
-                var target = KeyTarget;
-                if(key == Keys.Tab && target != TopLayer && target.Parent != null)
+                input.DispatchModifiers = keyEvent.Modifiers;
+                if(keyEvent.IsChar) KeyTarget.OnTextEntered(keyEvent.Char);
+                else
                 {
-                    bool bShift = input.KeyboardState.Native.IsKeyDown(Keys.LeftShift) || input.KeyboardState.Native.IsKeyDown(Keys.RightShift);
-                    var next = target.Parent.GetSibling(bShift ? Direction.Previous : Direction.Next, target);
-                    if(next != null && next.IsDescendantOf(TopLayer)) { Focus(next); continue; }
+                    KeyTarget.OnKeyPress(NuclearWinter.Input.InputManager.ToXnaKey(keyEvent.Key));
+                    KeyTarget.OnOSKeyPress(keyEvent.Key);
                 }
-                target.OnKeyPress(key);
-                KeyTarget.OnOSKeyPress(osKey);
             }
-            foreach(char c in input.EnteredText) KeyTarget.OnTextEntered(c);
+            input.DispatchModifiers = System.Windows.Forms.Keys.None;
+        }
+
+        // Tab moves the focus to the next (Shift: previous) focusable widget of the top-most layer
+        internal void FocusNext(Widget _widget)
+        {
+            if(_widget.Parent == null) return;
+            var input = Game.InputMgr;
+            bool bShift = input.IsShiftDown;
+            var next = _widget.Parent.GetSibling(bShift ? Direction.Previous : Direction.Next, _widget);
+            if(next != null && next.IsDescendantOf(TopLayer)) Focus(next);
         }
 
         Widget KeyTarget
@@ -156,7 +163,7 @@ namespace NuclearWinter.UI
             BeginBatch();
         }
 
-        public void SuspendBatch()
+        internal void SuspendBatch()
         {
             Game.SpriteBatch.End();
         }

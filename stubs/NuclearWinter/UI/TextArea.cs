@@ -163,14 +163,14 @@ namespace NuclearWinter.UI
 
         protected internal override void OnTextEntered(char _char)
         {
-            if(IsReadOnly || Screen.Game.InputMgr.IsShortcutKeyDown()) return;
+            if(IsReadOnly) return;
             InsertText(_char.ToString());
         }
 
         protected internal override void OnKeyPress(Keys _key)
         {
             var input = Screen.Game.InputMgr;
-            bool bShift = input.KeyboardState.Native.IsKeyDown(Keys.LeftShift) || input.KeyboardState.Native.IsKeyDown(Keys.RightShift);
+            bool bShift = input.IsShiftDown;
             bool bCtrl = input.IsShortcutKeyDown();
             int iCaret = Caret.EndOffset;
             int iLine = LineOf(iCaret);
@@ -202,7 +202,7 @@ namespace NuclearWinter.UI
                     InsertText("\n" + strIndent);
                     break;
                 }
-                case Keys.Tab: if(!IsReadOnly) InsertText("\t"); break;
+                case Keys.Tab: if(!IsReadOnly) InsertText("\t"); else base.OnKeyPress(_key); break;
                 default:
                     if(bCtrl && _key == Keys.A) { Caret.SetSelection(0, mstrText.Length); }
                     else if(bCtrl && _key == Keys.C) ClipboardHelper.SetText(SelectedText);
@@ -226,7 +226,7 @@ namespace NuclearWinter.UI
             if(_iButton != Screen.Game.InputMgr.PrimaryMouseButton) return false;
             Screen.Focus(this);
             if(Scrollbar.OnMouseDown(Padding.Shrink(LayoutRect), _hitPoint)) return true;
-            bool bShift = Screen.Game.InputMgr.KeyboardState.Native.IsKeyDown(Keys.LeftShift) || Screen.Game.InputMgr.KeyboardState.Native.IsKeyDown(Keys.RightShift);
+            bool bShift = Screen.Game.InputMgr.IsShiftDown;
             Caret.SetCaret(OffsetFromPoint(_hitPoint), bShift);
             mbSelecting = true;
             return true;

@@ -1,6 +1,7 @@
 // Replacement of NuclearWinter: TreeView (nodes, expand/collapse, selection, check boxes, indicators, hover action buttons, drag and drop).
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -26,6 +27,42 @@ namespace NuclearWinter.UI
         }
     }
 
+    // Child nodes: adding a node sets its Parent to the owner (null for a tree's root nodes), removing it clears it
+    public class TreeViewNodeList : Collection<TreeViewNode>
+    {
+        readonly TreeViewNode mOwner;
+
+        internal TreeViewNodeList(TreeViewNode _owner) { mOwner = _owner; }
+
+        public void AddRange(IEnumerable<TreeViewNode> _nodes) { foreach(var node in _nodes.ToList()) Add(node); }
+
+        protected override void InsertItem(int _iIndex, TreeViewNode _node)
+        {
+            base.InsertItem(_iIndex, _node);
+            _node.Parent = mOwner;
+        }
+
+        protected override void SetItem(int _iIndex, TreeViewNode _node)
+        {
+            if(this[_iIndex].Parent == mOwner) this[_iIndex].Parent = null;
+            base.SetItem(_iIndex, _node);
+            _node.Parent = mOwner;
+        }
+
+        protected override void RemoveItem(int _iIndex)
+        {
+            var node = this[_iIndex];
+            base.RemoveItem(_iIndex);
+            if(node.Parent == mOwner) node.Parent = null;
+        }
+
+        protected override void ClearItems()
+        {
+            foreach(var node in this) if(node.Parent == mOwner) node.Parent = null;
+            base.ClearItems();
+        }
+    }
+
     public class TreeViewNode
     {
         public TreeView TreeView { get; private set; }
@@ -34,7 +71,7 @@ namespace NuclearWinter.UI
         public Texture2D Icon;
         public object Tag;
         public TreeViewNode Parent;
-        public List<TreeViewNode> Children { get; private set; }
+        public TreeViewNodeList Children { get; private set; }
         public List<TreeViewIndicator> Indicators { get; private set; }
         public bool Collapsed;
         public bool DisplayAsContainer;
@@ -48,7 +85,7 @@ namespace NuclearWinter.UI
             Text = _strText ?? "";
             Icon = _iconTex;
             Tag = _tag;
-            Children = new List<TreeViewNode>();
+            Children = new TreeViewNodeList(this);
             Indicators = new List<TreeViewIndicator>();
         }
 
@@ -56,7 +93,6 @@ namespace NuclearWinter.UI
         {
             Children.Clear();
             Children.AddRange(_lChildren);
-            foreach(var child in Children) child.Parent = this;
         }
 
         internal bool IsContainer { get { return DisplayAsContainer || Children.Count > 0; } }
@@ -64,7 +100,7 @@ namespace NuclearWinter.UI
 
     public class TreeView : Widget
     {
-        public List<TreeViewNode> Nodes { get; private set; }
+        public TreeViewNodeList Nodes { get; private set; }
         public List<Button> ActionButtons { get; private set; }
         TreeViewNode mSelectedNode;
         public TreeViewNode SelectedNode { get { return mSelectedNode; } set { mSelectedNode = value; mbScrollToSelection = value != null; } }
@@ -94,7 +130,7 @@ namespace NuclearWinter.UI
 
         public TreeView(Screen _screen) : base(_screen)
         {
-            Nodes = new List<TreeViewNode>();
+            Nodes = new TreeViewNodeList(null);
             ActionButtons = new List<Button>();
             Scrollbar = new Scrollbar(this);
             mPadding = new Box(10);
@@ -113,7 +149,7 @@ namespace NuclearWinter.UI
             if(HoveredNode != null && !mlVisibleNodes.Any(x => x.Node == HoveredNode)) HoveredNode = null;
         }
 
-        void AddVisible(List<TreeViewNode> _lNodes, TreeViewNode _parent, int _iDepth)
+        void AddVisible(IList<TreeViewNode> _lNodes, TreeViewNode _parent, int _iDepth)
         {
             foreach(var node in _lNodes)
             {

@@ -89,7 +89,7 @@ namespace NuclearWinter.UI
             return CanFocus ? this : null;
         }
 
-        public virtual Widget GetSibling(Direction _direction, Widget _child) { return null; }
+        public virtual Widget GetSibling(Direction _direction, Widget _child) { return Parent != null ? Parent.GetSibling(_direction, this) : null; }
 
         public virtual void RemoveChild(Widget _widget) { }
 
@@ -109,7 +109,8 @@ namespace NuclearWinter.UI
 
         protected internal virtual void OnKeyPress(Keys _key)
         {
-            if(Parent != null) Parent.OnKeyPress(_key);
+            if(_key == Keys.Tab && HasFocus) Screen.FocusNext(this);
+            else if(Parent != null) Parent.OnKeyPress(_key);
         }
 
         protected internal virtual void OnOSKeyPress(System.Windows.Forms.Keys _key)

@@ -184,7 +184,7 @@ namespace NuclearWinter.UI
         ButtonStyle mStyle;
         public ButtonStyle Style { get { return mStyle; } set { mStyle = value; UpdateContentSize(); } }
         public Action<Button> ClickHandler;
-        public bool IsPressed { get; private set; }
+        internal bool IsPressed { get; private set; }
         internal bool IsSelected;
         readonly Tooltip mTooltip;
 
@@ -391,6 +391,14 @@ namespace NuclearWinter.UI
             base.UpdateContentSize();
         }
 
+        // Only the box and its label take clicks, not the rest of the widget's rectangle
+        Rectangle ClickRect { get { var inner = Padding.Shrink(LayoutRect); return new Rectangle(inner.X, LayoutRect.Y, Math.Min(ContentWidth - Padding.Horizontal, inner.Width), LayoutRect.Height); } }
+
+        public override Widget HitTest(Point _point)
+        {
+            return Visible && ClickRect.Contains(_point) ? this : null;
+        }
+
         protected internal override bool OnMouseDown(Point _hitPoint, int _iButton)
         {
             if(_iButton != Screen.Game.InputMgr.PrimaryMouseButton) return false;
@@ -400,7 +408,7 @@ namespace NuclearWinter.UI
 
         protected internal override void OnMouseUp(Point _hitPoint, int _iButton)
         {
-            if(HitBox.Contains(_hitPoint)) Toggle();
+            if(ClickRect.Contains(_hitPoint)) Toggle();
         }
 
         protected internal override void OnKeyPress(Keys _key)

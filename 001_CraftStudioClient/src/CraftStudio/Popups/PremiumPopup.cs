@@ -68,7 +68,7 @@ namespace CraftStudio.Popups
             mGetPremiumAccountButton.ClickHandler = (Button e) =>
             {
                 //Go to the premium account purchasing page
-                Process.Start("http://store.example/purchase");
+                CraftStudioClient.OpenURL("http://store.example/purchase");
             };
             buttonsGroup.AddChild(mGetPremiumAccountButton);
             var closePopupButton = new Button(Screen, i18n.Common.Close, null, Anchor.Start);

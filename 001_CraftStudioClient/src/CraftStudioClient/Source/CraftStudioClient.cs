@@ -149,6 +149,7 @@ namespace CraftStudio
 
             base.Initialize();
 
+            Window.Title = "CraftStudio";
             InputMgr.ActiveShortcutKey = Settings.Controls.ShortcutKeySetting;
 
             UIManager = new UIManager(this, Content);
@@ -160,16 +161,19 @@ namespace CraftStudio
                 Authentication.AccountType = _accountType;
                 UIManager.OnMasterClientConnected();
             };
-            MasterClient.DisconnectedHandler = (string _strReason, bool _bWasConnected) =>
+            // These two are also called from the host name resolution thread
+            MasterClient.DisconnectedHandler = (string _strReason, bool _bWasConnected) => RunOnMainThread(() =>
             {
+                // Stop the client so that MasterClient.Update tries again (a failed resolution leaves it running)
+                MasterClient.Disconnect();
                 Authentication.AccountType = Authentication.OfflineAccountType;
                 UIManager.OnMasterClientDisconnected(_strReason, _bWasConnected, MasterClient.OfflineMode);
-            };
-            MasterClient.GoOfflineHandler = () =>
+            });
+            MasterClient.GoOfflineHandler = () => RunOnMainThread(() =>
             {
                 Authentication.AccountType = Authentication.OfflineAccountType;
                 UIManager.OnMasterClientDisabled();
-            };
+            });
 
             if (MasterClient.OfflineMode)
                 UIManager.OnMasterClientDisabled();
@@ -389,6 +393,19 @@ namespace CraftStudio
         //----------------------------------------------------------------------
         // Child programs
 
+        // Links and folders: Mono on Linux doesn't hand them to the desktop itself, xdg-open does
+        public static void OpenURL(string _strURL)
+        {
+            try
+            {
+                Process.Start(_strURL);
+            }
+            catch (System.ComponentModel.Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                Process.Start("xdg-open", "\"" + _strURL + "\"");
+            }
+        }
+
         static void StartProgram(string _strExePath, string _strArgs, bool _bRaiseEvents, Action<int> _exitedHandler)
         {
             // .NET programs run through Mono where Windows doesn't run them itself
@@ -405,32 +422,12 @@ namespace CraftStudio
             process.Start();
         }
 
-        string FindServerManager()
-        {
-            const string strExeName = "CraftStudioServerManager.exe";
-            string strPath = Path.Combine(ClientPath, strExeName);
-            if (File.Exists(strPath))
-                return strPath;
-
-            // In the build tree: <root>/001_CraftStudioClient/bin/.../CraftStudio.exe
-            for (DirectoryInfo dir = new DirectoryInfo(ClientPath); dir != null; dir = dir.Parent)
-            {
-                string strProjectDir = Path.Combine(dir.FullName, "002_CraftStudioServerManager");
-                if (Directory.Exists(strProjectDir))
-                    return Directory.GetFiles(strProjectDir, strExeName, SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
-            }
-            return null;
-        }
-
         public void StartServerManager(bool _bAutoStart)
         {
             string strArgs = "--username=\"" + Authentication.Username + "\"" + (_bAutoStart ? " --local-server --start-minimized" : "");
             try
             {
-                string strExePath = FindServerManager();
-                if (strExePath == null)
-                    throw new FileNotFoundException();
-                StartProgram(strExePath, strArgs, false, null);
+                StartProgram(Path.Combine(ClientPath, "CraftStudioServerManager.exe"), strArgs, false, null);
             }
             catch (Exception)
             {

@@ -101,7 +101,7 @@ namespace CraftStudio
 				".\n\nPlease e-mail it to bugs@gamestudio.example with details about what you were doing and I'll try to fix the bug.";
 
 			NuclearGame.ShowErrorMessageBox("Error", strMessage, IntPtr.Zero);
-			Process.Start(strLogDir);
+			CraftStudioClient.OpenURL(strLogDir);
 		}
 
 		private static void GlobalThreadExceptionHandler(object sender,	ThreadExceptionEventArgs e)
@@ -127,7 +127,7 @@ namespace CraftStudio
 				".\n\nPlease e-mail it to bugs@gamestudio.example with details about what you were doing and I'll try to fix the bug.";
 
 			NuclearGame.ShowErrorMessageBox("Error", strMessage, IntPtr.Zero);
-			Process.Start(strLogDir);
+			CraftStudioClient.OpenURL(strLogDir);
 		}
 	}
 }

@@ -133,6 +133,7 @@ namespace CraftStudio.Project.Model
 
             contentSplitter.SecondPane = mChatRoom;
             mChatRoom.ToggleChat(true);
+            contentSplitter.SplitterOffset = 400;
             mChatRoom.AppendToChat(Common.ModelControls, screen.Style.DefaultTextColor * 0.5f);
 
             SetupEditMode(ModelTabEditMode.Build);
@@ -218,7 +219,7 @@ namespace CraftStudio.Project.Model
         {
             mBuildAndLayoutPanelSplitter = new Splitter(_screen, Direction.Down, false);
             mBuildAndLayoutPanelSplitter.AnchoredRect = AnchoredRect.CreateFull(0);
-            mBuildAndLayoutPanelSplitter.SplitterOffset = 420;
+            mBuildAndLayoutPanelSplitter.SplitterOffset = 300;
             mBuildGroup = new Group(_screen);
             mBuildAndLayoutPanelSplitter.FirstPane = mBuildGroup;
             mBuildAndLayoutPanelSplitter.FirstPaneMinSize = 300;
@@ -360,7 +361,7 @@ namespace CraftStudio.Project.Model
 
             mAnimationPanel = new Panel(_screen, _manager.ToolPanelTex, _screen.Style.PanelCornerSize);
             mAnimationPanel.Padding = new Box(5);
-            mAnimationPanel.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, 180);
+            mAnimationPanel.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, 170);
             mAnimationGroup.AddChild(mAnimationPanel);
 
             // Linked animations
@@ -436,7 +437,7 @@ namespace CraftStudio.Project.Model
 
             // Keyframe of the selected block, keyframe list
             mAnimTransformAndListSplitter = new Splitter(_screen, Direction.Down, false);
-            mAnimTransformAndListSplitter.AnchoredRect = AnchoredRect.CreateFull(0, 180, 0, 0);
+            mAnimTransformAndListSplitter.AnchoredRect = AnchoredRect.CreateFull(0, 170, 0, 0);
             mAnimTransformAndListSplitter.SplitterOffset = 330;
             mAnimationGroup.AddChild(mAnimTransformAndListSplitter);
             Group keyFrameGroup = new Group(_screen);
@@ -445,7 +446,7 @@ namespace CraftStudio.Project.Model
 
             mKeyFrameTransformPanel = new Panel(_screen, _manager.ToolPanelTex, _screen.Style.PanelCornerSize);
             mKeyFrameTransformPanel.Padding = new Box(5);
-            mKeyFrameTransformPanel.AnchoredRect = AnchoredRect.CreateBottomAnchored(0, 0, 0, 170);
+            mKeyFrameTransformPanel.AnchoredRect = AnchoredRect.CreateBottomAnchored(0, 0, 0, 130);
             keyFrameGroup.AddChild(mKeyFrameTransformPanel);
             mKeyFrameTransformButtonSet = CreateTransformButtonSet();
             mKeyFrameTransformButtonSet.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, 40);
@@ -456,13 +457,13 @@ namespace CraftStudio.Project.Model
             mKeyFrameTransformInfoLabel.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 40, 0, 80);
             mKeyFrameTransformPanel.AddChild(mKeyFrameTransformInfoLabel);
             mAddOrRemoveKeyFrameButton = new Button(_screen, "", _manager.Content.Load<Texture2D>("Sprites/Menu/Icons/TimeControls/AddKeyFrame"), Anchor.Center, Common.AddKeyframe);
-            mAddOrRemoveKeyFrameButton.AnchoredRect = AnchoredRect.CreateBottomLeftAnchored(0, 0, 40, 40);
+            mAddOrRemoveKeyFrameButton.AnchoredRect = AnchoredRect.CreateTopRightAnchored(90, 40, 40, 40);
             mAddOrRemoveKeyFrameButton.ClickHandler = _button => ToggleKeyFrame();
             mMoveKeyframeBackwardButton = new Button(_screen, "", _manager.Content.Load<Texture2D>("Sprites/Menu/Icons/TimeControls/MoveKeyframeBackward"), Anchor.Center, Common.MoveKeyframeBackward);
-            mMoveKeyframeBackwardButton.AnchoredRect = AnchoredRect.CreateBottomLeftAnchored(50, 0, 40, 40);
+            mMoveKeyframeBackwardButton.AnchoredRect = AnchoredRect.CreateTopRightAnchored(45, 40, 40, 40);
             mMoveKeyframeBackwardButton.ClickHandler = _button => MoveKeyFrame(-1);
             mMoveKeyframeForwardButton = new Button(_screen, "", _manager.Content.Load<Texture2D>("Sprites/Menu/Icons/TimeControls/MoveKeyframeForward"), Anchor.Center, Common.MoveKeyframeForward);
-            mMoveKeyframeForwardButton.AnchoredRect = AnchoredRect.CreateBottomLeftAnchored(95, 0, 40, 40);
+            mMoveKeyframeForwardButton.AnchoredRect = AnchoredRect.CreateTopRightAnchored(0, 40, 40, 40);
             mMoveKeyframeForwardButton.ClickHandler = _button => MoveKeyFrame(1);
 
             mKeyFramesListView = new ListView(_screen);
@@ -480,13 +481,17 @@ namespace CraftStudio.Project.Model
                 }
             };
             mAnimTransformAndListSplitter.SecondPane = mKeyFramesListView;
-            mAnimTransformAndListSplitter.SecondPaneMinSize = 100;
+            mAnimTransformAndListSplitter.SecondPaneMinSize = 80;
         }
 
         private void SetupEditMode(ModelTabEditMode _editMode)
         {
             ModelTabEditMode previousEditMode = mShownEditMode;
             mShownEditMode = _editMode;
+
+            // A field being edited is committed in the mode it belongs to
+            mPanelButtonSet.SelectedButtonIndex = (int)previousEditMode;
+            NotebookTab.Screen.Focus(null);
             if (IsAnimationPlaying)
             {
                 IsAnimationPlaying = false;
@@ -509,7 +514,7 @@ namespace CraftStudio.Project.Model
                     if (previousEditMode == ModelTabEditMode.Build) mPaintableTextureViewport.CopyViewSetup(mBlockUVLayoutViewport);
                     break;
                 case ModelTabEditMode.Animate:
-                    mModelNodesGroup.AnchoredRect = AnchoredRect.CreateFull(0, 0, 0, 180);
+                    mModelNodesGroup.AnchoredRect = AnchoredRect.CreateFull(0, 0, 0, 130);
                     ((Group)mAnimTransformAndListSplitter.FirstPane).AddChild(mModelNodesGroup);
                     mLeftPanelContainer.AddChild(mAnimationGroup);
                     break;

@@ -296,7 +296,7 @@ namespace CraftStudio.Project
             this.mProjectScriptAPIVersioningMoreInfoButton = new Button(this.NotebookTab.Screen, i18n.Common.ScriptAPIVersioningMoreInfo);
             this.mProjectScriptAPIVersioningMoreInfoButton.ClickHandler = (_button) =>
             {
-                Process.Start(i18n.Common.ScriptAPIVersioningAddress);
+                CraftStudioClient.OpenURL(i18n.Common.ScriptAPIVersioningAddress);
             };
             this.mProjectScriptAPIVersionBoxGroup.AddChild(this.mProjectScriptAPIVersioningMoreInfoButton);
 

@@ -22,7 +22,6 @@ namespace CraftStudio.Popups
             : base(_manager)
         {
             AnchoredRect.Width = 500;
-            AnchoredRect.Height = 290;
 
             mTitleLabel = new Label(Screen, "", Anchor.Center);
             mTitleLabel.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, Screen.Style.DefaultButtonHeight);
@@ -97,6 +96,9 @@ namespace CraftStudio.Popups
                     checkBox.CheckState = CheckBoxState.Unchecked;
                 mCheckBoxGroup.AddChild(mMirrorGroup);
             }
+
+            int iCheckBoxRows = (_checkState.HasValue ? 1 : 0) + (_bMirror ? 1 : 0);
+            AnchoredRect.Height = Screen.Style.PopupFrameCornerSize * 2 + Screen.Style.DefaultButtonHeight * (3 + iCheckBoxRows) + 30;
 
             Manager.PushPopup(this);
             Screen.Focus(mEditBox);

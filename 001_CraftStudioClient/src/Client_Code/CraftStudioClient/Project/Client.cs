@@ -893,6 +893,20 @@ namespace CraftStudio.Project
                                         ((Action<ushort, uint>)entryTicketRequestFailedCallback)(uiProjectId, uiError);
                                     break;
                                 }
+                            case ServerMessageType.NodeCreated:
+                                {
+                                    ushort uiTicketId = im.ReadUInt16();
+                                    ushort uiAssetId = im.ReadUInt16();
+                                    uint uiNodeId = im.ReadUInt32();
+
+                                    object nodeCreatedCallback;
+                                    if (mTicketDispenser.TryConsumeTicket<object>(uiTicketId, out nodeCreatedCallback))
+                                    {
+                                        if (nodeCreatedCallback is Action<ushort, ushort>) ((Action<ushort, ushort>)nodeCreatedCallback)(uiAssetId, (ushort)uiNodeId);
+                                        else if (nodeCreatedCallback is Action<ushort, uint>) ((Action<ushort, uint>)nodeCreatedCallback)(uiTicketId, uiNodeId);
+                                    }
+                                    break;
+                                }
                             default:
                                 {
                                     // All messages received here are normally messages of type Data

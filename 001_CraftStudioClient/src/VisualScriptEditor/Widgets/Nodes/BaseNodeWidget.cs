@@ -69,6 +69,7 @@ namespace CraftStudio.Project.Script.Visual
 
             SetupNodeType(_nodeData.NodeType);
 
+            try {
             switch (_nodeData.NodeType)
             {
                 case ScriptNodeType.Event:
@@ -567,10 +568,42 @@ namespace CraftStudio.Project.Script.Visual
                     SetupSoundInstanceGetPan((ScriptNodeHolePluggable)_nodeData.HoleValues[0]);
                     break;
             }
+            } catch (Exception e) when (e is InvalidCastException || e is ArgumentException) { Parts.Clear(); }
+            // Node types this widget has no layout for (or whose holes differ) get one part per hole
+            if (Parts.Count == 0)
+                SetupGenericNode();
 
             SetupParts();
 
             UpdateContentSize();
+        }
+
+        private void SetupGenericNode()
+        {
+            Parts = new List<NodePart> { new NodePartLabel(Editor, NodeData.NodeType.ToString(), true) };
+            for (int i = 0; i < NodeData.HoleValues.Count; i++)
+            {
+                object value = NodeData.HoleValues[i];
+                byte uiHoleIndex = (byte)i;
+                if (value is ScriptNodeHoleNumber)
+                    Parts.Add(new NodePartNumber(Editor, uiHoleIndex, (ScriptNodeHoleNumber)value));
+                else if (value is ScriptNodeHoleBoolean)
+                    Parts.Add(new NodePartBoolean(Editor, uiHoleIndex, (ScriptNodeHoleBoolean)value));
+                else if (value is ScriptNodeHoleString)
+                    Parts.Add(new NodePartString(Editor, uiHoleIndex, (ScriptNodeHoleString)value, ""));
+                else if (value is ScriptNodeHoleVector3)
+                    Parts.Add(new NodePartVector3(Editor, uiHoleIndex, (ScriptNodeHoleVector3)value));
+                else if (value is ScriptNodeHoleQuaternion)
+                    Parts.Add(new NodePartQuaternion(Editor, uiHoleIndex, (ScriptNodeHoleQuaternion)value));
+                else if (value is ScriptNodeHolePluggable)
+                    Parts.Add(new NodePartExpression(Editor, uiHoleIndex, (ScriptNodeHolePluggable)value));
+                else if (value is string)
+                    Parts.Add(new NodePartStringValue(Editor, uiHoleIndex, (string)value, ""));
+                else if (value is double || value is float)
+                    Parts.Add(new NodePartNumberValue(Editor, uiHoleIndex, Convert.ToDouble(value)));
+                else if (value is bool)
+                    Parts.Add(new NodePartBooleanValue(Editor, uiHoleIndex, (bool)value));
+            }
         }
 
         internal void OnHoleValueUpdated(byte _uiHoleIndex, object value, bool _bUpdatedByMe)
@@ -679,7 +712,7 @@ namespace CraftStudio.Project.Script.Visual
             if (_eventType != ScriptNodeEventType.OnMessage)
             {
                 CreateParts(
-                    CraftStudio.i18n.VisualScripting.ResourceManager.GetString("OnEvent" + _eventType.ToString(), CraftStudio.i18n.VisualScripting.Culture),
+                    CraftStudio.i18n.VisualScripting.ResourceManager.GetString("OnEvent" + _eventType.ToString(), CraftStudio.i18n.VisualScripting.Culture) ?? _eventType.ToString(),
                     new NodePartLabel(Editor, "self", true)
                 );
             }

@@ -39,7 +39,7 @@ namespace CraftStudio.Project.Script
 			{
 				Label goPremium = new Label(NotebookTab.Screen, Common.GoPremiumToEditScripts, Anchor.Center);
 				goPremium.Color = NotebookTab.Screen.Style.DefaultTextColor * 0.5f;
-				goPremium.ClickHandler = (e) => Process.Start("http://store.example/purchase");
+				goPremium.ClickHandler = (e) => CraftStudioClient.OpenURL("http://store.example/purchase");
 				mTopBoxGroup.AddChild(goPremium);
 			}
 

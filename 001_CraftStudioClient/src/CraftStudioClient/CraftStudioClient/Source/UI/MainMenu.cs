@@ -154,7 +154,7 @@ namespace CraftStudio
 			helpButton.Style.DownOverlay = mManager.Content.Load<Texture2D>("Sprites/Buttons/FancyButtonDownOverlay");
 			helpButton.Style.CornerSize = 10;
 			helpButton.ClickHandler = (_button) => {
-				System.Diagnostics.Process.Start("http://learn.example/");
+				CraftStudioClient.OpenURL("http://learn.example/");
 			};
 			AddChild(helpButton);
 

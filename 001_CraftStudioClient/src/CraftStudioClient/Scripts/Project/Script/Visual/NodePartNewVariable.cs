@@ -18,7 +18,6 @@ namespace CraftStudio.Project.Script.Visual
 
             mEditBox = new EditBox(Screen, mstrValue)
             {
-                Parent = this,
                 TextColor = Screen.Style.DefaultTextColor,
                 Padding = new Box(10, 10),
                 Frame = null,
@@ -28,6 +27,7 @@ namespace CraftStudio.Project.Script.Visual
                 TextInsertedHandler = OnTextInserted,
                 TextRemovedHandler = OnTextRemoved
             };
+            mEditBox.Parent = this;
 
             UpdateContentSize();
         }

@@ -18,7 +18,6 @@ namespace CraftStudio.Project.Script.Visual
         {
             mEditBox = new EditBox(Screen, _value.RawValue)
             {
-                Parent = this,
                 TextColor = Screen.Style.DefaultTextColor,
                 Padding = new Box(10, 10),
                 Frame = null,
@@ -27,6 +26,7 @@ namespace CraftStudio.Project.Script.Visual
                 TextInsertedHandler = OnTextInserted,
                 TextRemovedHandler = OnTextRemoved
             };
+            mEditBox.Parent = this;
 
             UpdateContentSize();
         }

@@ -144,6 +144,7 @@ namespace CraftStudio.Project.Font
 
             contentSplitter.SecondPane = mChatRoom;
             mChatRoom.ToggleChat(true);
+            contentSplitter.SplitterOffset = 400;
             mChatRoom.AppendToChat(Common.PaintControls, screen.Style.DefaultTextColor * 0.5f);
 
             Subscribe();
