@@ -64,7 +64,7 @@ namespace CraftStudioCommon.ProjectData
 
     public enum ScriptNodeEventType : byte
     {
-        OnEditorStart, OnMessage, OnGameObjectMessage, OnPlayerJoined, OnPlayerLeft,
+        OnEditorStart, OnMessage, OnPlayerJoined, OnPlayerLeft, OnGameObjectMessage = OnMessage,
     }
 
     //--------------------------------------------------------------------------

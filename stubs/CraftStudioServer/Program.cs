@@ -30,6 +30,7 @@ namespace CraftStudioServer
     class Server
     {
         public const ushort ProtocolVersion = 62;
+        public const ushort LatestScriptAPIVersion = 5; // what the client's project pane assumes before the metadata arrives
 
         public readonly ServerSettings Settings;
         public readonly NetServer NetServer;
@@ -255,6 +256,7 @@ namespace CraftStudioServer
                         meta.Description = _msg.ReadString();
                         meta.MembershipPolicy = (ProjectMembershipPolicy)_msg.ReadByte();
                         meta.DefaultMemberRole = (ProjectMember.MemberRole)_msg.ReadByte();
+                        meta.ScriptAPIVersion = LatestScriptAPIVersion;
                         _msg.ReadString(); // template: none are offered
                         if (!_peer.IsServerAdministrator) break;
 

@@ -79,9 +79,11 @@ namespace NuclearOT
             return builder.ToString();
         }
 
-        /// Rebases this transform onto the state left by _other, a transform made concurrently on the same state
+        /// Rebases this transform onto the state left by _other, a transform made concurrently on the same state,
+        /// and _other onto the state left by this one
         public void Transform(DocTransform _other)
         {
+            List<DocOp> lOtherOps = new List<DocOp>();
             foreach (DocOp otherOp in _other.mlOps)
             {
                 DocOp? applied = otherOp;
@@ -100,7 +102,11 @@ namespace NuclearOT
                         lOps.Add(transformedOp.Value);
                 }
                 mlOps = lOps;
+                if (applied != null)
+                    lOtherOps.Add(applied.Value);
             }
+            _other.mlOps = lOtherOps;
+            ParentStateIndex = _other.ParentStateIndex + 1;
         }
 
         /// Gives _a as applied after _b, and _b as applied after _a (null when the op vanishes)

@@ -416,5 +416,30 @@ namespace CraftStudio.Tests
             sceneTab.ApplyAssetMessage(ServerMessageType.AssetMessage_SetNodePosition, Echo(_msg => { _msg.Write((ushort)2); _msg.Write(uiPlayerId); _msg.Write(new Vector3(4, 5, 6)); }));
             Assert.Equal(new Vector3(4, 5, 6), scene.NodeTree.NodesById[uiPlayerId].Transform.Position);
         }
+    
+        [Fact]
+        public void EveryToolboxCategoryShowsItsNodes()
+        {
+            ProjectPane pane = CreatePane(1);
+            SetProperty(pane.Manager, "Content", new ContentManager(null));
+            ScriptTab scriptTab = (ScriptTab)FormatterServices.GetUninitializedObject(typeof(ScriptTab));
+            SetProperty(scriptTab, "ProjectPane", pane);
+            AssetNotebookTab notebookTab = (AssetNotebookTab)FormatterServices.GetUninitializedObject(typeof(AssetNotebookTab));
+            SetProperty(notebookTab, "Screen", pane.Screen);
+            SetProperty(scriptTab, "NotebookTab", notebookTab);
+            VisualScriptEditor editor = (VisualScriptEditor)FormatterServices.GetUninitializedObject(typeof(VisualScriptEditor));
+            SetProperty(editor, "Screen", pane.Screen);
+            SetField(scriptTab, "mVisualScriptEditor", editor);
+            BoxGroup entries = new BoxGroup(pane.Screen, Orientation.Vertical);
+            SetField(scriptTab, "mToolboxEntriesBoxGroup", entries);
+
+            // Each of the 9 categories (the toolbox buttons, keys NumPad 0-8) lists its title panels and node widgets
+            MethodInfo setupToolbox = typeof(ScriptTab).GetMethod("SetupToolbox", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (object category in Enum.GetValues(typeof(ScriptTab).GetNestedType("VisualScriptingToolboxType", BindingFlags.NonPublic)))
+            {
+                setupToolbox.Invoke(scriptTab, new[] { category });
+                Assert.IsType<ToolboxNodeWidget>(entries.GetChild(1));
+            }
+        }
     }
 }

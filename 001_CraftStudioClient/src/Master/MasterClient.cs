@@ -123,7 +123,7 @@ namespace CraftStudio
             try
 			{
 				string strSentinelAddress = Environment.GetEnvironmentVariable("CRAFTSTUDIO_MASTER_HOST") ?? "master-server.example";
-				var sentinelPort = 4231;
+				var sentinelPort = int.Parse(Environment.GetEnvironmentVariable("CRAFTSTUDIO_MASTER_PORT") ?? "4231");
 				
                 NetUtility.ResolveAsync(strSentinelAddress, sentinelPort, delegate (IPEndPoint _serverEndPoint)
 				{

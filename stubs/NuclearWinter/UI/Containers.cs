@@ -12,11 +12,9 @@ namespace NuclearWinter.UI
     {
         public string Text;
         public object Tag;
-        readonly Screen mScreen;
 
         public DropDownItem(Screen _screen, string _strText, object _tag = null)
         {
-            mScreen = _screen;
             Text = _strText ?? "";
             Tag = _tag;
         }

@@ -52,13 +52,6 @@ namespace NuclearWinter.UI
             finally { mbNotifyingParent = false; }
         }
 
-        // Rectangle of a child placed by its AnchoredRect inside this widget's padded area
-        protected Rectangle ResolveChild(Widget _child, Rectangle _area)
-        {
-            var anchored = _child.AnchoredRect;
-            return anchored.Resolve(_area);
-        }
-
         public virtual Widget HitTest(Point _point)
         {
             return (Visible && HitBox.Contains(_point)) ? this : null;

@@ -76,7 +76,7 @@ namespace CraftStudio.Project.Model
             Splitter splitter = new Splitter(screen, Direction.Right, false);
             splitter.AnchoredRect = AnchoredRect.CreateFull(10);
             NotebookTab.PageGroup.AddChild(splitter);
-            splitter.SplitterOffset = 300;
+            splitter.SplitterOffset = 340;
             Group leftPanel = new Group(screen);
             splitter.FirstPane = leftPanel;
             splitter.FirstPaneMinSize = 280;
@@ -133,7 +133,6 @@ namespace CraftStudio.Project.Model
 
             contentSplitter.SecondPane = mChatRoom;
             mChatRoom.ToggleChat(true);
-            contentSplitter.SplitterOffset = 400;
             mChatRoom.AppendToChat(Common.ModelControls, screen.Style.DefaultTextColor * 0.5f);
 
             SetupEditMode(ModelTabEditMode.Build);
@@ -438,11 +437,11 @@ namespace CraftStudio.Project.Model
             // Keyframe of the selected block, keyframe list
             mAnimTransformAndListSplitter = new Splitter(_screen, Direction.Down, false);
             mAnimTransformAndListSplitter.AnchoredRect = AnchoredRect.CreateFull(0, 170, 0, 0);
-            mAnimTransformAndListSplitter.SplitterOffset = 330;
+            mAnimTransformAndListSplitter.SplitterOffset = 250;
             mAnimationGroup.AddChild(mAnimTransformAndListSplitter);
             Group keyFrameGroup = new Group(_screen);
             mAnimTransformAndListSplitter.FirstPane = keyFrameGroup;
-            mAnimTransformAndListSplitter.FirstPaneMinSize = 250;
+            mAnimTransformAndListSplitter.FirstPaneMinSize = 200;
 
             mKeyFrameTransformPanel = new Panel(_screen, _manager.ToolPanelTex, _screen.Style.PanelCornerSize);
             mKeyFrameTransformPanel.Padding = new Box(5);

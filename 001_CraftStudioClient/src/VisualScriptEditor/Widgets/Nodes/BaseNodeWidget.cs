@@ -69,7 +69,6 @@ namespace CraftStudio.Project.Script.Visual
 
             SetupNodeType(_nodeData.NodeType);
 
-            try {
             switch (_nodeData.NodeType)
             {
                 case ScriptNodeType.Event:
@@ -568,8 +567,7 @@ namespace CraftStudio.Project.Script.Visual
                     SetupSoundInstanceGetPan((ScriptNodeHolePluggable)_nodeData.HoleValues[0]);
                     break;
             }
-            } catch (Exception e) when (e is InvalidCastException || e is ArgumentException) { Parts.Clear(); }
-            // Node types this widget has no layout for (or whose holes differ) get one part per hole
+            // Node types this widget has no layout for (159 of the toolbox's 165) get one part per hole
             if (Parts.Count == 0)
                 SetupGenericNode();
 
@@ -712,7 +710,7 @@ namespace CraftStudio.Project.Script.Visual
             if (_eventType != ScriptNodeEventType.OnMessage)
             {
                 CreateParts(
-                    CraftStudio.i18n.VisualScripting.ResourceManager.GetString("OnEvent" + _eventType.ToString(), CraftStudio.i18n.VisualScripting.Culture) ?? _eventType.ToString(),
+                    CraftStudio.i18n.VisualScripting.ResourceManager.GetString("OnEvent" + _eventType.ToString(), CraftStudio.i18n.VisualScripting.Culture),
                     new NodePartLabel(Editor, "self", true)
                 );
             }

@@ -149,7 +149,7 @@ namespace CraftStudio.Project.Script
                 case VisualScriptingToolboxType.GameObject:
                     {
                         mToolboxEntriesBoxGroup.AddChild(CreateTitlePanel(VisualScripting.ToolboxGameObject));
-                        mToolboxEntriesBoxGroup.AddChild(new ToolboxNodeWidget(mVisualScriptEditor, new ScriptNodeData(ScriptNodeType.Instantiate, new List<object>() { new ScriptNodeHoleString() })));
+                        mToolboxEntriesBoxGroup.AddChild(new ToolboxNodeWidget(mVisualScriptEditor, new ScriptNodeData(ScriptNodeType.Instantiate, new List<object>() { new ScriptNodeHoleString(), new ScriptNodeHolePluggable(), new ScriptNodeHolePluggable() })));
                         mToolboxEntriesBoxGroup.AddChild(new ToolboxNodeWidget(mVisualScriptEditor, new ScriptNodeData(ScriptNodeType.InstantiateInScene, new List<object>() { new ScriptNodeHoleString(), new ScriptNodeHolePluggable() })));
                         mToolboxEntriesBoxGroup.AddChild(new ToolboxNodeWidget(mVisualScriptEditor, new ScriptNodeData(ScriptNodeType.GetHierarchyGameObject, new List<object>() { new ScriptNodeHolePluggable() })));
                         mToolboxEntriesBoxGroup.AddChild(new ToolboxNodeWidget(mVisualScriptEditor, new ScriptNodeData(ScriptNodeType.GetHierarchyGameObjectInScene, new List<object>() { new ScriptNodeHolePluggable(), new ScriptNodeHoleString() })));

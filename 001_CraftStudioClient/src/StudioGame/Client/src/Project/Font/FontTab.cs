@@ -144,7 +144,6 @@ namespace CraftStudio.Project.Font
 
             contentSplitter.SecondPane = mChatRoom;
             mChatRoom.ToggleChat(true);
-            contentSplitter.SplitterOffset = 400;
             mChatRoom.AppendToChat(Common.PaintControls, screen.Style.DefaultTextColor * 0.5f);
 
             Subscribe();
