@@ -191,6 +191,7 @@ namespace Microsoft.Xna.Framework.Graphics
         public void Draw(Texture2D _texture, Vector2 _position, Rectangle? _source, Color _color, float _rotation, Vector2 _origin, Vector2 _scale, SpriteEffects _effects, float _layerDepth)
         {
             if (_texture == null) throw new ArgumentNullException("_texture");
+            if (!IsFinite(_position) || !IsFinite(_scale)) return;
             Rectangle source = _source ?? _texture.Bounds;
             Submit(_layerDepth, () => DrawSprite(_texture, _position, source, _color, _rotation, _origin, _scale, _effects));
         }
@@ -214,8 +215,11 @@ namespace Microsoft.Xna.Framework.Graphics
         {
             if (_font == null) throw new ArgumentNullException("_font");
             if (_strText == null) throw new ArgumentNullException("_strText");
+            if (!IsFinite(_position) || !IsFinite(_scale)) return; // a GPU shows nothing there; System.Drawing would throw
             Submit(_layerDepth, () => DrawText(_font, _strText, _position, _color, _rotation, _origin, _scale, _effects));
         }
+
+        static bool IsFinite(Vector2 _v) { return !float.IsNaN(_v.X) && !float.IsInfinity(_v.X) && !float.IsNaN(_v.Y) && !float.IsInfinity(_v.Y); }
 
         //----------------------------------------------------------------------
         // Colour the way XNA would show it (premultiplied unless NonPremultiplied), as a straight-alpha colour

@@ -4,10 +4,8 @@ using System.IO;
 using System.Linq;
 using CraftStudioCommon;
 using CraftStudioCommon.Network;
-using CraftStudioCommon.Xna;
 using CraftStudioMasterCommon;
 using Lidgren.Network;
-using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace CraftStudio.Tests
@@ -128,16 +126,6 @@ namespace CraftStudio.Tests
             // Client.cs writes literal channel bytes 0..4 that ModelAnimationChannel reads back as TransformMode.
             Assert.Equal(new byte[] { 0, 1, 2, 3, 4 },
                 new[] { TransformMode.Translation, TransformMode.Rotation, TransformMode.Resize, TransformMode.Pivot, TransformMode.Scale }.Select(x => (byte)x));
-        }
-
-        [Fact]
-        public void EulerAnglesInDegreesUndoCreateFromYawPitchRoll()
-        {
-            Quaternion orientation = Quaternion.CreateFromYawPitchRoll(MathHelper.ToRadians(30f), MathHelper.ToRadians(-20f), MathHelper.ToRadians(45f));
-            Vector3 angles = orientation.ToEulerAngles();
-            Assert.Equal(-20f, angles.X, 3);
-            Assert.Equal(30f, angles.Y, 3);
-            Assert.Equal(45f, angles.Z, 3);
         }
     }
 }

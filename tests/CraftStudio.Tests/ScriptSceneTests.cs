@@ -441,5 +441,44 @@ namespace CraftStudio.Tests
                 Assert.IsType<ToolboxNodeWidget>(entries.GetChild(1));
             }
         }
+    
+        [Fact]
+        public void ScriptPropertyIsAddedRenamedAndShown()
+        {
+            ConnectPremiumMember();
+            CraftStudioCommon.ProjectData.Script script = new CraftStudioCommon.ProjectData.Script(7);
+            ScriptTab scriptTab = (ScriptTab)FormatterServices.GetUninitializedObject(typeof(ScriptTab));
+            SetProperty(scriptTab, "ProjectPane", mPane);
+            SetProperty(scriptTab, "AssetEntry", new ProjectAssetEntry(7, ProjectEntry.kuiRootEntryId, "Enemy", ProjectEntryType.Script, false));
+            AssetNotebookTab notebookTab = (AssetNotebookTab)FormatterServices.GetUninitializedObject(typeof(AssetNotebookTab));
+            SetProperty(notebookTab, "Screen", mPane.Screen);
+            SetProperty(scriptTab, "NotebookTab", notebookTab);
+            SetField(scriptTab, "muiRevisionId", (ushort)65535);
+            SetProperty(scriptTab, "Script", script);
+            SetField(scriptTab, "mPropertiesPane", new Panel(mPane.Screen, null, 0));
+            SetField(scriptTab, "mScriptPropertiesCheckbox", new CheckBox(mPane.Screen, ""));
+            foreach (string strField in new[] { "maScriptPropertyBoxGroups", "maScriptPropertyNameEditBoxes", "maScriptPropertyDefaultStringEditBoxes", "maScriptPropertyDefaultBoolRadioSets" })
+                SetField(scriptTab, strField, Activator.CreateInstance(typeof(ScriptTab).GetField(strField, BindingFlags.Instance | BindingFlags.NonPublic).FieldType));
+
+            // The server's echo of an added number property shows its row
+            scriptTab.ApplyAssetMessage(ServerMessageType.AddScriptProperty, Echo(_msg =>
+            {
+                _msg.Write((ushort)1); _msg.Write((ushort)4); _msg.Write("speed");
+                _msg.Write((byte)ScriptProperty.ScriptPropertyType.Number); _msg.Write(2.5);
+            }));
+            EditBox nameEditBox = ((Dictionary<ushort, EditBox>)GetField(scriptTab, "maScriptPropertyNameEditBoxes"))[4];
+            Assert.Equal("speed", nameEditBox.Text);
+            Assert.Equal(2.5, script.ScriptPropertiesById[4].DefaultValue.NumberValue);
+
+            // Typing in the name sends the new name; another member's rename is shown
+            nameEditBox.TextInsertedHandler(nameEditBox, 5, "X");
+            NetIncomingMessage sent = ReceiveSent(ClientMessageType.MutateScriptInputName);
+            Assert.Equal((ushort)7, sent.ReadUInt16());
+            Assert.Equal((ushort)4, sent.ReadUInt16());
+            Assert.Equal("speedX", sent.ReadString());
+            scriptTab.ApplyAssetMessage(ServerMessageType.SetScriptPropertyName, Echo(_msg => { _msg.Write((ushort)2); _msg.Write((ushort)4); _msg.Write("velocity"); }));
+            Assert.Equal("velocity", nameEditBox.Text);
+            Assert.Equal("velocity", script.ScriptPropertiesById[4].PropertyName);
+        }
     }
 }

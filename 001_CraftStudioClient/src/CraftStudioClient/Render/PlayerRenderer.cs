@@ -54,9 +54,9 @@ namespace CraftStudio.Render
 		    Vector2 p2 = new Vector2(p.X, p.Y) -
 		                 new Vector2(Renderer.CurrentCamera.Viewport.Bounds.X, Renderer.CurrentCamera.Viewport.Bounds.Y);
 		    
-			if (p.Z >= 0 && p.Z < 1)
+			if (p.Z < 1)
 		    {
-				float fScale = MathHelper.Clamp(5.0f / (Position - Renderer.CurrentCamera.Position).Length(), 0.3f, 5.0f);
+				float fScale = Math.Max(0.3f, 5.0f / (Position - Renderer.CurrentCamera.Position).Length());
 		        Renderer.Game.SpriteBatch.DrawString(font, mstrText, p2, Color.White, 0.0f, font.MeasureString(mstrText) / 2,
 		                                    fScale, SpriteEffects.None, 0.0f);
 		    }
