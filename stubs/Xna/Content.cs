@@ -41,7 +41,6 @@ namespace Microsoft.Xna.Framework.Content
             if (_type == typeof(Texture2D) || _type == typeof(Texture))
             {
                 Texture2D texture = CreatePlaceholderTexture(_strAssetName);
-                texture.Name = _strAssetName;
                 return texture;
             }
             if (_type.IsAssignableFrom(typeof(BasicEffect))) return new BasicEffect(GraphicsDevice);

@@ -10,13 +10,9 @@ namespace Microsoft.Xna.Framework
 {
     public class GameTime
     {
-        public GameTime() { }
-        public GameTime(TimeSpan _totalGameTime, TimeSpan _elapsedGameTime) { TotalGameTime = _totalGameTime; ElapsedGameTime = _elapsedGameTime; }
-        public GameTime(TimeSpan _totalGameTime, TimeSpan _elapsedGameTime, bool _bIsRunningSlowly) : this(_totalGameTime, _elapsedGameTime) { IsRunningSlowly = _bIsRunningSlowly; }
+        public GameTime(TimeSpan _elapsedGameTime) { ElapsedGameTime = _elapsedGameTime; }
 
-        public TimeSpan TotalGameTime { get; set; }
         public TimeSpan ElapsedGameTime { get; set; }
-        public bool IsRunningSlowly { get; set; }
     }
 
     public class GameServiceContainer : IServiceProvider
@@ -24,7 +20,6 @@ namespace Microsoft.Xna.Framework
         readonly Dictionary<Type, object> mServices = new Dictionary<Type, object>();
 
         public void AddService(Type _type, object _provider) { mServices[_type] = _provider; }
-        public void RemoveService(Type _type) { mServices.Remove(_type); }
         public object GetService(Type _type) { object service; return mServices.TryGetValue(_type, out service) ? service : null; }
     }
 
@@ -63,7 +58,6 @@ namespace Microsoft.Xna.Framework
 
         public IntPtr Handle { get { return Form.Handle; } }
         public string Title { get { return Form.Text; } set { Form.Text = value; } }
-        public string ScreenDeviceName { get { return "Screen"; } }
 
         public bool AllowUserResizing
         {
@@ -73,15 +67,6 @@ namespace Microsoft.Xna.Framework
                 mbAllowUserResizing = value;
                 Form.FormBorderStyle = value ? System.Windows.Forms.FormBorderStyle.Sizable : System.Windows.Forms.FormBorderStyle.FixedSingle;
                 Form.MaximizeBox = value;
-            }
-        }
-
-        public Rectangle ClientBounds
-        {
-            get
-            {
-                System.Drawing.Point origin = Form.IsHandleCreated ? Form.PointToScreen(System.Drawing.Point.Empty) : Form.Location;
-                return new Rectangle(origin.X, origin.Y, Form.ClientSize.Width, Form.ClientSize.Height);
             }
         }
 
@@ -102,8 +87,6 @@ namespace Microsoft.Xna.Framework
             mGame = _game;
             PreferredBackBufferWidth = DefaultBackBufferWidth;
             PreferredBackBufferHeight = DefaultBackBufferHeight;
-            SynchronizeWithVerticalRetrace = true;
-            GraphicsProfile = GraphicsProfile.Reach;
             _game.GraphicsManager = this;
             _game.Window.Form.ClientSize = new System.Drawing.Size(PreferredBackBufferWidth, PreferredBackBufferHeight);
             GraphicsDevice = new GraphicsDevice(_game.Window.Form);
@@ -113,12 +96,7 @@ namespace Microsoft.Xna.Framework
         public GraphicsDevice GraphicsDevice { get; private set; }
         public int PreferredBackBufferWidth { get; set; }
         public int PreferredBackBufferHeight { get; set; }
-        public SurfaceFormat PreferredBackBufferFormat { get; set; }
-        public DepthFormat PreferredDepthStencilFormat { get; set; }
         public bool IsFullScreen { get; set; }
-        public bool SynchronizeWithVerticalRetrace { get; set; }
-        public bool PreferMultiSampling { get; set; }
-        public GraphicsProfile GraphicsProfile { get; set; }
 
         public void ApplyChanges()
         {
@@ -139,12 +117,6 @@ namespace Microsoft.Xna.Framework
                     form.ClientSize = new System.Drawing.Size(PreferredBackBufferWidth, PreferredBackBufferHeight);
             }
             GraphicsDevice.ResizeBackBuffer();
-        }
-
-        public void ToggleFullScreen()
-        {
-            IsFullScreen = !IsFullScreen;
-            ApplyChanges();
         }
 
         public void Dispose() { }
@@ -172,7 +144,6 @@ namespace Microsoft.Xna.Framework
             Window = new GameWindow(mForm);
             Services = new GameServiceContainer();
             Content = new ContentManager(Services);
-            TargetElapsedTime = TimeSpan.FromTicks(166667);
             IsFixedTimeStep = true;
             Keyboard.Attach(mForm);
             Mouse.Attach(mForm);
@@ -192,7 +163,6 @@ namespace Microsoft.Xna.Framework
         public GameWindow Window { get; private set; }
         public GameServiceContainer Services { get; private set; }
         public ContentManager Content { get; set; }
-        public TimeSpan TargetElapsedTime { get; set; }
         public bool IsFixedTimeStep { get; set; }
         public bool IsActive { get { return mbActive && mForm.Visible && mForm.WindowState != System.Windows.Forms.FormWindowState.Minimized; } }
 
@@ -235,7 +205,7 @@ namespace Microsoft.Xna.Framework
             BeginRun();
             mClock.Start();
             mLastTick = mClock.Elapsed;
-            Update(new GameTime(TimeSpan.Zero, TimeSpan.Zero));
+            Update(new GameTime(TimeSpan.Zero));
 
             mTimer = new System.Windows.Forms.Timer();
             mTimer.Interval = 15;
@@ -285,12 +255,11 @@ namespace Microsoft.Xna.Framework
             mLastTick = now;
             bool bSlow = elapsed > TimeSpan.FromMilliseconds(500);
             if (bSlow) elapsed = TimeSpan.FromMilliseconds(500);
-            GameTime time = new GameTime(now, elapsed, bSlow);
+            GameTime time = new GameTime(elapsed);
             Update(time);
             if (mbExiting || mForm.IsDisposed) return;
             if (mForm.Visible && mForm.WindowState != System.Windows.Forms.FormWindowState.Minimized && BeginDraw())
             {
-                GraphicsDevice.BeginFrame();
                 Draw(time);
                 EndDraw();
             }
@@ -310,9 +279,6 @@ namespace Microsoft.Xna.Framework
             OnExiting(this, EventArgs.Empty);
             if (mbRunning) System.Windows.Forms.Application.ExitThread();
         }
-
-        public void ResetElapsedTime() { mLastTick = mClock.Elapsed; }
-        public void SuppressDraw() { }
 
         protected virtual void Initialize() { LoadContent(); }
         protected virtual void LoadContent() { }

@@ -1,13 +1,9 @@
-// Stand-in of XNA 4: Rectangle, Plane, Ray, BoundingBox, BoundingSphere and BoundingFrustum (real maths).
+// Stand-in of XNA 4: Rectangle, Plane, Ray, BoundingBox and BoundingFrustum (real maths).
 using System;
 using System.Globalization;
 
 namespace Microsoft.Xna.Framework
 {
-    public enum ContainmentType { Disjoint, Contains, Intersects }
-
-    public enum PlaneIntersectionType { Front, Back, Intersecting }
-
     [Serializable]
     public struct Rectangle : IEquatable<Rectangle>
     {
@@ -26,19 +22,11 @@ namespace Microsoft.Xna.Framework
         public int Bottom { get { return Y + Height; } }
         public Point Center { get { return new Point(X + Width / 2, Y + Height / 2); } }
         public Point Location { get { return new Point(X, Y); } set { X = value.X; Y = value.Y; } }
-        public bool IsEmpty { get { return Width == 0 && Height == 0 && X == 0 && Y == 0; } }
 
         public bool Contains(int _x, int _y) { return X <= _x && _x < X + Width && Y <= _y && _y < Y + Height; }
         public bool Contains(Point _point) { return Contains(_point.X, _point.Y); }
-        public void Contains(ref Point _point, out bool _result) { _result = Contains(_point.X, _point.Y); }
-        public bool Contains(Rectangle _r) { return X <= _r.X && _r.X + _r.Width <= X + Width && Y <= _r.Y && _r.Y + _r.Height <= Y + Height; }
-        public void Contains(ref Rectangle _r, out bool _result) { _result = Contains(_r); }
-
-        public bool Intersects(Rectangle _r) { return _r.X < X + Width && X < _r.X + _r.Width && _r.Y < Y + Height && Y < _r.Y + _r.Height; }
-        public void Intersects(ref Rectangle _r, out bool _result) { _result = Intersects(_r); }
 
         public void Offset(Point _amount) { X += _amount.X; Y += _amount.Y; }
-        public void Offset(int _x, int _y) { X += _x; Y += _y; }
         public void Inflate(int _horizontal, int _vertical) { X -= _horizontal; Y -= _vertical; Width += _horizontal * 2; Height += _vertical * 2; }
 
         public static Rectangle Intersect(Rectangle _a, Rectangle _b)
@@ -48,14 +36,6 @@ namespace Microsoft.Xna.Framework
             if (iRight > iLeft && iBottom > iTop) return new Rectangle(iLeft, iTop, iRight - iLeft, iBottom - iTop);
             return Empty;
         }
-        public static void Intersect(ref Rectangle _a, ref Rectangle _b, out Rectangle _result) { _result = Intersect(_a, _b); }
-
-        public static Rectangle Union(Rectangle _a, Rectangle _b)
-        {
-            int iLeft = Math.Min(_a.X, _b.X), iTop = Math.Min(_a.Y, _b.Y);
-            return new Rectangle(iLeft, iTop, Math.Max(_a.Right, _b.Right) - iLeft, Math.Max(_a.Bottom, _b.Bottom) - iTop);
-        }
-        public static void Union(ref Rectangle _a, ref Rectangle _b, out Rectangle _result) { _result = Union(_a, _b); }
 
         public static bool operator ==(Rectangle _a, Rectangle _b) { return _a.X == _b.X && _a.Y == _b.Y && _a.Width == _b.Width && _a.Height == _b.Height; }
         public static bool operator !=(Rectangle _a, Rectangle _b) { return !(_a == _b); }
@@ -73,18 +53,8 @@ namespace Microsoft.Xna.Framework
 
         public Plane(Vector3 _normal, float _d) { Normal = _normal; D = _d; }
         public Plane(float _a, float _b, float _c, float _d) { Normal = new Vector3(_a, _b, _c); D = _d; }
-        public Plane(Vector4 _v) { Normal = new Vector3(_v.X, _v.Y, _v.Z); D = _v.W; }
-        public Plane(Vector3 _point1, Vector3 _point2, Vector3 _point3)
-        {
-            Normal = Vector3.Normalize(Vector3.Cross(_point2 - _point1, _point3 - _point1));
-            D = -Vector3.Dot(Normal, _point1);
-        }
 
-        public float Dot(Vector4 _v) { return Normal.X * _v.X + Normal.Y * _v.Y + Normal.Z * _v.Z + D * _v.W; }
-        public float DotCoordinate(Vector3 _v) { return Vector3.Dot(Normal, _v) + D; }
         public float DotNormal(Vector3 _v) { return Vector3.Dot(Normal, _v); }
-        public void DotCoordinate(ref Vector3 _v, out float _result) { _result = DotCoordinate(_v); }
-        public void DotNormal(ref Vector3 _v, out float _result) { _result = DotNormal(_v); }
 
         public void Normalize()
         {
@@ -93,15 +63,6 @@ namespace Microsoft.Xna.Framework
             D *= fInv;
         }
         public static Plane Normalize(Plane _p) { _p.Normalize(); return _p; }
-
-        public PlaneIntersectionType Intersects(BoundingBox _box)
-        {
-            Vector3 vMax = new Vector3(Normal.X >= 0f ? _box.Max.X : _box.Min.X, Normal.Y >= 0f ? _box.Max.Y : _box.Min.Y, Normal.Z >= 0f ? _box.Max.Z : _box.Min.Z);
-            Vector3 vMin = new Vector3(Normal.X >= 0f ? _box.Min.X : _box.Max.X, Normal.Y >= 0f ? _box.Min.Y : _box.Max.Y, Normal.Z >= 0f ? _box.Min.Z : _box.Max.Z);
-            if (DotCoordinate(vMin) > 0f) return PlaneIntersectionType.Front;
-            if (DotCoordinate(vMax) < 0f) return PlaneIntersectionType.Back;
-            return PlaneIntersectionType.Intersecting;
-        }
 
         public static bool operator ==(Plane _a, Plane _b) { return _a.Normal == _b.Normal && _a.D == _b.D; }
         public static bool operator !=(Plane _a, Plane _b) { return !(_a == _b); }
@@ -142,7 +103,6 @@ namespace Microsoft.Xna.Framework
             if (fFar < 0f) return null;
             return fNear < 0f ? 0f : fNear;
         }
-        public void Intersects(ref BoundingBox _box, out float? _result) { _result = Intersects(_box); }
 
         static bool Slab(float _origin, float _direction, float _min, float _max, ref float _near, ref float _far)
         {
@@ -155,22 +115,6 @@ namespace Microsoft.Xna.Framework
             return _near <= _far;
         }
 
-        public float? Intersects(BoundingSphere _sphere)
-        {
-            Vector3 vOffset = _sphere.Center - Position;
-            float fRadius2 = _sphere.Radius * _sphere.Radius;
-            float fDist2 = vOffset.LengthSquared();
-            if (fDist2 <= fRadius2) return 0f;
-            float fDirLength2 = Direction.LengthSquared();
-            float fProj = Vector3.Dot(vOffset, Direction) / fDirLength2;
-            if (fProj < 0f) return null;
-            float fClosest2 = fDist2 - fProj * fProj * fDirLength2;
-            if (fClosest2 > fRadius2) return null;
-            return fProj - (float)Math.Sqrt((fRadius2 - fClosest2) / fDirLength2);
-        }
-
-        public float? Intersects(BoundingFrustum _frustum) { return _frustum.Intersects(this); }
-
         public static bool operator ==(Ray _a, Ray _b) { return _a.Position == _b.Position && _a.Direction == _b.Direction; }
         public static bool operator !=(Ray _a, Ray _b) { return !(_a == _b); }
         public bool Equals(Ray _other) { return this == _other; }
@@ -182,37 +126,10 @@ namespace Microsoft.Xna.Framework
     [Serializable]
     public struct BoundingBox : IEquatable<BoundingBox>
     {
-        public const int CornerCount = 8;
         public Vector3 Min;
         public Vector3 Max;
 
         public BoundingBox(Vector3 _min, Vector3 _max) { Min = _min; Max = _max; }
-
-        public Vector3[] GetCorners()
-        {
-            return new Vector3[] {
-                new Vector3(Min.X, Max.Y, Max.Z), new Vector3(Max.X, Max.Y, Max.Z), new Vector3(Max.X, Min.Y, Max.Z), new Vector3(Min.X, Min.Y, Max.Z),
-                new Vector3(Min.X, Max.Y, Min.Z), new Vector3(Max.X, Max.Y, Min.Z), new Vector3(Max.X, Min.Y, Min.Z), new Vector3(Min.X, Min.Y, Min.Z) };
-        }
-
-        public ContainmentType Contains(Vector3 _point)
-        {
-            return _point.X >= Min.X && _point.X <= Max.X && _point.Y >= Min.Y && _point.Y <= Max.Y && _point.Z >= Min.Z && _point.Z <= Max.Z
-                ? ContainmentType.Contains : ContainmentType.Disjoint;
-        }
-
-        public ContainmentType Contains(BoundingBox _box)
-        {
-            if (!Intersects(_box)) return ContainmentType.Disjoint;
-            return Contains(_box.Min) == ContainmentType.Contains && Contains(_box.Max) == ContainmentType.Contains ? ContainmentType.Contains : ContainmentType.Intersects;
-        }
-
-        public bool Intersects(BoundingBox _box)
-        {
-            return Max.X >= _box.Min.X && Min.X <= _box.Max.X && Max.Y >= _box.Min.Y && Min.Y <= _box.Max.Y && Max.Z >= _box.Min.Z && Min.Z <= _box.Max.Z;
-        }
-        public float? Intersects(Ray _ray) { return _ray.Intersects(this); }
-        public PlaneIntersectionType Intersects(Plane _plane) { return _plane.Intersects(this); }
 
         public static BoundingBox CreateFromPoints(System.Collections.Generic.IEnumerable<Vector3> _points)
         {
@@ -225,8 +142,6 @@ namespace Microsoft.Xna.Framework
             return new BoundingBox(vMin, vMax);
         }
 
-        public static BoundingBox CreateMerged(BoundingBox _a, BoundingBox _b) { return new BoundingBox(Vector3.Min(_a.Min, _b.Min), Vector3.Max(_a.Max, _b.Max)); }
-
         public static bool operator ==(BoundingBox _a, BoundingBox _b) { return _a.Min == _b.Min && _a.Max == _b.Max; }
         public static bool operator !=(BoundingBox _a, BoundingBox _b) { return !(_a == _b); }
         public bool Equals(BoundingBox _other) { return this == _other; }
@@ -235,28 +150,8 @@ namespace Microsoft.Xna.Framework
         public override string ToString() { return string.Format(CultureInfo.CurrentCulture, "{{Min:{0} Max:{1}}}", Min, Max); }
     }
 
-    [Serializable]
-    public struct BoundingSphere : IEquatable<BoundingSphere>
-    {
-        public Vector3 Center;
-        public float Radius;
-
-        public BoundingSphere(Vector3 _center, float _radius) { Center = _center; Radius = _radius; }
-
-        public float? Intersects(Ray _ray) { return _ray.Intersects(this); }
-        public bool Intersects(BoundingSphere _sphere) { return Vector3.Distance(Center, _sphere.Center) <= Radius + _sphere.Radius; }
-        public ContainmentType Contains(Vector3 _point) { return Vector3.DistanceSquared(Center, _point) <= Radius * Radius ? ContainmentType.Contains : ContainmentType.Disjoint; }
-
-        public static bool operator ==(BoundingSphere _a, BoundingSphere _b) { return _a.Center == _b.Center && _a.Radius == _b.Radius; }
-        public static bool operator !=(BoundingSphere _a, BoundingSphere _b) { return !(_a == _b); }
-        public bool Equals(BoundingSphere _other) { return this == _other; }
-        public override bool Equals(object _obj) { return _obj is BoundingSphere && this == (BoundingSphere)_obj; }
-        public override int GetHashCode() { return Center.GetHashCode() ^ Radius.GetHashCode(); }
-    }
-
     public class BoundingFrustum : IEquatable<BoundingFrustum>
     {
-        public const int CornerCount = 8;
         Matrix mMatrix;
         readonly Plane[] maPlanes = new Plane[6];  // Near, Far, Left, Right, Top, Bottom; normals point outwards
 
@@ -278,13 +173,6 @@ namespace Microsoft.Xna.Framework
             }
         }
 
-        public Plane Near { get { return maPlanes[0]; } }
-        public Plane Far { get { return maPlanes[1]; } }
-        public Plane Left { get { return maPlanes[2]; } }
-        public Plane Right { get { return maPlanes[3]; } }
-        public Plane Top { get { return maPlanes[4]; } }
-        public Plane Bottom { get { return maPlanes[5]; } }
-
         // Near top-left, top-right, bottom-right, bottom-left, then the same on the far plane
         public Vector3[] GetCorners()
         {
@@ -304,45 +192,6 @@ namespace Microsoft.Xna.Framework
                 _corners[i] = new Vector3(v.X / v.W, v.Y / v.W, v.Z / v.W);
             }
         }
-
-        public ContainmentType Contains(Vector3 _point)
-        {
-            foreach (Plane plane in maPlanes)
-            {
-                if (plane.DotCoordinate(_point) > 1e-5f) return ContainmentType.Disjoint;
-            }
-            return ContainmentType.Contains;
-        }
-
-        public bool Intersects(BoundingBox _box)
-        {
-            foreach (Plane plane in maPlanes)
-            {
-                if (plane.Intersects(_box) == PlaneIntersectionType.Front) return false;
-            }
-            return true;
-        }
-
-        public float? Intersects(Ray _ray)
-        {
-            float fNear = 0f, fFar = float.MaxValue;
-            foreach (Plane plane in maPlanes)
-            {
-                float fDen = Vector3.Dot(plane.Normal, _ray.Direction);
-                float fDist = plane.DotCoordinate(_ray.Position);
-                if (Math.Abs(fDen) < 1e-7f)
-                {
-                    if (fDist > 0f) return null;
-                    continue;
-                }
-                float t = -fDist / fDen;
-                if (fDen < 0f) fNear = Math.Max(fNear, t);
-                else fFar = Math.Min(fFar, t);
-                if (fNear > fFar) return null;
-            }
-            return fNear;
-        }
-        public void Intersects(ref Ray _ray, out float? _result) { _result = Intersects(_ray); }
 
         public bool Equals(BoundingFrustum _other) { return _other != null && mMatrix == _other.mMatrix; }
         public override bool Equals(object _obj) { return Equals(_obj as BoundingFrustum); }

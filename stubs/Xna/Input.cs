@@ -1,11 +1,4 @@
 // Stand-in of XNA 4: Keys (XNA's numeric values), Keyboard/KeyboardState and Mouse/MouseState fed by the game form's events.
-using System;
-using System.Collections.Generic;
-
-namespace Microsoft.Xna.Framework
-{
-    public enum PlayerIndex { One, Two, Three, Four }
-}
 
 namespace Microsoft.Xna.Framework.Input
 {
@@ -33,19 +26,11 @@ namespace Microsoft.Xna.Framework.Input
         OemCopy = 242, OemAuto = 243, OemEnlW = 244, Attn = 246, Crsel = 247, Exsel = 248, EraseEof = 249, Play = 250, Zoom = 251, Pa1 = 253, OemClear = 254
     }
 
-    public enum KeyState { Up, Down }
-
     public enum ButtonState { Released, Pressed }
 
     public struct KeyboardState
     {
         ulong mBits0, mBits1, mBits2, mBits3;
-
-        public KeyboardState(params Keys[] _keys)
-        {
-            mBits0 = mBits1 = mBits2 = mBits3 = 0;
-            if (_keys != null) foreach (Keys key in _keys) Set(key, true);
-        }
 
         internal void Set(Keys _key, bool _bDown)
         {
@@ -66,20 +51,6 @@ namespace Microsoft.Xna.Framework.Input
             if (i <= 0 || i > 255) return false;
             ulong uiBits = (i >> 6) == 0 ? mBits0 : (i >> 6) == 1 ? mBits1 : (i >> 6) == 2 ? mBits2 : mBits3;
             return (uiBits & (1UL << (i & 63))) != 0;
-        }
-
-        public bool IsKeyUp(Keys _key) { return !IsKeyDown(_key); }
-
-        public KeyState this[Keys _key] { get { return IsKeyDown(_key) ? KeyState.Down : KeyState.Up; } }
-
-        public Keys[] GetPressedKeys()
-        {
-            List<Keys> keys = new List<Keys>();
-            for (int i = 1; i < 256; i++)
-            {
-                if (IsKeyDown((Keys)i)) keys.Add((Keys)i);
-            }
-            return keys.ToArray();
         }
 
         public static bool operator ==(KeyboardState _a, KeyboardState _b) { return _a.mBits0 == _b.mBits0 && _a.mBits1 == _b.mBits1 && _a.mBits2 == _b.mBits2 && _a.mBits3 == _b.mBits3; }
@@ -122,7 +93,6 @@ namespace Microsoft.Xna.Framework.Input
         static KeyboardState sState;
 
         public static KeyboardState GetState() { return sState; }
-        public static KeyboardState GetState(PlayerIndex _playerIndex) { return sState; }
 
         internal static void Clear() { sState = new KeyboardState(); }
 
@@ -162,8 +132,6 @@ namespace Microsoft.Xna.Framework.Input
         static MouseState sState;
         static System.Windows.Forms.Form sForm;
 
-        public static IntPtr WindowHandle { get; set; }
-
         public static MouseState GetState() { return sState; }
 
         public static void SetPosition(int _x, int _y)
@@ -176,7 +144,6 @@ namespace Microsoft.Xna.Framework.Input
         internal static void Attach(System.Windows.Forms.Form _form)
         {
             sForm = _form;
-            _form.HandleCreated += (object _sender, EventArgs _e) => WindowHandle = _form.Handle;
             _form.MouseMove += (object _sender, System.Windows.Forms.MouseEventArgs _e) => { sState.X = _e.X; sState.Y = _e.Y; };
             _form.MouseDown += (object _sender, System.Windows.Forms.MouseEventArgs _e) => SetButtons(_e, ButtonState.Pressed);
             _form.MouseUp += (object _sender, System.Windows.Forms.MouseEventArgs _e) => SetButtons(_e, ButtonState.Released);

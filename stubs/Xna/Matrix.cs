@@ -25,11 +25,8 @@ namespace Microsoft.Xna.Framework
 
         public Vector3 Translation { get { return new Vector3(M41, M42, M43); } set { M41 = value.X; M42 = value.Y; M43 = value.Z; } }
         public Vector3 Right { get { return new Vector3(M11, M12, M13); } set { M11 = value.X; M12 = value.Y; M13 = value.Z; } }
-        public Vector3 Left { get { return -Right; } set { Right = -value; } }
         public Vector3 Up { get { return new Vector3(M21, M22, M23); } set { M21 = value.X; M22 = value.Y; M23 = value.Z; } }
-        public Vector3 Down { get { return -Up; } set { Up = -value; } }
         public Vector3 Backward { get { return new Vector3(M31, M32, M33); } set { M31 = value.X; M32 = value.Y; M33 = value.Z; } }
-        public Vector3 Forward { get { return -Backward; } set { Backward = -value; } }
 
         public static Matrix CreateTranslation(float _x, float _y, float _z)
         {
@@ -38,7 +35,6 @@ namespace Microsoft.Xna.Framework
             return m;
         }
         public static Matrix CreateTranslation(Vector3 _v) { return CreateTranslation(_v.X, _v.Y, _v.Z); }
-        public static void CreateTranslation(ref Vector3 _v, out Matrix _result) { _result = CreateTranslation(_v.X, _v.Y, _v.Z); }
 
         public static Matrix CreateScale(float _x, float _y, float _z)
         {
@@ -73,11 +69,6 @@ namespace Microsoft.Xna.Framework
             return m;
         }
 
-        public static Matrix CreateFromAxisAngle(Vector3 _axis, float _angle)
-        {
-            return CreateFromQuaternion(Quaternion.CreateFromAxisAngle(_axis, _angle));
-        }
-
         public static Matrix CreateFromQuaternion(Quaternion _q)
         {
             float xx = _q.X * _q.X, yy = _q.Y * _q.Y, zz = _q.Z * _q.Z;
@@ -88,34 +79,6 @@ namespace Microsoft.Xna.Framework
             m.M31 = 2f * (zx + yw); m.M32 = 2f * (yz - xw); m.M33 = 1f - 2f * (yy + xx);
             return m;
         }
-        public static void CreateFromQuaternion(ref Quaternion _q, out Matrix _result) { _result = CreateFromQuaternion(_q); }
-
-        public static Matrix CreateFromYawPitchRoll(float _yaw, float _pitch, float _roll)
-        {
-            return CreateFromQuaternion(Quaternion.CreateFromYawPitchRoll(_yaw, _pitch, _roll));
-        }
-
-        public static Matrix CreateLookAt(Vector3 _position, Vector3 _target, Vector3 _up)
-        {
-            Vector3 z = Vector3.Normalize(_position - _target);
-            Vector3 x = Vector3.Normalize(Vector3.Cross(_up, z));
-            Vector3 y = Vector3.Cross(z, x);
-            return new Matrix(
-                x.X, y.X, z.X, 0f,
-                x.Y, y.Y, z.Y, 0f,
-                x.Z, y.Z, z.Z, 0f,
-                -Vector3.Dot(x, _position), -Vector3.Dot(y, _position), -Vector3.Dot(z, _position), 1f);
-        }
-
-        public static Matrix CreateWorld(Vector3 _position, Vector3 _forward, Vector3 _up)
-        {
-            Vector3 z = Vector3.Normalize(-_forward);
-            Vector3 x = Vector3.Normalize(Vector3.Cross(_up, z));
-            Vector3 y = Vector3.Cross(z, x);
-            Matrix m = Identity;
-            m.Right = x; m.Up = y; m.Backward = z; m.Translation = _position;
-            return m;
-        }
 
         public static Matrix CreatePerspectiveFieldOfView(float _fieldOfView, float _aspectRatio, float _nearPlane, float _farPlane)
         {
@@ -123,30 +86,6 @@ namespace Microsoft.Xna.Framework
             Matrix m = new Matrix();
             m.M11 = fYScale / _aspectRatio;
             m.M22 = fYScale;
-            m.M33 = _farPlane / (_nearPlane - _farPlane);
-            m.M34 = -1f;
-            m.M43 = _nearPlane * _farPlane / (_nearPlane - _farPlane);
-            return m;
-        }
-
-        public static Matrix CreatePerspective(float _width, float _height, float _nearPlane, float _farPlane)
-        {
-            Matrix m = new Matrix();
-            m.M11 = 2f * _nearPlane / _width;
-            m.M22 = 2f * _nearPlane / _height;
-            m.M33 = _farPlane / (_nearPlane - _farPlane);
-            m.M34 = -1f;
-            m.M43 = _nearPlane * _farPlane / (_nearPlane - _farPlane);
-            return m;
-        }
-
-        public static Matrix CreatePerspectiveOffCenter(float _left, float _right, float _bottom, float _top, float _nearPlane, float _farPlane)
-        {
-            Matrix m = new Matrix();
-            m.M11 = 2f * _nearPlane / (_right - _left);
-            m.M22 = 2f * _nearPlane / (_top - _bottom);
-            m.M31 = (_left + _right) / (_right - _left);
-            m.M32 = (_top + _bottom) / (_top - _bottom);
             m.M33 = _farPlane / (_nearPlane - _farPlane);
             m.M34 = -1f;
             m.M43 = _nearPlane * _farPlane / (_nearPlane - _farPlane);
@@ -173,12 +112,6 @@ namespace Microsoft.Xna.Framework
             m.M42 = (_top + _bottom) / (_bottom - _top);
             m.M43 = _zNearPlane / (_zNearPlane - _zFarPlane);
             return m;
-        }
-
-        public static Matrix Transpose(Matrix _m)
-        {
-            return new Matrix(_m.M11, _m.M21, _m.M31, _m.M41, _m.M12, _m.M22, _m.M32, _m.M42,
-                _m.M13, _m.M23, _m.M33, _m.M43, _m.M14, _m.M24, _m.M34, _m.M44);
         }
 
         public float Determinant()
@@ -213,7 +146,6 @@ namespace Microsoft.Xna.Framework
             return new Matrix(inv[0] * fDet, inv[1] * fDet, inv[2] * fDet, inv[3] * fDet, inv[4] * fDet, inv[5] * fDet, inv[6] * fDet, inv[7] * fDet,
                 inv[8] * fDet, inv[9] * fDet, inv[10] * fDet, inv[11] * fDet, inv[12] * fDet, inv[13] * fDet, inv[14] * fDet, inv[15] * fDet);
         }
-        public static void Invert(ref Matrix _m, out Matrix _result) { _result = Invert(_m); }
 
         public bool Decompose(out Vector3 _scale, out Quaternion _rotation, out Vector3 _translation)
         {
@@ -252,28 +184,8 @@ namespace Microsoft.Xna.Framework
             m.M44 = _a.M41 * _b.M14 + _a.M42 * _b.M24 + _a.M43 * _b.M34 + _a.M44 * _b.M44;
             return m;
         }
-        public static void Multiply(ref Matrix _a, ref Matrix _b, out Matrix _result) { _result = Multiply(_a, _b); }
-
-        public static Matrix Multiply(Matrix _m, float _f)
-        {
-            return new Matrix(_m.M11 * _f, _m.M12 * _f, _m.M13 * _f, _m.M14 * _f, _m.M21 * _f, _m.M22 * _f, _m.M23 * _f, _m.M24 * _f,
-                _m.M31 * _f, _m.M32 * _f, _m.M33 * _f, _m.M34 * _f, _m.M41 * _f, _m.M42 * _f, _m.M43 * _f, _m.M44 * _f);
-        }
-
-        public static Matrix Add(Matrix _a, Matrix _b)
-        {
-            return new Matrix(_a.M11 + _b.M11, _a.M12 + _b.M12, _a.M13 + _b.M13, _a.M14 + _b.M14, _a.M21 + _b.M21, _a.M22 + _b.M22, _a.M23 + _b.M23, _a.M24 + _b.M24,
-                _a.M31 + _b.M31, _a.M32 + _b.M32, _a.M33 + _b.M33, _a.M34 + _b.M34, _a.M41 + _b.M41, _a.M42 + _b.M42, _a.M43 + _b.M43, _a.M44 + _b.M44);
-        }
-
-        public static Matrix Lerp(Matrix _a, Matrix _b, float _amount) { return Add(_a, Multiply(Add(_b, Multiply(_a, -1f)), _amount)); }
 
         public static Matrix operator *(Matrix _a, Matrix _b) { return Multiply(_a, _b); }
-        public static Matrix operator *(Matrix _m, float _f) { return Multiply(_m, _f); }
-        public static Matrix operator *(float _f, Matrix _m) { return Multiply(_m, _f); }
-        public static Matrix operator +(Matrix _a, Matrix _b) { return Add(_a, _b); }
-        public static Matrix operator -(Matrix _a, Matrix _b) { return Add(_a, Multiply(_b, -1f)); }
-        public static Matrix operator -(Matrix _m) { return Multiply(_m, -1f); }
 
         public static bool operator ==(Matrix _a, Matrix _b)
         {

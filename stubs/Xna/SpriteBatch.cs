@@ -1,16 +1,14 @@
 // Stand-in of XNA 4: SpriteBatch and SpriteFont drawn for real with System.Drawing on the device's back buffer.
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Linq;
-using System.Text;
 
 namespace Microsoft.Xna.Framework.Graphics
 {
-    public enum SpriteSortMode { Deferred, Immediate, Texture, BackToFront, FrontToBack }
+    public enum SpriteSortMode { Deferred, Immediate, BackToFront, FrontToBack }
 
     [Flags]
     public enum SpriteEffects { None = 0, FlipHorizontally = 1, FlipVertically = 2 }
@@ -20,7 +18,6 @@ namespace Microsoft.Xna.Framework.Graphics
         static readonly Bitmap sMeasureBitmap = new Bitmap(1, 1);
         static readonly System.Drawing.Graphics sMeasureGraphics = CreateMeasureGraphics();
         internal static readonly StringFormat Format = CreateFormat();
-        static ReadOnlyCollection<char> sCharacters;
 
         internal readonly Font Font;
         readonly Dictionary<string, float> mWidths = new Dictionary<string, float>();
@@ -47,25 +44,6 @@ namespace Microsoft.Xna.Framework.Graphics
         }
 
         public int LineSpacing { get; set; }
-        public float Spacing { get; set; }
-        public char? DefaultCharacter { get; set; }
-
-        public ReadOnlyCollection<char> Characters
-        {
-            get
-            {
-                if (sCharacters == null)
-                {
-                    List<char> chars = new List<char>();
-                    for (char c = ' '; c <= '~'; c++) chars.Add(c);
-                    for (char c = '\u00A0'; c <= '\u017F'; c++) chars.Add(c);
-                    sCharacters = chars.AsReadOnly();
-                }
-                return sCharacters;
-            }
-        }
-
-        public Vector2 MeasureString(StringBuilder _text) { return MeasureString(_text.ToString()); }
 
         public Vector2 MeasureString(string _strText)
         {
@@ -108,14 +86,9 @@ namespace Microsoft.Xna.Framework.Graphics
 
         //----------------------------------------------------------------------
         public void Begin() { Begin(SpriteSortMode.Deferred, null, null, null, null, null, Matrix.Identity); }
-        public void Begin(SpriteSortMode _sortMode, BlendState _blendState) { Begin(_sortMode, _blendState, null, null, null, null, Matrix.Identity); }
         public void Begin(SpriteSortMode _sortMode, BlendState _blendState, SamplerState _samplerState, DepthStencilState _depthStencilState, RasterizerState _rasterizerState)
         {
             Begin(_sortMode, _blendState, _samplerState, _depthStencilState, _rasterizerState, null, Matrix.Identity);
-        }
-        public void Begin(SpriteSortMode _sortMode, BlendState _blendState, SamplerState _samplerState, DepthStencilState _depthStencilState, RasterizerState _rasterizerState, Effect _effect)
-        {
-            Begin(_sortMode, _blendState, _samplerState, _depthStencilState, _rasterizerState, _effect, Matrix.Identity);
         }
 
         public void Begin(SpriteSortMode _sortMode, BlendState _blendState, SamplerState _samplerState, DepthStencilState _depthStencilState, RasterizerState _rasterizerState, Effect _effect, Matrix _transformMatrix)
@@ -181,7 +154,6 @@ namespace Microsoft.Xna.Framework.Graphics
         }
 
         public void Draw(Texture2D _texture, Vector2 _position, Color _color) { Draw(_texture, _position, null, _color, 0f, Vector2.Zero, Vector2.One, SpriteEffects.None, 0f); }
-        public void Draw(Texture2D _texture, Vector2 _position, Rectangle? _source, Color _color) { Draw(_texture, _position, _source, _color, 0f, Vector2.Zero, Vector2.One, SpriteEffects.None, 0f); }
 
         public void Draw(Texture2D _texture, Vector2 _position, Rectangle? _source, Color _color, float _rotation, Vector2 _origin, float _scale, SpriteEffects _effects, float _layerDepth)
         {
@@ -197,18 +169,9 @@ namespace Microsoft.Xna.Framework.Graphics
         }
 
         public void DrawString(SpriteFont _font, string _strText, Vector2 _position, Color _color) { DrawString(_font, _strText, _position, _color, 0f, Vector2.Zero, Vector2.One, SpriteEffects.None, 0f); }
-        public void DrawString(SpriteFont _font, StringBuilder _text, Vector2 _position, Color _color) { DrawString(_font, _text.ToString(), _position, _color, 0f, Vector2.Zero, Vector2.One, SpriteEffects.None, 0f); }
         public void DrawString(SpriteFont _font, string _strText, Vector2 _position, Color _color, float _rotation, Vector2 _origin, float _scale, SpriteEffects _effects, float _layerDepth)
         {
             DrawString(_font, _strText, _position, _color, _rotation, _origin, new Vector2(_scale, _scale), _effects, _layerDepth);
-        }
-        public void DrawString(SpriteFont _font, StringBuilder _text, Vector2 _position, Color _color, float _rotation, Vector2 _origin, float _scale, SpriteEffects _effects, float _layerDepth)
-        {
-            DrawString(_font, _text.ToString(), _position, _color, _rotation, _origin, new Vector2(_scale, _scale), _effects, _layerDepth);
-        }
-        public void DrawString(SpriteFont _font, StringBuilder _text, Vector2 _position, Color _color, float _rotation, Vector2 _origin, Vector2 _scale, SpriteEffects _effects, float _layerDepth)
-        {
-            DrawString(_font, _text.ToString(), _position, _color, _rotation, _origin, _scale, _effects, _layerDepth);
         }
 
         public void DrawString(SpriteFont _font, string _strText, Vector2 _position, Color _color, float _rotation, Vector2 _origin, Vector2 _scale, SpriteEffects _effects, float _layerDepth)

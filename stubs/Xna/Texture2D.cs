@@ -1,4 +1,4 @@
-// Stand-in of XNA 4: Texture, Texture2D (pixels kept as Color[], PNG through System.Drawing) and RenderTarget2D.
+// Stand-in of XNA 4: Texture and Texture2D (pixels kept as Color[], PNG through System.Drawing).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -10,8 +10,6 @@ namespace Microsoft.Xna.Framework.Graphics
 {
     public abstract class Texture : GraphicsResource
     {
-        public SurfaceFormat Format { get; protected set; }
-        public int LevelCount { get { return 1; } }
     }
 
     public class Texture2D : Texture
@@ -30,7 +28,6 @@ namespace Microsoft.Xna.Framework.Graphics
             GraphicsDevice = _graphicsDevice;
             Width = _iWidth;
             Height = _iHeight;
-            Format = _format;
             maPixels = new Color[_iWidth * _iHeight];
             mbUniform = true;
         }
@@ -41,7 +38,6 @@ namespace Microsoft.Xna.Framework.Graphics
 
         //----------------------------------------------------------------------
         public void GetData<T>(T[] _data) where T : struct { GetData(0, null, _data, 0, _data.Length); }
-        public void GetData<T>(T[] _data, int _startIndex, int _elementCount) where T : struct { GetData(0, null, _data, _startIndex, _elementCount); }
 
         public void GetData<T>(int _level, Rectangle? _rect, T[] _data, int _startIndex, int _elementCount) where T : struct
         {
@@ -56,7 +52,6 @@ namespace Microsoft.Xna.Framework.Graphics
         }
 
         public void SetData<T>(T[] _data) where T : struct { SetData(0, null, _data, 0, _data.Length); }
-        public void SetData<T>(T[] _data, int _startIndex, int _elementCount) where T : struct { SetData(0, null, _data, _startIndex, _elementCount); }
 
         public void SetData<T>(int _level, Rectangle? _rect, T[] _data, int _startIndex, int _elementCount) where T : struct
         {
@@ -132,7 +127,6 @@ namespace Microsoft.Xna.Framework.Graphics
         }
 
         public void SaveAsPng(Stream _stream, int _iWidth, int _iHeight) { Save(_stream, _iWidth, _iHeight, ImageFormat.Png); }
-        public void SaveAsJpeg(Stream _stream, int _iWidth, int _iHeight) { Save(_stream, _iWidth, _iHeight, ImageFormat.Jpeg); }
 
         void Save(Stream _stream, int _iWidth, int _iHeight, ImageFormat _format)
         {
@@ -221,17 +215,5 @@ namespace Microsoft.Xna.Framework.Graphics
             foreach (Bitmap bitmap in mTinted.Values) bitmap.Dispose();
             mTinted.Clear();
         }
-    }
-
-    public class RenderTarget2D : Texture2D
-    {
-        public RenderTarget2D(GraphicsDevice _graphicsDevice, int _iWidth, int _iHeight) : base(_graphicsDevice, _iWidth, _iHeight) { }
-        public RenderTarget2D(GraphicsDevice _graphicsDevice, int _iWidth, int _iHeight, bool _bMipMap, SurfaceFormat _format, DepthFormat _depthFormat)
-            : base(_graphicsDevice, _iWidth, _iHeight, _bMipMap, _format) { DepthStencilFormat = _depthFormat; }
-        public RenderTarget2D(GraphicsDevice _graphicsDevice, int _iWidth, int _iHeight, bool _bMipMap, SurfaceFormat _format, DepthFormat _depthFormat, int _iMultiSampleCount, RenderTargetUsage _usage)
-            : this(_graphicsDevice, _iWidth, _iHeight, _bMipMap, _format, _depthFormat) { RenderTargetUsage = _usage; }
-
-        public DepthFormat DepthStencilFormat { get; private set; }
-        public RenderTargetUsage RenderTargetUsage { get; private set; }
     }
 }

@@ -38,6 +38,7 @@ namespace CraftStudio.Panes
         public bool HasReceivedProjectEntryList { get; private set; }
         public bool HasReceivedProjectMemberList { get; private set; }
         public bool HasReceivedGameControlsList { get; private set; }
+        Dictionary<ushort, GameControl> mGameControlsById = new Dictionary<ushort, GameControl>();
 
         public bool CanEditAssets
         {
@@ -860,23 +861,24 @@ namespace CraftStudio.Panes
         public void OnGameControlsListReceived(List<GameControl> _lGameControls)
         {
             HasReceivedGameControlsList = true;
+            mGameControlsById = _lGameControls.ToDictionary(x => x.Id);
             AdminTab.GameControlsEditor.OnGameControlsListReceived(_lGameControls);
         }
 
-        public void OnGameControlAdded(GameControl _gameControl) { AdminTab.GameControlsEditor.OnGameControlAdded(_gameControl); }
-        public void OnGameControlRemoved(ushort _uiGameControlId) { AdminTab.GameControlsEditor.OnGameControlRemoved(_uiGameControlId); }
+        public void OnGameControlAdded(GameControl _gameControl) { mGameControlsById[_gameControl.Id] = _gameControl; AdminTab.GameControlsEditor.OnGameControlAdded(_gameControl); }
+        public void OnGameControlRemoved(ushort _uiGameControlId) { mGameControlsById.Remove(_uiGameControlId); AdminTab.GameControlsEditor.OnGameControlRemoved(_uiGameControlId); }
         public void OnGameControlReordered(ushort _uiGameControlId, ushort _uiIndex) { AdminTab.GameControlsEditor.OnGameControlReordered(_uiGameControlId, _uiIndex); }
-        public void OnGameControlNameUpdated(ushort _uiGameControlId, string _strName) { AdminTab.GameControlsEditor.OnGameControlNameUpdated(_uiGameControlId, _strName); }
-        public void OnGameControlTypeUpdated(ushort _uiGameControlId, GameControl.ControlType _type) { AdminTab.GameControlsEditor.OnGameControlTypeUpdated(_uiGameControlId, _type); }
-        public void OnGameControlSourceUpdated(ushort _uiGameControlId, GameControl.ControlSource _source) { AdminTab.GameControlsEditor.OnGameControlSourceUpdated(_uiGameControlId, _source); }
-        public void OnGameControlKeyUpdated(ushort _uiGameControlId, bool _bPositive, Microsoft.Xna.Framework.Input.Keys _key) { AdminTab.GameControlsEditor.OnGameControlKeyUpdated(_uiGameControlId, _bPositive, _key); }
-        public void OnGameControlButtonIndexUpdated(ushort _uiGameControlId, bool _bPositive, byte _uiButtonIndex) { AdminTab.GameControlsEditor.OnGameControlButtonIndexUpdated(_uiGameControlId, _bPositive, _uiButtonIndex); }
-        public void OnGameControlJoystickIndexUpdated(ushort _uiGameControlId, byte _uiJoystickIndex) { AdminTab.GameControlsEditor.OnGameControlJoystickIndexUpdated(_uiGameControlId, _uiJoystickIndex); }
-        public void OnGameControlJoystickAxisIndexUpdated(ushort _uiGameControlId, byte _uiJoystickAxisIndex) { AdminTab.GameControlsEditor.OnGameControlJoystickAxisIndexUpdated(_uiGameControlId, _uiJoystickAxisIndex); }
-        public void OnGameControlJoystickAxisDeadZoneUpdated(ushort _uiGameControlId, float _fDeadZone) { AdminTab.GameControlsEditor.OnGameControlJoystickAxisDeadZoneUpdated(_uiGameControlId, _fDeadZone); }
-        public void OnGameControlAxisSensitivityUpdated(ushort _uiGameControlId, float _fSensitivity) { AdminTab.GameControlsEditor.OnGameControlAxisSensitivityUpdated(_uiGameControlId, _fSensitivity); }
-        public void OnGameControlAxisGravityUpdated(ushort _uiGameControlId, float _fGravity) { AdminTab.GameControlsEditor.OnGameControlAxisGravityUpdated(_uiGameControlId, _fGravity); }
-        public void OnGameControlAxisSnapUpdated(ushort _uiGameControlId, bool _bSnap) { AdminTab.GameControlsEditor.OnGameControlAxisSnapUpdated(_uiGameControlId, _bSnap); }
+        public void OnGameControlNameUpdated(ushort _uiGameControlId, string _strName) { mGameControlsById[_uiGameControlId].Name = _strName; AdminTab.GameControlsEditor.OnGameControlNameUpdated(_uiGameControlId, _strName); }
+        public void OnGameControlTypeUpdated(ushort _uiGameControlId, GameControl.ControlType _type) { mGameControlsById[_uiGameControlId].Type = _type; AdminTab.GameControlsEditor.OnGameControlTypeUpdated(_uiGameControlId, _type); }
+        public void OnGameControlSourceUpdated(ushort _uiGameControlId, GameControl.ControlSource _source) { mGameControlsById[_uiGameControlId].Source = _source; AdminTab.GameControlsEditor.OnGameControlSourceUpdated(_uiGameControlId, _source); }
+        public void OnGameControlKeyUpdated(ushort _uiGameControlId, bool _bPositive, Microsoft.Xna.Framework.Input.Keys _key) { if (_bPositive) mGameControlsById[_uiGameControlId].PositiveKey = _key; else mGameControlsById[_uiGameControlId].NegativeKey = _key; AdminTab.GameControlsEditor.OnGameControlKeyUpdated(_uiGameControlId, _bPositive, _key); }
+        public void OnGameControlButtonIndexUpdated(ushort _uiGameControlId, bool _bPositive, byte _uiButtonIndex) { if (_bPositive) mGameControlsById[_uiGameControlId].PositiveButtonIndex = _uiButtonIndex; else mGameControlsById[_uiGameControlId].NegativeButtonIndex = _uiButtonIndex; AdminTab.GameControlsEditor.OnGameControlButtonIndexUpdated(_uiGameControlId, _bPositive, _uiButtonIndex); }
+        public void OnGameControlJoystickIndexUpdated(ushort _uiGameControlId, byte _uiJoystickIndex) { mGameControlsById[_uiGameControlId].JoystickIndex = _uiJoystickIndex; AdminTab.GameControlsEditor.OnGameControlJoystickIndexUpdated(_uiGameControlId, _uiJoystickIndex); }
+        public void OnGameControlJoystickAxisIndexUpdated(ushort _uiGameControlId, byte _uiJoystickAxisIndex) { mGameControlsById[_uiGameControlId].JoystickAxisIndex = _uiJoystickAxisIndex; AdminTab.GameControlsEditor.OnGameControlJoystickAxisIndexUpdated(_uiGameControlId, _uiJoystickAxisIndex); }
+        public void OnGameControlJoystickAxisDeadZoneUpdated(ushort _uiGameControlId, float _fDeadZone) { mGameControlsById[_uiGameControlId].JoystickAxisDeadZone = _fDeadZone; AdminTab.GameControlsEditor.OnGameControlJoystickAxisDeadZoneUpdated(_uiGameControlId, _fDeadZone); }
+        public void OnGameControlAxisSensitivityUpdated(ushort _uiGameControlId, float _fSensitivity) { mGameControlsById[_uiGameControlId].AxisSensitivity = _fSensitivity; AdminTab.GameControlsEditor.OnGameControlAxisSensitivityUpdated(_uiGameControlId, _fSensitivity); }
+        public void OnGameControlAxisGravityUpdated(ushort _uiGameControlId, float _fGravity) { mGameControlsById[_uiGameControlId].AxisGravity = _fGravity; AdminTab.GameControlsEditor.OnGameControlAxisGravityUpdated(_uiGameControlId, _fGravity); }
+        public void OnGameControlAxisSnapUpdated(ushort _uiGameControlId, bool _bSnap) { mGameControlsById[_uiGameControlId].AxisSnap = _bSnap; AdminTab.GameControlsEditor.OnGameControlAxisSnapUpdated(_uiGameControlId, _bSnap); }
 
         //----------------------------------------------------------------------
         // IProjectHandler: rooms and chat

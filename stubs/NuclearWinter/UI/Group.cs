@@ -87,7 +87,9 @@ namespace NuclearWinter.UI
                 var hit = mlChildren[i].HitTest(_point);
                 if(hit != null) return hit;
             }
-            return this;
+            // A plain layout group is transparent: what lies under it (a sibling button) gets the click
+            bool bTransparent = GetType() == typeof(Group) || GetType() == typeof(BoxGroup) || GetType() == typeof(GridGroup);
+            return bTransparent ? null : this;
         }
 
         public override void Update(float _fElapsedTime)

@@ -100,6 +100,9 @@ namespace NuclearWinter.UI
             }
         }
 
+        // Without a click handler a label is transparent to the mouse
+        public override Widget HitTest(Point _point) { return ClickHandler != null ? base.HitTest(_point) : null; }
+
         protected internal override bool OnMouseDown(Point _hitPoint, int _iButton)
         {
             return ClickHandler != null && _iButton == Screen.Game.InputMgr.PrimaryMouseButton;
@@ -347,6 +350,9 @@ namespace NuclearWinter.UI
             ContentHeight = (mTexture != null ? mTexture.Height : 0) + Padding.Vertical;
             base.UpdateContentSize();
         }
+
+        // Without mouse handlers an image is transparent to the mouse
+        public override Widget HitTest(Point _point) { return ClickHandler != null || MouseEnterHandler != null || MouseOutHandler != null ? base.HitTest(_point) : null; }
 
         public override void Update(float _fElapsedTime) { if(UpdateHandler != null) UpdateHandler(this, _fElapsedTime); }
         public override void OnMouseEnter(Point _hitPoint) { if(MouseEnterHandler != null) MouseEnterHandler(this); }
