@@ -67,6 +67,8 @@ namespace CraftStudioCommon.ProjectData
         public void SetSize(ushort _uiWidth, ushort _uiHeight)
         {
             Bitmap newImage = new Bitmap(_uiWidth, _uiHeight, PixelFormat.Format32bppArgb);
+            using (Graphics graphics = Graphics.FromImage(newImage))
+                graphics.Clear(Color.White); // added area is white, as ModelTab/MapTab show it
             Bitmap oldImage = Image;
             int iWidth = Math.Min(_uiWidth, oldImage.Width);
             int iHeight = Math.Min(_uiHeight, oldImage.Height);

@@ -75,13 +75,11 @@ namespace Lidgren.Network
         //----------------------------------------------------------------------
         public void Write(bool _bValue) { WriteBits(_bValue ? 1UL : 0UL, 1); }
         public void Write(byte _value) { WriteBits(_value, 8); }
-        public void Write(sbyte _value) { WriteBits((byte)_value, 8); }
         public void Write(short _value) { WriteBits((ushort)_value, 16); }
         public void Write(ushort _value) { WriteBits(_value, 16); }
         public void Write(int _value) { WriteBits((uint)_value, 32); }
         public void Write(uint _value) { WriteBits(_value, 32); }
         public void Write(long _value) { WriteBits((ulong)_value, 64); }
-        public void Write(ulong _value) { WriteBits(_value, 64); }
         public void Write(float _fValue) { WriteBits(BitConverter.ToUInt32(BitConverter.GetBytes(_fValue), 0), 32); }
         public void Write(double _fValue) { WriteBits((ulong)BitConverter.DoubleToInt64Bits(_fValue), 64); }
         public void Write(byte[] _data) { Write(_data, 0, _data.Length); }
@@ -115,15 +113,6 @@ namespace Lidgren.Network
             Write((ushort)_endPoint.Port);
         }
 
-        public void Write(NetBuffer _buffer)
-        {
-            for (int i = 0; i < _buffer.LengthBits; i += 8)
-            {
-                int iBits = Math.Min(8, _buffer.LengthBits - i);
-                WriteBits((ulong)(_buffer.mData[i / 8] & ((1 << iBits) - 1)), iBits);
-            }
-        }
-
         public void WriteVariableUInt32(uint _uiValue)
         {
             do
@@ -148,13 +137,11 @@ namespace Lidgren.Network
         //----------------------------------------------------------------------
         public bool ReadBoolean() { return ReadBits(1) != 0; }
         public byte ReadByte() { return (byte)ReadBits(8); }
-        public sbyte ReadSByte() { return (sbyte)ReadBits(8); }
         public short ReadInt16() { return (short)ReadBits(16); }
         public ushort ReadUInt16() { return (ushort)ReadBits(16); }
         public int ReadInt32() { return (int)ReadBits(32); }
         public uint ReadUInt32() { return (uint)ReadBits(32); }
         public long ReadInt64() { return (long)ReadBits(64); }
-        public ulong ReadUInt64() { return ReadBits(64); }
         public float ReadSingle() { return BitConverter.ToSingle(BitConverter.GetBytes((uint)ReadBits(32)), 0); }
         public double ReadDouble() { return BitConverter.Int64BitsToDouble((long)ReadBits(64)); }
 

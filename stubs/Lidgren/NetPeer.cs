@@ -22,11 +22,9 @@ namespace Lidgren.Network
         public string AppIdentifier { get; private set; }
         public int Port { get; set; }
         public IPAddress LocalAddress { get; set; } = IPAddress.Loopback;
-        public int MaximumConnections { get; set; } = 64;
         public int MaximumTransmissionUnit { get; set; } = 1408;
 
         public void EnableMessageType(NetIncomingMessageType _type) { mEnabledTypes.Add(_type); }
-        public void DisableMessageType(NetIncomingMessageType _type) { mEnabledTypes.Remove(_type); }
         public bool IsMessageTypeEnabled(NetIncomingMessageType _type) { return mEnabledTypes.Contains(_type); }
     }
 
@@ -44,7 +42,6 @@ namespace Lidgren.Network
         public NetPeerStatus Status { get; private set; }
         public int Port { get; private set; }
         public List<NetConnection> Connections { get { lock (mConnections) return new List<NetConnection>(mConnections); } }
-        public int ConnectionsCount { get { lock (mConnections) return mConnections.Count; } }
 
         //----------------------------------------------------------------------
         public void Start()
@@ -85,8 +82,6 @@ namespace Lidgren.Network
         }
 
         //----------------------------------------------------------------------
-        public NetConnection Connect(string _strHost, int _iPort, NetOutgoingMessage _hail) { return Connect(NetUtility.Resolve(_strHost, _iPort), _hail); }
-
         public NetConnection Connect(IPEndPoint _endPoint, NetOutgoingMessage _hail)
         {
             NetConnection connection = new NetConnection(this, _endPoint) { Status = NetConnectionStatus.InitiatedConnect };
@@ -165,7 +160,6 @@ namespace Lidgren.Network
                     string strAppIdentifier = _reader.ReadString();
                     NetIncomingMessage hail = ReadBuffer(_reader, NetIncomingMessageType.ConnectionApproval, _connection);
                     if (strAppIdentifier != Configuration.AppIdentifier) { _connection.Deny("Wrong application identifier!"); break; }
-                    if (ConnectionsCount >= Configuration.MaximumConnections) { _connection.Deny("Server full"); break; }
                     _connection.RemoteHailMessage = hail;
                     _connection.Status = NetConnectionStatus.RespondedAwaitingApproval;
                     if (Configuration.IsMessageTypeEnabled(NetIncomingMessageType.ConnectionApproval)) Enqueue(hail);
@@ -215,8 +209,6 @@ namespace Lidgren.Network
     public class NetServer : NetPeer
     {
         public NetServer(NetPeerConfiguration _config) : base(_config) { }
-
-        public void SendToAll(NetOutgoingMessage _msg, NetDeliveryMethod _method) { SendMessage(_msg, Connections, _method, 0); }
     }
 
     public class NetConnection
@@ -235,7 +227,6 @@ namespace Lidgren.Network
 
         public void Approve() { Approve(null); }
         public void Approve(NetOutgoingMessage _hail) { Peer.OnApproved(this, _hail); }
-        public void Deny() { Deny(""); }
 
         public void Deny(string _strReason)
         {

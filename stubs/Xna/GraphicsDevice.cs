@@ -40,7 +40,7 @@ namespace Microsoft.Xna.Framework.Graphics
         public Viewport(int _x, int _y, int _width, int _height) { X = _x; Y = _y; Width = _width; Height = _height; MinDepth = 0f; MaxDepth = 1f; }
         public Viewport(Rectangle _bounds) : this(_bounds.X, _bounds.Y, _bounds.Width, _bounds.Height) { }
 
-        public Rectangle Bounds { get { return new Rectangle(X, Y, Width, Height); } set { X = value.X; Y = value.Y; Width = value.Width; Height = value.Height; } }
+        public Rectangle Bounds { get { return new Rectangle(X, Y, Width, Height); } }
         public float AspectRatio { get { return Width != 0 && Height != 0 ? (float)Width / Height : 0f; } }
 
         public Vector3 Project(Vector3 _source, Matrix _projection, Matrix _view, Matrix _world)

@@ -224,5 +224,16 @@ namespace CraftStudio.Tests
             Assert.Equal(BlockShape.Stairs, channel.TileSet.BlockTypes[5].Shape);
             Assert.Equal(BaseBlock.GetQuads(BlockShape.Stairs).Length, channel.TileSet.BlockTypes[5].UVQuadOffsets.Length);
         }
+
+        [Fact]
+        public void GrowingATextureKeepsItsTexelsAndMakesTheAddedAreaWhiteAsTheEditorsShowIt()
+        {
+            var texture = new AssetTexture(2, 2);
+            texture.SetPixel(1, 1, System.Drawing.Color.Red);
+            texture.SetSize(4, 2);
+            Assert.Equal(System.Drawing.Color.Red.ToArgb(), texture.Image.GetPixel(1, 1).ToArgb());
+            Assert.Equal(0, texture.Image.GetPixel(0, 0).A);
+            Assert.Equal(System.Drawing.Color.White.ToArgb(), texture.Image.GetPixel(3, 1).ToArgb());
+        }
     }
 }

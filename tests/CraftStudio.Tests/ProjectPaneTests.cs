@@ -239,6 +239,30 @@ namespace CraftStudio.Tests
             Assert.Equal("Before lunch", ((ProjectAssetEntry)pane.Project.EntriesById[9]).Revisions[1]);
         }
 
+        [Fact]
+        public void GameControlEditsReachTheControlShownOnSelection()
+        {
+            Action<object, string, object> setField = (_target, _strName, _value) => _target.GetType().GetField(_strName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(_target, _value);
+            ProjectPane pane = (ProjectPane)FormatterServices.GetUninitializedObject(typeof(ProjectPane));
+            setField(pane, "mGameControlsById", new Dictionary<ushort, GameControl>());
+            AdminTab adminTab = (AdminTab)FormatterServices.GetUninitializedObject(typeof(AdminTab));
+            GameControlsEditor editor = (GameControlsEditor)FormatterServices.GetUninitializedObject(typeof(GameControlsEditor));
+            setField(editor, "mTreeView", new NuclearWinter.UI.TreeView(null));
+            setField(editor, "maTreeViewNodesByGameControlId", new Dictionary<ushort, NuclearWinter.UI.TreeViewNode>());
+            SetProperty(adminTab, "GameControlsEditor", editor);
+            SetProperty(pane, "AdminTab", adminTab);
+
+            GameControl control = new GameControl { Id = 4, Name = "Jump" };
+            pane.OnGameControlAdded(control);
+            pane.OnGameControlAxisSensitivityUpdated(4, 3f);
+            pane.OnGameControlAxisSnapUpdated(4, true);
+            pane.OnGameControlKeyUpdated(4, false, Microsoft.Xna.Framework.Input.Keys.Space);
+
+            Assert.Equal(3f, control.AxisSensitivity);
+            Assert.True(control.AxisSnap);
+            Assert.Equal(Microsoft.Xna.Framework.Input.Keys.Space, control.NegativeKey);
+        }
+
         class ChatLog : IChatRoom
         {
             public List<string> Lines = new List<string>();

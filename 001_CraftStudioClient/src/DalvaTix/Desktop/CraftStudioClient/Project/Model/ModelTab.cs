@@ -437,7 +437,6 @@ internal partial class ModelTab : RendererAssetTab
 
     internal void ToggleKeyFrame()
     {
-        System.Console.WriteLine("V10DBG toggle sel=" + (SelectedModelNode != null) + " anim=" + (ActiveAnimation != null) + " rev=" + muiActiveAnimationRevisionId + " chan=" + (ActiveAnimation != null && ProjectPane.AssetChannels.ContainsKey(ActiveAnimation.Id)) + " mode=" + EditMode);
         if (SelectedModelNode == null || !CanEditAnimation || EditMode != ModelTabEditMode.Animate)
             return;
 

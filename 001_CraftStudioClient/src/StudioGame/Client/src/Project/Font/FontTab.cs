@@ -203,6 +203,7 @@ namespace CraftStudio.Project.Font
                         Font.Texture.SetSize(uiWidth, uiHeight);
 
                         Texture2D newTexture = new Texture2D(ProjectPane.Manager.Game.GraphicsDevice, uiWidth, uiHeight);
+                        newTexture.SetData(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(Color.White, uiWidth * uiHeight))); // added area is white, like the stored texture
                         Rectangle keptRect = new Rectangle(0, 0, Math.Min(uiWidth, Texture.Width), Math.Min(uiHeight, Texture.Height));
                         Color[] aKeptPixels = new Color[keptRect.Width * keptRect.Height];
                         Texture.GetData(0, keptRect, aKeptPixels, 0, aKeptPixels.Length);
