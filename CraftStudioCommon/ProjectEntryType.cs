@@ -1,6 +1,6 @@
 namespace CraftStudioCommon
 {
-    // Sent as one byte; the plural names and Animation are aliases of the asset types.
+    // Sent as one byte.
     public enum ProjectEntryType : byte
     {
         Model = 0,
@@ -15,16 +15,5 @@ namespace CraftStudioCommon
         Font = 9,
         Database = 10,
         Folder = 11,
-
-        Models = Model,
-        Maps = Map,
-        Scenes = Scene,
-        TileSets = TileSet,
-        Documents = Document,
-        ModelAnimations = ModelAnimation,
-        Animation = ModelAnimation,
-        Scripts = Script,
-        Sounds = Sound,
-        Fonts = Font,
     }
 }

@@ -161,7 +161,8 @@ namespace NuclearWinter.UI
         public int SecondPaneMinSize = 100;
         int miSplitterOffset = 200;
         bool mbOffsetSet;
-        public int SplitterOffset { get { return miSplitterOffset; } set { miSplitterOffset = value; mbOffsetSet = true; } }
+        bool mbOffsetSizesSecondPane;
+        public int SplitterOffset { get { return miSplitterOffset; } set { miSplitterOffset = value; mbOffsetSet = true; mbOffsetSizesSecondPane = mSecondPane != null; } }
         public bool Enabled = true;
         internal bool IsCollapsed { get; private set; }
         bool mbDragging;
@@ -182,9 +183,9 @@ namespace NuclearWinter.UI
         }
 
         bool Horizontal { get { return mDirection == Direction.Left || mDirection == Direction.Right; } }
-        // The first pane is on the left / at the top. The offset is the size of the first pane, except with Up (and when no
-        // offset was given) where it is the size of the second pane (e.g. a chat under or beside an editor)
-        bool SizesSecondPane { get { return mDirection == Direction.Up || !mbOffsetSet; } }
+        // The first pane is on the left / at the top. The offset is the size of the first pane, except with Up, when no offset
+        // was given, or when it was given once the second pane was in place (ChatRoom.ToggleChat: a chat under or beside an editor)
+        bool SizesSecondPane { get { return mDirection == Direction.Up || !mbOffsetSet || mbOffsetSizesSecondPane; } }
 
         public void ToggleCollapse() { IsCollapsed = !IsCollapsed; }
 

@@ -16,7 +16,7 @@ namespace CraftStudio.Popups
         {
             { ProjectEntryType.Sprite, "Sprite" },
             { ProjectEntryType.Model, "Model" },
-            { ProjectEntryType.Animation, "Animation" },
+            { ProjectEntryType.ModelAnimation, "Animation" },
             { ProjectEntryType.Map, "Map" },
             { ProjectEntryType.TileSet, "Tile Set" },
             { ProjectEntryType.Scene, "Scene" },

@@ -42,15 +42,15 @@ namespace CraftStudio.Project
             // Create UI
             {
                 List<Button> buttons = new List<Button>();
-                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Models], Anchor.Start, i18n.Common.Models, ProjectEntryType.Models));
-                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.ModelAnimations], Anchor.Start, i18n.Common.ModelAnimations, ProjectEntryType.ModelAnimations));
-                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Maps], Anchor.Start, i18n.Common.Maps, ProjectEntryType.Maps));
-                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.TileSets], Anchor.Start, i18n.Common.TileSets, ProjectEntryType.TileSets));
-                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Scenes], Anchor.Start, i18n.Common.Scenes, ProjectEntryType.Scenes));
-                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Scripts], Anchor.Start, i18n.Common.Scripts, ProjectEntryType.Scripts));
-                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Documents], Anchor.Start, i18n.Common.Documents, ProjectEntryType.Documents));
-                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Sounds], Anchor.Start, i18n.Common.Sounds, ProjectEntryType.Sounds));
-                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Fonts], Anchor.Start, i18n.Common.Fonts, ProjectEntryType.Fonts));
+                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Model], Anchor.Start, i18n.Common.Models, ProjectEntryType.Model));
+                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.ModelAnimation], Anchor.Start, i18n.Common.ModelAnimations, ProjectEntryType.ModelAnimation));
+                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Map], Anchor.Start, i18n.Common.Maps, ProjectEntryType.Map));
+                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.TileSet], Anchor.Start, i18n.Common.TileSets, ProjectEntryType.TileSet));
+                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Scene], Anchor.Start, i18n.Common.Scenes, ProjectEntryType.Scene));
+                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Script], Anchor.Start, i18n.Common.Scripts, ProjectEntryType.Script));
+                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Document], Anchor.Start, i18n.Common.Documents, ProjectEntryType.Document));
+                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Sound], Anchor.Start, i18n.Common.Sounds, ProjectEntryType.Sound));
+                buttons.Add(new Button(Screen, "", _projectPane.Manager.AssetIcons[ProjectEntryType.Font], Anchor.Start, i18n.Common.Fonts, ProjectEntryType.Font));
 
                 RadioButtonSet assetFilterSet = new RadioButtonSet(Screen, buttons, true);
                 assetFilterSet.ClickHandler = (RadioButtonSet _set, int _iSelectedButtonIndex) =>
@@ -72,19 +72,19 @@ namespace CraftStudio.Project
             maTreeViewActionButtons = new Dictionary<ProjectEntryType, Button[]>();
 
             // Per type components
-            CreateAssetTreeView(ProjectEntryType.Models);
-            CreateAssetTreeView(ProjectEntryType.ModelAnimations);
-            CreateAssetTreeView(ProjectEntryType.Maps);
-            CreateAssetTreeView(ProjectEntryType.TileSets);
-            CreateAssetTreeView(ProjectEntryType.Scenes);
-            CreateAssetTreeView(ProjectEntryType.Scripts);
-            CreateAssetTreeView(ProjectEntryType.Documents);
-            CreateAssetTreeView(ProjectEntryType.Sounds);
-            CreateAssetTreeView(ProjectEntryType.Fonts);
+            CreateAssetTreeView(ProjectEntryType.Model);
+            CreateAssetTreeView(ProjectEntryType.ModelAnimation);
+            CreateAssetTreeView(ProjectEntryType.Map);
+            CreateAssetTreeView(ProjectEntryType.TileSet);
+            CreateAssetTreeView(ProjectEntryType.Scene);
+            CreateAssetTreeView(ProjectEntryType.Script);
+            CreateAssetTreeView(ProjectEntryType.Document);
+            CreateAssetTreeView(ProjectEntryType.Sound);
+            CreateAssetTreeView(ProjectEntryType.Font);
 
             // Create asset tree view container
             mAssetTreeViewContainer = new Group(Screen);
-            mAssetTreeViewContainer.AddChild(maAssetTreeViews[ProjectEntryType.Models]);
+            mAssetTreeViewContainer.AddChild(maAssetTreeViews[ProjectEntryType.Model]);
             mAssetTreeViewContainer.AnchoredRect = AnchoredRect.CreateFull(0, 40, 0, 0);
             AddChild(mAssetTreeViewContainer);
 
