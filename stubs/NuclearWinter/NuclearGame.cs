@@ -15,7 +15,6 @@ namespace NuclearWinter
         Hand,
         Pen,
         LRResize,
-        UDResize,
         SizeAll,
         IBeam,
     }
@@ -70,7 +69,6 @@ namespace NuclearWinter
                 case MouseCursor.Hand: cursor = System.Windows.Forms.Cursors.Hand; break;
                 case MouseCursor.Pen: cursor = System.Windows.Forms.Cursors.Cross; break;
                 case MouseCursor.LRResize: cursor = System.Windows.Forms.Cursors.SizeWE; break;
-                case MouseCursor.UDResize: cursor = System.Windows.Forms.Cursors.SizeNS; break;
                 case MouseCursor.SizeAll: cursor = System.Windows.Forms.Cursors.SizeAll; break;
                 case MouseCursor.IBeam: cursor = System.Windows.Forms.Cursors.IBeam; break;
                 default: cursor = System.Windows.Forms.Cursors.Default; break;

@@ -6,8 +6,6 @@ using System.Drawing.Imaging;
 using NuclearWinter;
 using NuclearWinter.UI;
 using NuclearWinter.Xna;
-using NuclearWinter.Events;
-using NuclearWinter.Network;
 
 using CraftStudioCommon;
 

@@ -1,5 +1,4 @@
 // Replacement of NuclearWinter: InputManager (keyboard, mouse, text entered, shortcut key, mouse capture) updated every frame.
-using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -18,17 +17,11 @@ namespace NuclearWinter.Input
     public class KeyboardInfo
     {
         public KeyboardState Native { get; internal set; }
-        public KeyboardState PreviousNative { get; internal set; }
-        internal List<Keys> RepeatedKeys = new List<Keys>();
 
         public bool IsKeyDown(Keys _key) { return Native.IsKeyDown(_key); }
 
         // With _bIncludeRepeat, true while the key is held (including OS key repeats)
         public bool IsKeyDown(Keys _key, bool _bIncludeRepeat) { return Native.IsKeyDown(_key); }
-
-        public bool IsKeyPressed(Keys _key) { return Native.IsKeyDown(_key) && !PreviousNative.IsKeyDown(_key); }
-        public bool IsKeyPressed(Keys _key, bool _bIncludeRepeat) { return IsKeyPressed(_key) || (_bIncludeRepeat && RepeatedKeys.Contains(_key)); }
-        public bool IsKeyReleased(Keys _key) { return !Native.IsKeyDown(_key) && PreviousNative.IsKeyDown(_key); }
     }
 
     public class InputManager
@@ -89,7 +82,6 @@ namespace NuclearWinter.Input
 
         public void Update(float _fElapsedTime)
         {
-            KeyboardState.PreviousNative = KeyboardState.Native;
             KeyboardState.Native = Keyboard.GetState();
 
             var center = new Point(mGame.GraphicsDevice.Viewport.Width / 2, mGame.GraphicsDevice.Viewport.Height / 2);
@@ -110,8 +102,6 @@ namespace NuclearWinter.Input
                     mabPendingPressed[i] = mabPendingReleased[i] = false;
                 }
             }
-            KeyboardState.RepeatedKeys.Clear();
-            foreach(var keyEvent in KeyEvents) if(!keyEvent.IsChar) KeyboardState.RepeatedKeys.Add(ToXnaKey(keyEvent.Key));
         }
 
         // WinForms key codes are XNA's, except the generic modifier keys

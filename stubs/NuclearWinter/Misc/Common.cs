@@ -8,7 +8,5 @@ namespace NuclearWinter.i18n
         public static CultureInfo Culture { get; set; }
 
         public static string Cancel { get { return "Cancel"; } }
-        public static string Close { get { return "Close"; } }
-        public static string OK { get { return "OK"; } }
     }
 }

@@ -1,6 +1,5 @@
-// Replacement of NuclearWinter: small helpers of the namespaces the code imports (Animation, Collections, Drawing, Events, Extensions, Network, SerializationIL, Windows.Forms, Xna).
+// Replacement of NuclearWinter: small helpers (Animation, Drawing, Windows.Forms, Xna).
 using System;
-using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -10,27 +9,11 @@ namespace NuclearWinter.Animation
     // Frame-rate independent smoothing toward a target
     public static class Smoothing
     {
-        public static float Lerp(float _fValue, float _fTarget, float _fElapsedTime, float _fSpeed = 15f)
+        public static float Lerp(float _fValue, float _fTarget, float _fElapsedTime)
         {
-            float fAmount = MathHelper.Clamp(_fElapsedTime * _fSpeed, 0f, 1f);
+            float fAmount = MathHelper.Clamp(_fElapsedTime * 15f, 0f, 1f);
             float fResult = MathHelper.Lerp(_fValue, _fTarget, fAmount);
             return Math.Abs(fResult - _fTarget) < 0.5f ? _fTarget : fResult;
-        }
-    }
-}
-
-namespace NuclearWinter.Collections
-{
-    public static class ListUtils
-    {
-        // Moves an item of a list to a new index
-        public static void Move<T>(List<T> _list, T _item, int _iIndex)
-        {
-            int iOld = _list.IndexOf(_item);
-            if(iOld < 0) return;
-            _list.RemoveAt(iOld);
-            if(iOld < _iIndex) _iIndex--;
-            _list.Insert(Math.Max(0, Math.Min(_iIndex, _list.Count)), _item);
         }
     }
 }
@@ -60,41 +43,6 @@ namespace NuclearWinter.Drawing
                 }
         }
     }
-}
-
-namespace NuclearWinter.Events
-{
-    // A value-change notification with the old and new values
-    public delegate void ValueChangedHandler<T>(T _oldValue, T _newValue);
-}
-
-namespace NuclearWinter.Extensions
-{
-    public static class StringExtensions
-    {
-        public static string Truncate(this string _strValue, int _iMaxLength)
-        {
-            return _strValue.Length <= _iMaxLength ? _strValue : _strValue.Substring(0, _iMaxLength);
-        }
-    }
-}
-
-namespace NuclearWinter.Network
-{
-    public static class NetworkUtils
-    {
-        public static bool IsLocalHost(string _strHostname)
-        {
-            return _strHostname == "localhost" || _strHostname == "127.0.0.1" || _strHostname == "::1";
-        }
-    }
-}
-
-namespace NuclearWinter.SerializationIL
-{
-    // Marks a member to be skipped by serializers
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
-    public class NonSerializedMemberAttribute : Attribute { }
 }
 
 namespace NuclearWinter.Windows.Forms

@@ -6,8 +6,6 @@ namespace NuclearWinter.Audio
 {
     public class OggSong : IDisposable
     {
-        public bool IsPlaying { get; private set; }
-
         public OggSong(string _strPath)
         {
             using(var stream = File.OpenRead(_strPath)) Check(stream);
@@ -25,8 +23,8 @@ namespace NuclearWinter.Audio
             if(iRead < 4 || aHeader[0] != 'O' || aHeader[1] != 'g' || aHeader[2] != 'g' || aHeader[3] != 'S') throw new InvalidDataException("Not an Ogg stream");
         }
 
-        public void Play() { IsPlaying = true; }
-        public void Stop() { IsPlaying = false; }
-        public void Dispose() { IsPlaying = false; }
+        public void Play() { }
+        public void Stop() { }
+        public void Dispose() { }
     }
 }

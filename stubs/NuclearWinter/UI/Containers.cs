@@ -377,7 +377,6 @@ namespace NuclearWinter.UI
         public Action<bool> OnUnreadStatusChanged;
         public bool IsActive { get { return Notebook.ActiveTab == this; } }
         Rectangle mCloseRect;
-        bool mbPressed;
 
         public NotebookTab(Notebook _notebook, string _strText, Texture2D _iconTex) : base(_notebook.Screen)
         {
@@ -408,14 +407,12 @@ namespace NuclearWinter.UI
 
         protected internal override bool OnMouseDown(Point _hitPoint, int _iButton)
         {
-            mbPressed = true;
             if(_iButton == Screen.Game.InputMgr.PrimaryMouseButton && !mCloseRect.Contains(_hitPoint)) Notebook.SetActiveTab(this);
             return true;
         }
 
         protected internal override void OnMouseUp(Point _hitPoint, int _iButton)
         {
-            mbPressed = false;
             if(IsPinned || !HitBox.Contains(_hitPoint)) return;
             if(_iButton == 1 || (_iButton == Screen.Game.InputMgr.PrimaryMouseButton && mCloseRect.Contains(_hitPoint))) Notebook.CloseTab(this);
         }
@@ -428,7 +425,7 @@ namespace NuclearWinter.UI
         public override void Draw()
         {
             var rect = LayoutRect;
-            var frame = IsActive ? (Screen.Style.NotebookStyle.ActiveTab ?? Screen.Style.ButtonDownFrame ?? Screen.Style.ButtonFrame) : (Screen.Style.NotebookStyle.Tab ?? Screen.Style.ButtonFrame);
+            var frame = IsActive ? (Screen.Style.ButtonDownFrame ?? Screen.Style.ButtonFrame) : Screen.Style.ButtonFrame;
             if(frame != null) Screen.DrawBox(frame, rect, Screen.Style.NotebookStyle.TabCornerSize, Color.White);
             else Screen.Game.SpriteBatch.Draw(Screen.Game.WhitePixelTex, rect, IsActive ? Color.White : Color.LightGray);
             if(IsHovered && Screen.Style.ButtonHoverOverlay != null) Screen.DrawBox(Screen.Style.ButtonHoverOverlay, rect, Screen.Style.NotebookStyle.TabCornerSize, Color.White);

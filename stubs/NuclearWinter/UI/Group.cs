@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.Input;
 using NuclearWinter.Animation;
 
 namespace NuclearWinter.UI
@@ -47,7 +46,6 @@ namespace NuclearWinter.UI
         }
 
         public Widget GetChild(int _iIndex) { return mlChildren[_iIndex]; }
-        internal IEnumerable<Widget> Children { get { return mlChildren; } }
 
         protected Rectangle InnerRect { get { return Padding.Shrink(LayoutRect); } }
 
@@ -235,7 +233,6 @@ namespace NuclearWinter.UI
     {
         readonly int miColumns;
         readonly int miRows;
-        readonly bool mbExpand;
         readonly int miSpacing;
         readonly Dictionary<Widget, Point> mCells = new Dictionary<Widget, Point>();
 
@@ -243,7 +240,6 @@ namespace NuclearWinter.UI
         {
             miColumns = Math.Max(1, _iColumns);
             miRows = Math.Max(1, _iRows);
-            mbExpand = _bExpand;
             miSpacing = _iSpacing;
         }
 

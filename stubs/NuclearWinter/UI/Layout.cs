@@ -44,7 +44,6 @@ namespace NuclearWinter.UI
     {
         Unchecked,
         Checked,
-        Inconsistent,
         Off = Unchecked,
         On = Checked,
     }

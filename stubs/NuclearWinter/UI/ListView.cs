@@ -10,7 +10,6 @@ namespace NuclearWinter.UI
 {
     public class ListViewCellIndicator
     {
-        public Screen Screen { get; private set; }
         public string Text;
         public Texture2D Icon;
         public Texture2D Frame;
@@ -19,13 +18,10 @@ namespace NuclearWinter.UI
 
         public ListViewCellIndicator(Screen _screen, string _strText, Texture2D _iconTex, object _tag = null)
         {
-            Screen = _screen;
             Text = _strText ?? "";
             Icon = _iconTex;
             Tag = _tag;
         }
-
-        internal int Width { get { var font = Screen.Style.SmallFont ?? Screen.Style.MediumFont; return (Icon != null ? Icon.Width : 0) + (Text.Length > 0 && font != null ? (int)font.MeasureString(Text).X + 10 : 0) + 6; } }
 
         internal static int Draw(Screen _screen, Texture2D _frame, int _iCornerSize, Texture2D _icon, string _strText, int _iRight, Rectangle _rowRect, int _iVerticalPadding)
         {
@@ -79,12 +75,9 @@ namespace NuclearWinter.UI
 
     public class ListViewImageCell : ListViewCell
     {
-        public int Padding;
-
         public ListViewImageCell(ListView _listView, Texture2D _image, int _iPadding = 0) : base(_listView)
         {
             Image = _image;
-            Padding = _iPadding;
             Color = Color.White;
         }
 
@@ -134,7 +127,7 @@ namespace NuclearWinter.UI
         ListViewRow mFocusedRow;
         public ListViewRow FocusedRow { get { return mFocusedRow; } set { mFocusedRow = value; if(SelectFocusedRow) mSelectedRow = value; } }
         public ListViewRow HoveredRow { get; private set; }
-        public int SelectedRowIndex { get { return SelectedRow != null ? Rows.IndexOf(SelectedRow) : -1; } set { SelectedRow = value >= 0 && value < Rows.Count ? Rows[value] : null; } }
+        public int SelectedRowIndex { get { return SelectedRow != null ? Rows.IndexOf(SelectedRow) : -1; } }
 
         public Action<ListView> SelectHandler;
         public Action<ListView> HoverHandler;
@@ -408,7 +401,6 @@ namespace NuclearWinter.UI
                 var columns = ColumnRects(header);
                 for(int i = 0; i < Columns.Count; i++)
                 {
-                    if(Style.ColumnHeaderFrame != null) Screen.DrawBox(Style.ColumnHeaderFrame, columns[i], Style.ColumnHeaderCornerSize, Color.White);
                     TextDrawer.Draw(Screen, font, Columns[i].Header, new Rectangle(columns[i].X + Style.CellHorizontalPadding, columns[i].Y, columns[i].Width - Style.CellHorizontalPadding * 2, columns[i].Height), Anchor.Start, TextColor);
                 }
             }
@@ -423,7 +415,7 @@ namespace NuclearWinter.UI
                 bool bSelected = row == SelectedRow;
                 if(bSelected || row == HoveredRow)
                 {
-                    var frame = bSelected ? (Style.SelectedCellFrame ?? Style.CellFrame) : Style.CellHoverOverlay;
+                    var frame = bSelected ? Style.SelectedCellFrame : null;
                     if(frame != null) Screen.DrawBox(frame, rowRect, Style.CellCornerSize, Color.White);
                     else Screen.Game.SpriteBatch.Draw(Screen.Game.WhitePixelTex, rowRect, (bSelected ? Screen.Style.DefaultLinkColor : Color.Black) * (bSelected ? 0.2f : 0.05f));
                 }
@@ -433,7 +425,6 @@ namespace NuclearWinter.UI
                     var cell = row.Cells[iCol];
                     if(cell == null) continue;
                     var cellRect = columns[iCol];
-                    if(!MergeColumns && Style.CellFrame != null && !bSelected) Screen.DrawBox(Style.CellFrame, cellRect, Style.CellCornerSize, Color.White);
                     cell.Draw(new Rectangle(cellRect.X + Style.CellHorizontalPadding, cellRect.Y, Math.Max(0, cellRect.Width - Style.CellHorizontalPadding * 2), cellRect.Height), Columns[iCol].Anchor);
                 }
                 if(row == HoveredRow && mDraggedRow == null)

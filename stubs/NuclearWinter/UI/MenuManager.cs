@@ -1,7 +1,6 @@
 // Replacement of NuclearWinter: MenuManager<T> (screen + popup stack), Popup<T>, MessagePopup and ManagerPane<T>.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -11,12 +10,7 @@ namespace NuclearWinter.UI
 {
     public interface IMenuManager
     {
-        NuclearGame Game { get; }
-        ContentManager Content { get; }
         Screen MenuScreen { get; }
-        MessagePopup MessagePopup { get; }
-        List<Popup> PopupStack { get; }
-        Popup TopMostPopup { get; }
         void PushPopup(Popup _popup);
         void PopPopup(Popup _popup);
     }
@@ -29,8 +23,6 @@ namespace NuclearWinter.UI
         public MessagePopup MessagePopup { get; private set; }
         public List<Popup> PopupStack { get { return MenuScreen.PopupStack; } }
         public Popup TopMostPopup { get { return PopupStack.Count > 0 ? PopupStack[PopupStack.Count - 1] : null; } }
-
-        NuclearGame IMenuManager.Game { get { return Game; } }
 
         public MenuManager(T _game, Style _style, ContentManager _content)
         {
@@ -81,7 +73,7 @@ namespace NuclearWinter.UI
         protected Popup(Screen _screen) : base(_screen)
         {
             AnchoredRect = AnchoredRect.CreateCentered(600, 300);
-            Texture = _screen.Style.PopupFrame ?? _screen.Style.Panel;
+            Texture = _screen.Style.Panel;
             Padding = new Box(_screen.Style.PopupFrameCornerSize);
         }
 

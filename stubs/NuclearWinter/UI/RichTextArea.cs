@@ -45,7 +45,6 @@ namespace NuclearWinter.UI
         public List<TextSpan> Spans { get; private set; }
 
         public TextSoup(List<TextSpan> _lSpans) { Spans = _lSpans ?? new List<TextSpan>(); }
-        public TextSoup(string _strText) : this(new List<TextSpan> { new TextSpan(_strText) }) { }
 
         public string Text { get { var sb = new StringBuilder(); foreach(var span in Spans) sb.Append(span.Text); return sb.ToString(); } }
 
@@ -106,8 +105,8 @@ namespace NuclearWinter.UI
         public int IndentLevel;
         public TextSoup Content;
 
-        public TextBlockData(string _strText, int indentationLevel = 0, TextBlockType _blockType = TextBlockType.Paragraph)
-            : this(new List<TextSpan> { new TextSpan(_strText) }, indentationLevel, _blockType) { }
+        public TextBlockData(string _strText, int indentationLevel = 0)
+            : this(new List<TextSpan> { new TextSpan(_strText) }, indentationLevel, TextBlockType.Paragraph) { }
 
         public TextBlockData(List<TextSpan> _lSpans, int indentationLevel = 0, TextBlockType _blockType = TextBlockType.Paragraph)
         {
@@ -140,8 +139,8 @@ namespace NuclearWinter.UI
         public TextBlock(RichTextArea _textArea, string _strText, Color _color, TextBlockType _blockType = TextBlockType.Paragraph, int _iIndentLevel = 0)
             : this(_textArea, new List<TextSpan> { new TextSpan(_strText) }, _color, _blockType, _iIndentLevel) { }
 
-        public TextBlock(RichTextArea _textArea, List<TextSpan> _lSpans, TextBlockType _blockType = TextBlockType.Paragraph, int _iIndentLevel = 0)
-            : this(_textArea, _lSpans, _textArea.Screen.Style.DefaultTextColor, _blockType, _iIndentLevel) { }
+        public TextBlock(RichTextArea _textArea, List<TextSpan> _lSpans, TextBlockType _blockType = TextBlockType.Paragraph)
+            : this(_textArea, _lSpans, _textArea.Screen.Style.DefaultTextColor, _blockType, 0) { }
 
         public TextBlock(RichTextArea _textArea, List<TextSpan> _lSpans, Color _color, TextBlockType _blockType = TextBlockType.Paragraph, int _iIndentLevel = 0)
         {
@@ -204,10 +203,9 @@ namespace NuclearWinter.UI
 
     public class RemoteRichTextCaret : RichTextCaret
     {
-        public string Name;
         public Color CaretColor = Color.Red;
 
-        public RemoteRichTextCaret(string _strName, RichTextArea _textArea) : base(_textArea) { Name = _strName; }
+        public RemoteRichTextCaret(string _strName, RichTextArea _textArea) : base(_textArea) { }
     }
 
     public class RichTextArea : Widget

@@ -1,5 +1,4 @@
 // Replacement of NuclearWinter: the UI style (textures, fonts, sizes) and UIFont.
-using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -38,24 +37,16 @@ namespace NuclearWinter.UI
         public int IndicatorVerticalPadding = 5;
         public Texture2D ListViewFrame;
         public int ListViewFrameCornerSize = 10;
-        public Texture2D CellFrame;
         public int CellCornerSize = 10;
         public Texture2D SelectedCellFrame;
-        public Texture2D CellHoverOverlay;
-        public Texture2D ColumnHeaderFrame;
-        public int ColumnHeaderCornerSize = 10;
 
         public ListViewStyle Clone() { return (ListViewStyle)MemberwiseClone(); }
     }
 
     public class NotebookStyle
     {
-        public Texture2D Tab;
-        public Texture2D ActiveTab;
         public Texture2D TabClose;
         public int TabCornerSize = 10;
-        public int TabWidth = 180;
-        public int TabHeight = 40;
     }
 
     public class TextAreaStyle
@@ -86,7 +77,6 @@ namespace NuclearWinter.UI
 
         public Texture2D Panel;
         public int PanelCornerSize = 10;
-        public Texture2D PopupFrame;
         public int PopupFrameCornerSize = 30;
         public Color PopupBackgroundFadeColor = Color.Black * 0.4f;
 
@@ -126,7 +116,6 @@ namespace NuclearWinter.UI
 
         public Texture2D CheckBoxChecked;
         public Texture2D CheckBoxUnchecked;
-        public Texture2D CheckBoxInconsistent;
         public Texture2D CheckBoxFrame;
         public Texture2D CheckBoxFrameHover;
 
@@ -150,13 +139,9 @@ namespace NuclearWinter.UI
         public int RichTextAreaIndentOffset = 20;
         public int RichTextAreaScissorOffset = 6;
 
-        public Texture2D SliderFrame;
         public int SliderHandleSize = 20;
-        public Texture2D ProgressBarFrame;
         public Texture2D SpinningWheel;
 
-        public Texture2D TreeViewBranchOpen;
-        public Texture2D TreeViewBranchClosed;
         public int TreeViewIndent = 25;
 
         public ListViewStyle ListViewStyle = new ListViewStyle();

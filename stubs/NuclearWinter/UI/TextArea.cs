@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
 namespace NuclearWinter.UI
@@ -40,10 +39,9 @@ namespace NuclearWinter.UI
 
     public class RemoteTextCaret : TextCaret
     {
-        public string Name;
         public Color CaretColor = Color.Red;
 
-        public RemoteTextCaret(string _strName, TextArea _textArea) : base(_textArea) { Name = _strName; }
+        public RemoteTextCaret(string _strName, TextArea _textArea) : base(_textArea) { }
     }
 
     public class TextArea : Widget
@@ -52,7 +50,7 @@ namespace NuclearWinter.UI
 
         public TextAreaStyle Style;
         string mstrText = "";
-        public string Text { get { return mstrText; } set { ReplaceContent(value); } }
+        public string Text { get { return mstrText; } }
         public bool IsReadOnly;
         public bool DisplayLineNumbers;
         public bool EnableLuaHighlight;

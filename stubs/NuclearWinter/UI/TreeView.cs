@@ -11,7 +11,6 @@ namespace NuclearWinter.UI
 {
     public class TreeViewIndicator
     {
-        public Screen Screen { get; private set; }
         public string Text;
         public Texture2D Icon;
         public Texture2D Frame;
@@ -20,7 +19,6 @@ namespace NuclearWinter.UI
 
         public TreeViewIndicator(Screen _screen, string _strText, Texture2D _iconTex, object _tag = null)
         {
-            Screen = _screen;
             Text = _strText ?? "";
             Icon = _iconTex;
             Tag = _tag;
@@ -413,15 +411,13 @@ namespace NuclearWinter.UI
                 var arrow = ArrowRect(i);
                 if(node.IsContainer)
                 {
-                    var arrowTex = node.Collapsed ? Screen.Style.TreeViewBranchClosed : Screen.Style.TreeViewBranchOpen;
-                    if(arrowTex != null) Screen.Game.SpriteBatch.Draw(arrowTex, new Rectangle(arrow.Center.X - arrowTex.Width / 2, arrow.Center.Y - arrowTex.Height / 2, arrowTex.Width, arrowTex.Height), Color.White);
-                    else TextDrawer.Draw(Screen, font, node.Collapsed ? "+" : "-", arrow, Anchor.Center, Screen.Style.DefaultTextColor);
+                    TextDrawer.Draw(Screen, font, node.Collapsed ? "+" : "-", arrow, Anchor.Center, Screen.Style.DefaultTextColor);
                 }
                 int iX = arrow.Right;
                 if(HasCheckBoxes)
                 {
                     var check = CheckBoxRect(i);
-                    var tex = node.CheckBoxState == CheckBoxState.Checked ? Screen.Style.CheckBoxChecked : node.CheckBoxState == CheckBoxState.Inconsistent ? Screen.Style.CheckBoxInconsistent : Screen.Style.CheckBoxUnchecked;
+                    var tex = node.CheckBoxState == CheckBoxState.Checked ? Screen.Style.CheckBoxChecked : Screen.Style.CheckBoxUnchecked;
                     var box = new Rectangle(check.X + 2, check.Center.Y - 9, 18, 18);
                     Screen.Game.DrawRect(new Vector2(box.X, box.Y), new Vector2(box.Right, box.Bottom), Screen.Style.DefaultTextColor * 0.6f, 1);
                     if(tex != null) Screen.Game.SpriteBatch.Draw(tex, box, Color.White);

@@ -1,8 +1,5 @@
 // Replacement of NuclearWinter: Widget, the base of every UI element (layout, input, focus, drawing).
-using System;
-using System.Collections.Generic;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
 namespace NuclearWinter.UI

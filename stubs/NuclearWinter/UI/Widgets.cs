@@ -438,7 +438,7 @@ namespace NuclearWinter.UI
             if(Frame != null) Screen.DrawBox(Frame, boxRect, 10, Color.White);
             else Screen.Game.DrawRect(new Vector2(boxRect.X + 8, boxRect.Y + 8), new Vector2(boxRect.Right - 8, boxRect.Bottom - 8), Screen.Style.DefaultTextColor, 2);
             if(IsHovered && Screen.Style.CheckBoxFrameHover != null) Screen.DrawBox(Screen.Style.CheckBoxFrameHover, boxRect, 10, Color.White);
-            var mark = CheckState == CheckBoxState.Checked ? Screen.Style.CheckBoxChecked : CheckState == CheckBoxState.Inconsistent ? Screen.Style.CheckBoxInconsistent : Screen.Style.CheckBoxUnchecked;
+            var mark = CheckState == CheckBoxState.Checked ? Screen.Style.CheckBoxChecked : Screen.Style.CheckBoxUnchecked;
             if(mark != null) Screen.Game.SpriteBatch.Draw(mark, new Rectangle(boxRect.Center.X - mark.Width / 2, boxRect.Center.Y - mark.Height / 2, mark.Width, mark.Height), Color.White);
             else if(CheckState == CheckBoxState.Checked) Screen.Game.SpriteBatch.Draw(Screen.Game.WhitePixelTex, new Rectangle(boxRect.X + 12, boxRect.Y + 12, iSize - 24, iSize - 24), Screen.Style.DefaultTextColor);
             TextDrawer.Draw(Screen, Screen.Style.MediumFont, mstrText, new Rectangle(boxRect.Right + 10, inner.Y, Math.Max(0, inner.Right - boxRect.Right - 10), inner.Height), Anchor.Start, Screen.Style.DefaultTextColor);
@@ -534,7 +534,7 @@ namespace NuclearWinter.UI
             MaxValue = _iMax;
             Step = Math.Max(1, _iStep);
             Value = _iValue;
-            Frame = _screen.Style.SliderFrame ?? _screen.Style.EditBoxFrame;
+            Frame = _screen.Style.EditBoxFrame;
             ContentWidth = 100;
             ContentHeight = _screen.Style.DefaultButtonHeight;
         }

@@ -3,7 +3,6 @@ using CraftStudioCommon;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using NuclearWinter.Collections;
 using NuclearWinter.UI;
 using System;
 using System.Collections.Generic;

@@ -12,7 +12,6 @@ using CraftStudioCommon.ProjectData.Components;
 using Lidgren.Network;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using NuclearWinter.Collections;
 using NuclearWinter.UI;
 
 namespace CraftStudio.Project.Scene.Components

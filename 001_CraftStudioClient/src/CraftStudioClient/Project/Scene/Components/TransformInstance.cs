@@ -5,7 +5,6 @@ using NuclearWinter.UI;
 using Microsoft.Xna.Framework.Graphics;
 using CraftStudioCommon.Serialization;
 using CraftStudioCommon;
-using NuclearWinter.SerializationIL;
 using CraftStudioCommon.Xna;
 using CraftStudioCommon.ProjectData;
 using NuclearWinter;

@@ -13,7 +13,6 @@ using Lidgren.Network.Xna;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearOT;
-using NuclearWinter.Extensions;
 using NuclearWinter.UI;
 using CraftStudio.Project.Popups;
 
