@@ -9,6 +9,7 @@ using Xunit;
 namespace CraftStudio.Tests
 {
     // The client's start, run headless: each test gets its own data folder (AppData = $XDG_CONFIG_HOME under Mono)
+    [Collection("AppData")]
     public class ClientStartTests : IDisposable
     {
         readonly string mstrAppData;
