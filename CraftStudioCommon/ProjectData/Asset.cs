@@ -61,7 +61,7 @@ namespace CraftStudioCommon.ProjectData
         {
         }
 
-        protected static ushort RemapAssetId(ushort _uiId, Dictionary<ushort, ushort> _oldToNewIds)
+        internal static ushort RemapAssetId(ushort _uiId, Dictionary<ushort, ushort> _oldToNewIds)
         {
             ushort uiNewId;
             return _oldToNewIds.TryGetValue(_uiId, out uiNewId) ? uiNewId : _uiId;
@@ -112,18 +112,6 @@ namespace CraftStudioCommon.ProjectData
 
         //----------------------------------------------------------------------
         // Helpers shared by the asset formats
-        internal static void WriteVector3(BinaryWriter _writer, Vector3 _v)
-        {
-            _writer.Write(_v.X);
-            _writer.Write(_v.Y);
-            _writer.Write(_v.Z);
-        }
-
-        internal static Vector3 ReadVector3(BinaryReader _reader)
-        {
-            return new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
-        }
-
         internal static void WriteQuaternion(BinaryWriter _writer, Quaternion _q)
         {
             _writer.Write(_q.X);

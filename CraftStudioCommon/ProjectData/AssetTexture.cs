@@ -102,6 +102,14 @@ namespace CraftStudioCommon.ProjectData
             maRawData = null;
         }
 
+        // Paints a rectangle (clipped to the texture) with one color
+        public void FillRect(Microsoft.Xna.Framework.Rectangle _rect, Color _color)
+        {
+            for (int y = Math.Max(0, _rect.Top); y < Math.Min(_rect.Bottom, Height); y++)
+                for (int x = Math.Max(0, _rect.Left); x < Math.Min(_rect.Right, Width); x++)
+                    SetPixel((ushort)x, (ushort)y, _color);
+        }
+
         public void SetPixel(ushort _uiX, ushort _uiY, Color _color)
         {
             Image.SetPixel(_uiX, _uiY, _color);

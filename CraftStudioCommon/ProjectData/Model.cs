@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using CraftStudioCommon.Serialization;
 using Microsoft.Xna.Framework;
 
 namespace CraftStudioCommon.ProjectData
@@ -248,9 +249,9 @@ namespace CraftStudioCommon.ProjectData
             _writer.Write(NodeId);
             _writer.Write(ParentNodeId);
             _writer.Write(Name);
-            Asset.WriteVector3(_writer, Position);
-            Asset.WriteVector3(_writer, PivotOffset);
-            Asset.WriteVector3(_writer, Scale);
+            _writer.Write(Position);
+            _writer.Write(PivotOffset);
+            _writer.Write(Scale);
             Asset.WriteQuaternion(_writer, Orientation);
             Asset.WriteIntVector3(_writer, Size);
             _writer.Write((byte)UVUnwrapMode);
@@ -266,9 +267,9 @@ namespace CraftStudioCommon.ProjectData
         internal static ModelNode Deserialize(NodeTree<ModelNode> _tree, BinaryReader _reader)
         {
             ModelNode node = new ModelNode(_tree, _reader.ReadUInt16(), _reader.ReadUInt16(), _reader.ReadString());
-            node.Position = Asset.ReadVector3(_reader);
-            node.PivotOffset = Asset.ReadVector3(_reader);
-            node.Scale = Asset.ReadVector3(_reader);
+            node.Position = _reader.ReadVector3();
+            node.PivotOffset = _reader.ReadVector3();
+            node.Scale = _reader.ReadVector3();
             node.Orientation = Asset.ReadQuaternion(_reader);
             node.Size = Asset.ReadIntVector3(_reader);
             node.UVUnwrapMode = (BlockUVUnwrapMode)_reader.ReadByte();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using CraftStudioCommon.Serialization;
 using Microsoft.Xna.Framework;
 
 namespace CraftStudioCommon.ProjectData
@@ -105,25 +106,25 @@ namespace CraftStudioCommon.ProjectData
         internal void Serialize(BinaryWriter _writer)
         {
             _writer.Write(PositionKeyFrames.Count);
-            foreach (var pair in PositionKeyFrames) { _writer.Write(pair.Key); Asset.WriteVector3(_writer, pair.Value.Delta); }
+            foreach (var pair in PositionKeyFrames) { _writer.Write(pair.Key); _writer.Write(pair.Value.Delta); }
             _writer.Write(OrientationKeyFrames.Count);
             foreach (var pair in OrientationKeyFrames) { _writer.Write(pair.Key); Asset.WriteQuaternion(_writer, pair.Value.Delta); }
             _writer.Write(BlockSizeKeyFrames.Count);
             foreach (var pair in BlockSizeKeyFrames) { _writer.Write(pair.Key); Asset.WriteIntVector3(_writer, pair.Value.Delta); }
             _writer.Write(PivotOffsetKeyFrames.Count);
-            foreach (var pair in PivotOffsetKeyFrames) { _writer.Write(pair.Key); Asset.WriteVector3(_writer, pair.Value.Delta); }
+            foreach (var pair in PivotOffsetKeyFrames) { _writer.Write(pair.Key); _writer.Write(pair.Value.Delta); }
             _writer.Write(ScaleKeyFrames.Count);
-            foreach (var pair in ScaleKeyFrames) { _writer.Write(pair.Key); Asset.WriteVector3(_writer, pair.Value.Delta); }
+            foreach (var pair in ScaleKeyFrames) { _writer.Write(pair.Key); _writer.Write(pair.Value.Delta); }
         }
 
         internal static ModelNodeAnimation Deserialize(BinaryReader _reader)
         {
             ModelNodeAnimation anim = new ModelNodeAnimation();
-            for (int i = _reader.ReadInt32(); i > 0; i--) anim.SetPositionKeyFrame(_reader.ReadUInt16(), Asset.ReadVector3(_reader));
+            for (int i = _reader.ReadInt32(); i > 0; i--) anim.SetPositionKeyFrame(_reader.ReadUInt16(), _reader.ReadVector3());
             for (int i = _reader.ReadInt32(); i > 0; i--) anim.SetOrientationKeyFrame(_reader.ReadUInt16(), Asset.ReadQuaternion(_reader));
             for (int i = _reader.ReadInt32(); i > 0; i--) anim.SetBlockSizeKeyFrame(_reader.ReadUInt16(), Asset.ReadIntVector3(_reader));
-            for (int i = _reader.ReadInt32(); i > 0; i--) anim.SetPivotOffsetKeyFrame(_reader.ReadUInt16(), Asset.ReadVector3(_reader));
-            for (int i = _reader.ReadInt32(); i > 0; i--) anim.SetScaleKeyFrame(_reader.ReadUInt16(), Asset.ReadVector3(_reader));
+            for (int i = _reader.ReadInt32(); i > 0; i--) anim.SetPivotOffsetKeyFrame(_reader.ReadUInt16(), _reader.ReadVector3());
+            for (int i = _reader.ReadInt32(); i > 0; i--) anim.SetScaleKeyFrame(_reader.ReadUInt16(), _reader.ReadVector3());
             return anim;
         }
     }

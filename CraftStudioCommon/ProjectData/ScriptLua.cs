@@ -30,8 +30,7 @@ namespace CraftStudioCommon.ProjectData
                 if (node.Data.NodeType == ScriptNodeType.Event)
                 {
                     ScriptNodeEventType eventType = (ScriptNodeEventType)node.Data.HoleValues[0];
-                    string strName = eventType == ScriptNodeEventType.OnMessage || eventType == ScriptNodeEventType.OnGameObjectMessage
-                        ? node.Data.HoleValues[1] as string : null;
+                    string strName = eventType == ScriptNodeEventType.OnMessage ? node.Data.HoleValues[1] as string : null;
                     lua.AppendLine("function Behavior:" + (string.IsNullOrEmpty(strName) ? eventType.ToString() : strName) + "( data )");
                     AppendStatements(lua, node.ChildNodeId, 1);
                     lua.AppendLine("end");

@@ -45,9 +45,7 @@ namespace CraftStudioCommon.ProjectData
 
         public void SetTexelRect(Rectangle _rect, System.Drawing.Color _color)
         {
-            for (int y = Math.Max(0, _rect.Top); y < Math.Min(_rect.Bottom, Texture.Height); y++)
-                for (int x = Math.Max(0, _rect.Left); x < Math.Min(_rect.Right, Texture.Width); x++)
-                    Texture.SetPixel((ushort)x, (ushort)y, _color);
+            Texture.FillRect(_rect, _color);
         }
 
         protected override void SerializeContent(BinaryWriter _writer)

@@ -66,7 +66,7 @@ namespace CraftStudioMasterServer
                 if (parts.Length == 2) saUsers[parts[0]] = new User { Name = parts[0], Password = parts[1] };
             }
 
-            NetPeerConfiguration config = new NetPeerConfiguration("CraftStudioMaster") { Port = iPort, LocalAddress = IPAddress.Loopback };
+            NetPeerConfiguration config = new NetPeerConfiguration("CraftStudioMaster") { Port = iPort };
             config.EnableMessageType(NetIncomingMessageType.ConnectionApproval);
             sServer = new NetServer(config);
             sServer.Start();

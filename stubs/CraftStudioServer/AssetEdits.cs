@@ -221,12 +221,8 @@ namespace CraftStudioServer
                     break;
                 case ClientMessageType.SetTexelRect:
                     {
-                        AssetTexture texture = GetTexture(asset);
                         Rectangle rect = new Rectangle(_msg.ReadUInt16(), _msg.ReadUInt16(), _msg.ReadUInt16(), _msg.ReadUInt16());
-                        System.Drawing.Color color = System.Drawing.Color.FromArgb(_msg.ReadInt32());
-                        for (int y = rect.Top; y < Math.Min(rect.Bottom, texture.Height); y++)
-                            for (int x = rect.Left; x < Math.Min(rect.Right, texture.Width); x++)
-                                texture.SetPixel((ushort)x, (ushort)y, color);
+                        GetTexture(asset).FillRect(rect, System.Drawing.Color.FromArgb(_msg.ReadInt32()));
                         Echo(uiAssetId, ServerMessageType.SetTexelRect, _msg, lPayload, null);
                         break;
                     }

@@ -835,6 +835,16 @@ namespace CraftStudioServer
             return asset;
         }
 
+        // The asset or one of its revisions (null when there is none)
+        Asset GetAsset(ushort _uiAssetId, ushort _uiRevisionId)
+        {
+            Asset asset;
+            Dictionary<ushort, byte[]> revisions;
+            byte[] revisionData;
+            if (!maAssets.TryGetValue(_uiAssetId, out asset) || _uiRevisionId == NoId) return asset;
+            return maRevisions.TryGetValue(_uiAssetId, out revisions) && revisions.TryGetValue(_uiRevisionId, out revisionData) ? LoadAsset(_uiAssetId, revisionData) : null;
+        }
+
         // Restored or uploaded data: the subscribers download it again (tile sets and animations are plain channels)
         void ReplaceAsset(ushort _uiId, Asset _asset)
         {
@@ -886,14 +896,8 @@ namespace CraftStudioServer
                         ushort uiTicket = _msg.ReadUInt16();
                         ushort uiAssetId = _msg.ReadUInt16();
                         ushort uiRevisionId = _msg.ReadUInt16();
-                        Asset asset;
-                        if (!maAssets.TryGetValue(uiAssetId, out asset)) break;
-                        if (uiRevisionId != NoId)
-                        {
-                            byte[] revisionData;
-                            if (!maRevisions.ContainsKey(uiAssetId) || !maRevisions[uiAssetId].TryGetValue(uiRevisionId, out revisionData)) break;
-                            asset = LoadAsset(uiAssetId, revisionData);
-                        }
+                        Asset asset = GetAsset(uiAssetId, uiRevisionId);
+                        if (asset == null) break;
 
                         byte[] data = GetAssetData(asset, false);
                         NetOutgoingMessage msg = CreateMessage(ServerMessageType.CreateProjectEntryDownloadTicket);
@@ -965,15 +969,9 @@ namespace CraftStudioServer
                         ushort uiRevisionId = _msg.ReadUInt16();
                         IntVector3 center = new IntVector3(_msg.ReadInt32(), _msg.ReadInt32(), _msg.ReadInt32());
                         IntVector3 distance = new IntVector3(_msg.ReadInt32(), _msg.ReadInt32(), _msg.ReadInt32());
-                        Asset asset;
-                        if (!maAssets.TryGetValue(uiMapId, out asset) || !(asset is Map)) break;
-                        if (uiRevisionId != NoId)
-                        {
-                            byte[] revisionData;
-                            if (!maRevisions.ContainsKey(uiMapId) || !maRevisions[uiMapId].TryGetValue(uiRevisionId, out revisionData)) break;
-                            asset = LoadAsset(uiMapId, revisionData);
-                        }
-                        MapStream stream = new MapStream(((Map)asset).Chunks);
+                        Map map = GetAsset(uiMapId, uiRevisionId) as Map;
+                        if (map == null) break;
+                        MapStream stream = new MapStream(map.Chunks);
                         stream.SetupChunkQueue(center, distance);
                         if (!maMapStreams.ContainsKey(_peer)) maMapStreams[_peer] = new Dictionary<ushort, MapStream>();
                         maMapStreams[_peer][uiChannelId] = stream;

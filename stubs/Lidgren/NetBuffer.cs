@@ -137,7 +137,6 @@ namespace Lidgren.Network
         //----------------------------------------------------------------------
         public bool ReadBoolean() { return ReadBits(1) != 0; }
         public byte ReadByte() { return (byte)ReadBits(8); }
-        public short ReadInt16() { return (short)ReadBits(16); }
         public ushort ReadUInt16() { return (ushort)ReadBits(16); }
         public int ReadInt32() { return (int)ReadBits(32); }
         public uint ReadUInt32() { return (uint)ReadBits(32); }

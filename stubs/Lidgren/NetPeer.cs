@@ -21,7 +21,6 @@ namespace Lidgren.Network
 
         public string AppIdentifier { get; private set; }
         public int Port { get; set; }
-        public IPAddress LocalAddress { get; set; } = IPAddress.Loopback;
         public int MaximumTransmissionUnit { get; set; } = 1408;
 
         public void EnableMessageType(NetIncomingMessageType _type) { mEnabledTypes.Add(_type); }
@@ -48,7 +47,7 @@ namespace Lidgren.Network
         {
             if (Configuration.Port != 0 || this is NetServer)
             {
-                mListener = new TcpListener(Configuration.LocalAddress, Configuration.Port);
+                mListener = new TcpListener(IPAddress.Loopback, Configuration.Port);
                 mListener.Start();
                 Port = ((IPEndPoint)mListener.LocalEndpoint).Port;
                 new Thread(AcceptLoop) { IsBackground = true, Name = "NetPeer accept" }.Start();
@@ -75,11 +74,6 @@ namespace Lidgren.Network
 
         public void SendMessage(NetOutgoingMessage _msg, NetConnection _recipient, NetDeliveryMethod _method) { SendMessage(_msg, _recipient, _method, 0); }
         public void SendMessage(NetOutgoingMessage _msg, NetConnection _recipient, NetDeliveryMethod _method, int _iChannel) { _recipient.SendFrame(FrameKind.Data, w => WriteBuffer(w, _msg)); }
-
-        public void SendMessage(NetOutgoingMessage _msg, IList<NetConnection> _recipients, NetDeliveryMethod _method, int _iChannel)
-        {
-            foreach (NetConnection recipient in _recipients) SendMessage(_msg, recipient, _method, _iChannel);
-        }
 
         //----------------------------------------------------------------------
         public NetConnection Connect(IPEndPoint _endPoint, NetOutgoingMessage _hail)

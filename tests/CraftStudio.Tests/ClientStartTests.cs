@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using CraftStudio;
 using CraftStudioCommon;
 using Microsoft.Xna.Framework.Input;
 using Xunit;

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using CraftStudio.Project.ModelAnimation;
 using CraftStudio.Project.TileSet;
@@ -9,11 +8,11 @@ using CraftStudio.Render.Model;
 using CraftStudioCommon;
 using CraftStudioCommon.Network;
 using CraftStudioCommon.ProjectData;
-using Lidgren.Network;
 using Lidgren.Network.Xna;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Xunit;
+using static CraftStudio.Tests.TestHelpers;
 
 namespace CraftStudio.Tests
 {
@@ -42,17 +41,6 @@ namespace CraftStudio.Tests
             camera.Position = _vPosition;
             camera.Viewport = new Viewport(100, 50, 200, 200);
             return camera;
-        }
-
-        static byte[] Serialize(Asset _asset)
-        {
-            using (var stream = new MemoryStream())
-            using (var writer = new BinaryWriter(stream))
-            {
-                _asset.Serialize(writer);
-                writer.Flush();
-                return stream.ToArray();
-            }
         }
 
         [Fact]
@@ -174,32 +162,15 @@ namespace CraftStudio.Tests
         {
             var entry = new ProjectAssetEntry(7, ProjectEntry.kuiRootEntryId, "Walk", ProjectEntryType.ModelAnimation, false);
             var channel = new ModelAnimationChannel(null, entry);
-            channel.OnAssetDataReceived(7, 65535, Serialize(new CraftStudioCommon.ProjectData.ModelAnimation(7)), 0);
+            channel.OnAssetDataReceived(7, 65535, ToBytes(new CraftStudioCommon.ProjectData.ModelAnimation(7)), 0);
 
-            var msg = new NetBuffer();
-            msg.Write("Arm");
-            msg.Write((ushort)12);
-            msg.Write((byte)TransformMode.Translation);
-            msg.Write(new Vector3(1, 2, 3));
-            msg.Position = 0;
-            channel.ApplyAssetMessage(ServerMessageType.ModelAnimationKeyFrameSet, msg);
+            channel.ApplyAssetMessage(ServerMessageType.ModelAnimationKeyFrameSet, Echo(_msg => { _msg.Write("Arm"); _msg.Write((ushort)12); _msg.Write((byte)TransformMode.Translation); _msg.Write(new Vector3(1, 2, 3)); }));
             Assert.Equal(new Vector3(1, 2, 3), channel.ModelAnimation.NodeAnimationByNodeNames["Arm"].PositionKeyFrames[12].Delta);
 
-            msg = new NetBuffer();
-            msg.Write("Arm");
-            msg.Write((ushort)12);
-            msg.Write((byte)TransformMode.Translation);
-            msg.Write((ushort)20);
-            msg.Position = 0;
-            channel.ApplyAssetMessage(ServerMessageType.ModelAnimationKeyFrameMoved, msg);
+            channel.ApplyAssetMessage(ServerMessageType.ModelAnimationKeyFrameMoved, Echo(_msg => { _msg.Write("Arm"); _msg.Write((ushort)12); _msg.Write((byte)TransformMode.Translation); _msg.Write((ushort)20); }));
             Assert.Equal(new ushort[] { 20 }, channel.ModelAnimation.NodeAnimationByNodeNames["Arm"].PositionKeyFrames.Keys.ToArray());
 
-            msg = new NetBuffer();
-            msg.Write("Arm");
-            msg.Write((ushort)20);
-            msg.Write((byte)TransformMode.Translation);
-            msg.Position = 0;
-            channel.ApplyAssetMessage(ServerMessageType.ModelAnimationKeyFrameRemoved, msg);
+            channel.ApplyAssetMessage(ServerMessageType.ModelAnimationKeyFrameRemoved, Echo(_msg => { _msg.Write("Arm"); _msg.Write((ushort)20); _msg.Write((byte)TransformMode.Translation); }));
             Assert.False(channel.ModelAnimation.NodeAnimationByNodeNames.ContainsKey("Arm"));
         }
 
@@ -208,19 +179,12 @@ namespace CraftStudio.Tests
         {
             var entry = new ProjectAssetEntry(3, ProjectEntry.kuiRootEntryId, "Tiles", ProjectEntryType.TileSet, false);
             var channel = new TileSetChannel(null, entry);
-            channel.OnAssetDataReceived(3, 65535, Serialize(new CraftStudioCommon.ProjectData.TileSet(3)), 0);
+            channel.OnAssetDataReceived(3, 65535, ToBytes(new CraftStudioCommon.ProjectData.TileSet(3)), 0);
 
-            var msg = new NetBuffer();
-            msg.Write((ushort)32);
-            msg.Position = 0;
-            channel.ApplyAssetMessage(ServerMessageType.AssetTileSize, msg);
+            channel.ApplyAssetMessage(ServerMessageType.AssetTileSize, Echo(_msg => { _msg.Write((ushort)32); }));
             Assert.Equal(32, channel.TileSet.TileSize);
 
-            msg = new NetBuffer();
-            msg.Write((byte)5);
-            msg.Write((byte)BlockShape.Stairs);
-            msg.Position = 0;
-            channel.ApplyAssetMessage(ServerMessageType.AssetBlockTypeShape, msg);
+            channel.ApplyAssetMessage(ServerMessageType.AssetBlockTypeShape, Echo(_msg => { _msg.Write((byte)5); _msg.Write((byte)BlockShape.Stairs); }));
             Assert.Equal(BlockShape.Stairs, channel.TileSet.BlockTypes[5].Shape);
             Assert.Equal(BaseBlock.GetQuads(BlockShape.Stairs).Length, channel.TileSet.BlockTypes[5].UVQuadOffsets.Length);
         }

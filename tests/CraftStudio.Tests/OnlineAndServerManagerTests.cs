@@ -4,10 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
-using CraftStudio;
 using CraftStudioCommon;
 using CraftStudioMasterCommon;
 using Microsoft.Xna.Framework;
@@ -15,6 +13,7 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearWinter.UI;
 using Xunit;
+using static CraftStudio.Tests.TestHelpers;
 
 namespace CraftStudio.Tests
 {
@@ -94,7 +93,7 @@ namespace CraftStudio.Tests
             Directory.CreateDirectory(strDataPath);
             File.WriteAllLines(Path.Combine(strDataPath, Authentication.FileName), new[] { _strUsername, _strPassword });
             CraftStudioClient game = (CraftStudioClient)FormatterServices.GetUninitializedObject(typeof(CraftStudioClient));
-            typeof(CraftStudioClient).GetProperty("Authentication").SetValue(game, new Authentication(strDataPath));
+            SetProperty(game, "Authentication", new Authentication(strDataPath));
             var client = new MasterClient(game, false) { RosterHandler = _rosterHandler };
             mlClients.Add(client);
             return client;
@@ -169,11 +168,6 @@ namespace CraftStudio.Tests
             return _target.GetType().GetMethod(_strName).Invoke(_target, _args);
         }
 
-        static Process ServerProcess(object _manager)
-        {
-            return (Process)_manager.GetType().GetField("mServerProcess", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_manager);
-        }
-
         static bool IsListening(int _iPort)
         {
             try { using (new TcpClient("127.0.0.1", _iPort)) return true; }
@@ -193,22 +187,22 @@ namespace CraftStudio.Tests
             Type gameType = Type.GetType("CraftStudio.CraftStudioServerManager, CraftStudioServerManager", true);
             object game = FormatterServices.GetUninitializedObject(gameType);
             UIFont font = new UIFont(new ContentManager(null).Load<SpriteFont>("Fonts/MediumFont"), 20, 0);
-            gameType.GetField("ServerManagerPath").SetValue(game, AppDomain.CurrentDomain.BaseDirectory);
-            gameType.GetField("DataPath").SetValue(game, strDataPath);
-            gameType.GetProperty("Settings").SetValue(game, settings);
-            gameType.GetProperty("MediumMonoFont").SetValue(game, font);
-            gameType.GetProperty("UIStyle").SetValue(game, new Style() { SmallFont = font, MediumFont = font, LargeFont = font });
+            SetField(game, "ServerManagerPath", AppDomain.CurrentDomain.BaseDirectory);
+            SetField(game, "DataPath", strDataPath);
+            SetProperty(game, "Settings", settings);
+            SetProperty(game, "MediumMonoFont", font);
+            SetProperty(game, "UIStyle", new Style() { SmallFont = font, MediumFont = font, LargeFont = font });
             // A device with a viewport only, for the screen's layout
             var graphics = (GraphicsDeviceManager)FormatterServices.GetUninitializedObject(typeof(GraphicsDeviceManager));
             var device = (GraphicsDevice)FormatterServices.GetUninitializedObject(typeof(GraphicsDevice));
             device.Viewport = new Viewport(0, 0, 800, 600);
-            typeof(GraphicsDeviceManager).GetProperty("GraphicsDevice").SetValue(graphics, device);
-            typeof(Game).GetField("GraphicsManager", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(game, graphics);
+            SetProperty(graphics, "GraphicsDevice", device);
+            SetField(game, "GraphicsManager", graphics);
             object manager = mServerManager = Activator.CreateInstance(gameType.Assembly.GetType("CraftStudio.MainMenuManager", true), game);
             Func<bool> isRunning = () => (bool)manager.GetType().GetProperty("IsLocalServerRunning").GetValue(manager);
 
             Call(manager, "StartLocalServer");
-            Process first = ServerProcess(manager);
+            Process first = (Process)GetField(manager, "mServerProcess");
             PumpUntil(() => IsListening(settings.Port));
 
             first.Kill();
@@ -219,7 +213,7 @@ namespace CraftStudio.Tests
                 Call(manager, "Update", 0.1f);
                 Thread.Sleep(50);
             }
-            Process second = ServerProcess(manager);
+            Process second = (Process)GetField(manager, "mServerProcess");
             Assert.NotEqual(first.Id, second.Id);
             Assert.True(IsListening(settings.Port));
 

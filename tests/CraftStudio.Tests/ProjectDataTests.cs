@@ -1,29 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using CraftStudioCommon;
 using CraftStudioCommon.ProjectData;
 using CraftStudioCommon.ProjectData.Components;
 using Lidgren.Network;
 using Microsoft.Xna.Framework;
 using Xunit;
+using static CraftStudio.Tests.TestHelpers;
 
 namespace CraftStudio.Tests
 {
     public class ProjectDataTests
     {
-        static byte[] ToBytes(Asset _asset)
-        {
-            using (MemoryStream stream = new MemoryStream())
-            {
-                BinaryWriter writer = new BinaryWriter(stream);
-                _asset.Serialize(writer);
-                writer.Flush();
-                return stream.ToArray();
-            }
-        }
-
         [Fact]
         public void EachAssetKindIsReadBackExactlyAsWritten()
         {
@@ -242,26 +231,22 @@ namespace CraftStudio.Tests
         public void ComponentMessagesAreAppliedAsTheClientWritesThem()
         {
             Physics physics = (Physics)Component.Create(GameObjectComponentType.Physics);
-            NetBuffer msg = new NetBuffer();
-            msg.Write((byte)Physics.MessageType.SetFreezePosition);
-            msg.Write((byte)2);
-            msg.Write((byte)1);
-            msg.Write((byte)Physics.MessageType.SetBoxSize);
-            msg.Write(1f); msg.Write(2f); msg.Write(3f);
-            msg.Position = 0;
+            NetBuffer msg = Echo(_msg =>
+            {
+                _msg.Write((byte)Physics.MessageType.SetFreezePosition); _msg.Write((byte)2); _msg.Write((byte)1);
+                _msg.Write((byte)Physics.MessageType.SetBoxSize); _msg.Write(1f); _msg.Write(2f); _msg.Write(3f);
+            });
             physics.ApplyMessage(msg);
             physics.ApplyMessage(msg);
             Assert.True(physics.FreezePosition[2]);
             Assert.Equal(new Vector3(1, 2, 3), physics.BoxSize);
 
             ScriptedBehavior behavior = new ScriptedBehavior();
-            msg = new NetBuffer();
-            msg.Write((byte)ScriptedBehavior.MessageType.PropertyValueChanged);
-            msg.Write((ushort)4);
-            msg.Write((byte)ScriptProperty.ScriptPropertyType.Number);
-            msg.Write(1.5);
-            msg.Position = 0;
-            behavior.ApplyMessage(msg);
+            behavior.ApplyMessage(Echo(_msg =>
+            {
+                _msg.Write((byte)ScriptedBehavior.MessageType.PropertyValueChanged); _msg.Write((ushort)4);
+                _msg.Write((byte)ScriptProperty.ScriptPropertyType.Number); _msg.Write(1.5);
+            }));
             Assert.Equal(1.5, behavior.ScriptPropertyValuesById[4].NumberValue);
         }
     }

@@ -1,32 +1,22 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Runtime.Serialization;
-using System.Threading;
-using CraftStudio;
 using CraftStudio.Panes;
 using CraftStudio.Project;
 using CraftStudioCommon;
 using CraftStudioCommon.Network;
 using Lidgren.Network;
 using Xunit;
+using static CraftStudio.Tests.TestHelpers;
 
 namespace CraftStudio.Tests
 {
     // The project client (Client.cs) and ProjectPane, driven headless against a bare Lidgren server that plays the project server.
     public class ProjectPaneTests : IDisposable
     {
-        NetServer mServer;
+        NetServer mServer = StartBareServer();
         NetConnection mConnection;
         CraftStudio.Project.Client mClient;
-
-        public ProjectPaneTests()
-        {
-            NetPeerConfiguration config = new NetPeerConfiguration("CraftStudio");
-            config.EnableMessageType(NetIncomingMessageType.ConnectionApproval);
-            mServer = new NetServer(config);
-            mServer.Start();
-        }
 
         public void Dispose()
         {
@@ -34,52 +24,9 @@ namespace CraftStudio.Tests
             mServer.Shutdown("");
         }
 
-        static void SetProperty(object _target, string _strName, object _value)
-        {
-            _target.GetType().GetProperty(_strName).SetValue(_target, _value);
-        }
-
-        static CraftStudioClient CreateOfflineGame()
-        {
-            string strDataPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(strDataPath);
-            File.WriteAllLines(Path.Combine(strDataPath, Authentication.FileName), new[] { "alice", "" });
-
-            CraftStudioClient game = (CraftStudioClient)FormatterServices.GetUninitializedObject(typeof(CraftStudioClient));
-            MasterClient masterClient = (MasterClient)FormatterServices.GetUninitializedObject(typeof(MasterClient));
-            SetProperty(masterClient, "OfflineMode", true);
-            SetProperty(game, "Authentication", new Authentication(strDataPath));
-            SetProperty(game, "MasterClient", masterClient);
-            return game;
-        }
-
-        // Runs the client and the server side until _condition holds, collecting the data messages the server got.
         void PumpUntil(Func<bool> _condition, List<NetIncomingMessage> _lMessages = null)
         {
-            DateTime timeout = DateTime.Now.AddSeconds(10);
-            while (!_condition())
-            {
-                Assert.True(DateTime.Now < timeout, "timed out");
-                mClient.Update(0.01f);
-
-                NetIncomingMessage msg;
-                while ((msg = mServer.ReadMessage()) != null)
-                {
-                    if (msg.MessageType == NetIncomingMessageType.ConnectionApproval)
-                    {
-                        Assert.Equal((ushort)62, msg.ReadUInt16());
-                        NetOutgoingMessage hail = mServer.CreateMessage();
-                        hail.Write(false);
-                        hail.WritePadBits();
-                        msg.SenderConnection.Approve(hail);
-                    }
-                    else if (msg.MessageType == NetIncomingMessageType.Data && _lMessages != null)
-                    {
-                        _lMessages.Add(msg);
-                    }
-                }
-                Thread.Sleep(5);
-            }
+            TestHelpers.PumpUntil(mServer, mClient, _condition, _lMessages);
         }
 
         void Send(Action<NetOutgoingMessage> _write)
@@ -101,7 +48,9 @@ namespace CraftStudio.Tests
         // Connects as a server administrator (the login and AuthenticationRequest handshake of protocol §2.1)
         void Connect(IProjectHandler _projectHandler)
         {
-            mClient = new CraftStudio.Project.Client(_projectHandler, CreateOfflineGame());
+            CraftStudioClient game = (CraftStudioClient)FormatterServices.GetUninitializedObject(typeof(CraftStudioClient));
+            SignInOffline(game, "alice");
+            mClient = new CraftStudio.Project.Client(_projectHandler, game);
             bool? bIsAdministrator = null;
             mClient.ConnectedHandler = (_bIsAdministrator) => { bIsAdministrator = _bIsAdministrator; };
             mClient.Connect("127.0.0.1", mServer.Port);
@@ -242,13 +191,12 @@ namespace CraftStudio.Tests
         [Fact]
         public void GameControlEditsReachTheControlShownOnSelection()
         {
-            Action<object, string, object> setField = (_target, _strName, _value) => _target.GetType().GetField(_strName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(_target, _value);
             ProjectPane pane = (ProjectPane)FormatterServices.GetUninitializedObject(typeof(ProjectPane));
-            setField(pane, "mGameControlsById", new Dictionary<ushort, GameControl>());
+            SetField(pane, "mGameControlsById", new Dictionary<ushort, GameControl>());
             AdminTab adminTab = (AdminTab)FormatterServices.GetUninitializedObject(typeof(AdminTab));
             GameControlsEditor editor = (GameControlsEditor)FormatterServices.GetUninitializedObject(typeof(GameControlsEditor));
-            setField(editor, "mTreeView", new NuclearWinter.UI.TreeView(null));
-            setField(editor, "maTreeViewNodesByGameControlId", new Dictionary<ushort, NuclearWinter.UI.TreeViewNode>());
+            SetField(editor, "mTreeView", new NuclearWinter.UI.TreeView(null));
+            SetField(editor, "maTreeViewNodesByGameControlId", new Dictionary<ushort, NuclearWinter.UI.TreeViewNode>());
             SetProperty(adminTab, "GameControlsEditor", editor);
             SetProperty(pane, "AdminTab", adminTab);
 
@@ -274,8 +222,7 @@ namespace CraftStudio.Tests
         [Fact]
         public void ChatCommandsAreHandledLocally()
         {
-            ChatChannel channel;
-            ProjectPane pane = CreateBarePane(out channel);
+            ProjectPane pane = CreateBarePane(out _);
             ChatLog chatLog = new ChatLog();
 
             Assert.False(pane.HandleChatCommand("hello /search", chatLog));

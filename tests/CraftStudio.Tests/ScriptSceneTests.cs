@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
-using System.Threading;
-using CraftStudio;
 using CraftStudio.Panes;
 using CraftStudio.Project;
 using CraftStudio.Project.Scene;
@@ -26,6 +24,7 @@ using Microsoft.Xna.Framework.Graphics;
 using NuclearOT;
 using NuclearWinter.UI;
 using Xunit;
+using static CraftStudio.Tests.TestHelpers;
 
 namespace CraftStudio.Tests
 {
@@ -40,14 +39,6 @@ namespace CraftStudio.Tests
         {
             if (mPane != null) mPane.Client.Reset();
             if (mServer != null) mServer.Shutdown("");
-        }
-
-        static void SetProperty(object _target, string _strName, object _value)
-        {
-            PropertyInfo property = null;
-            for (var type = _target.GetType(); property == null; type = type.BaseType)
-                property = type.GetProperty(_strName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            property.SetValue(_target, _value);
         }
 
         // A project pane reduced to what the editors use: screen with fonts, manager, game, client and member id
@@ -67,22 +58,9 @@ namespace CraftStudio.Tests
             return pane;
         }
 
-        static void SetField(object _target, string _strName, object _value)
-        {
-            FieldInfo field = null;
-            for (var type = _target.GetType(); field == null; type = type.BaseType)
-                field = type.GetField(_strName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            field.SetValue(_target, _value);
-        }
-
-        static object GetField(object _target, string _strName)
-        {
-            return _target.GetType().GetField(_strName, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_target);
-        }
-
         static RichTextArea TextAreaOf(OTRichTextEditor _editor)
         {
-            return (RichTextArea)typeof(OTRichTextEditor).GetField("mTextArea", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_editor);
+            return (RichTextArea)GetField(_editor, "mTextArea");
         }
 
         [Fact]
@@ -138,22 +116,11 @@ namespace CraftStudio.Tests
         // A premium member (set by this test) of a project, connected to a bare server playing the project server
         void ConnectPremiumMember()
         {
-            NetPeerConfiguration config = new NetPeerConfiguration("CraftStudio");
-            config.EnableMessageType(NetIncomingMessageType.ConnectionApproval);
-            mServer = new NetServer(config);
-            mServer.Start();
+            mServer = StartBareServer();
             mPane = CreatePane(1);
-            CraftStudioClient game = mPane.Client.Game;
-            string strDataPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(strDataPath);
-            Authentication authentication = new Authentication(strDataPath);
-            authentication.AccountType = UserAccountType.Premium;
-            SetProperty(game, "Authentication", authentication);
-            MasterClient masterClient = (MasterClient)FormatterServices.GetUninitializedObject(typeof(MasterClient));
-            SetProperty(masterClient, "OfflineMode", true);
-            SetProperty(game, "MasterClient", masterClient);
+            SignInOffline(mPane.Client.Game, null).AccountType = UserAccountType.Premium;
             mPane.Client.Connect("127.0.0.1", mServer.Port);
-            PumpUntil(() => mPane.Client.IsConnected);
+            PumpUntil(mServer, mPane.Client, () => mPane.Client.IsConnected, mlReceived);
 
             CraftStudioCommon.ProjectData.Project project = new CraftStudioCommon.ProjectData.Project();
             project.MembersById[1] = new ProjectMember(1, "alice", ProjectMember.MemberRole.Member, UserAccountType.Premium);
@@ -162,45 +129,41 @@ namespace CraftStudio.Tests
             SetProperty(mPane, "HasReceivedProjectMemberList", true);
         }
 
-        void PumpUntil(Func<bool> _condition)
+        // An asset tab of the connected pane, showing _entry at its latest revision
+        T CreateTab<T>(ProjectAssetEntry _entry)
         {
-            DateTime timeout = DateTime.Now.AddSeconds(10);
-            while (!_condition())
-            {
-                Assert.True(DateTime.Now < timeout, "timed out");
-                mPane.Client.Update(0.01f);
-                NetIncomingMessage msg;
-                while ((msg = mServer.ReadMessage()) != null)
-                {
-                    if (msg.MessageType == NetIncomingMessageType.ConnectionApproval)
-                    {
-                        msg.ReadUInt16();
-                        NetOutgoingMessage hail = mServer.CreateMessage();
-                        hail.Write(false);
-                        hail.WritePadBits();
-                        msg.SenderConnection.Approve(hail);
-                    }
-                    else if (msg.MessageType == NetIncomingMessageType.Data)
-                        mlReceived.Add(msg);
-                }
-                Thread.Sleep(5);
-            }
+            T tab = (T)FormatterServices.GetUninitializedObject(typeof(T));
+            SetProperty(tab, "ProjectPane", mPane);
+            SetProperty(tab, "AssetEntry", _entry);
+            SetField(tab, "muiRevisionId", (ushort)65535);
+            return tab;
+        }
+
+        static void SetNotebookTab(object _tab, Screen _screen)
+        {
+            AssetNotebookTab notebookTab = (AssetNotebookTab)FormatterServices.GetUninitializedObject(typeof(AssetNotebookTab));
+            SetProperty(notebookTab, "Screen", _screen);
+            SetProperty(_tab, "NotebookTab", notebookTab);
+        }
+
+        // The scene tab of asset 3 in a pane whose manager has what the scene editor's fields load
+        SceneTab CreateSceneTab(Scene _scene)
+        {
+            SetProperty(mPane.Manager, "Content", new ContentManager(null));
+            SetField(mPane.Manager, "TransformFieldFrames", new Texture2D[3]);
+            SetProperty(mPane.Client.Game, "Settings", new Settings());
+            SceneTab sceneTab = CreateTab<SceneTab>(new ProjectAssetEntry(3, ProjectEntry.kuiRootEntryId, "Level", ProjectEntryType.Scene, false));
+            SetProperty(sceneTab, "Scene", _scene);
+            SetNotebookTab(sceneTab, mPane.Screen);
+            return sceneTab;
         }
 
         NetIncomingMessage ReceiveSent(ClientMessageType _expectedType)
         {
-            PumpUntil(() => mlReceived.Count > 0);
+            PumpUntil(mServer, mPane.Client, () => mlReceived.Count > 0, mlReceived);
             NetIncomingMessage msg = mlReceived[0];
             mlReceived.RemoveAt(0);
             Assert.Equal(_expectedType, (ClientMessageType)msg.ReadByte());
-            return msg;
-        }
-
-        static NetBuffer Echo(Action<NetBuffer> _write)
-        {
-            NetBuffer msg = new NetBuffer();
-            _write(msg);
-            msg.Position = 0;
             return msg;
         }
 
@@ -213,10 +176,7 @@ namespace CraftStudio.Tests
             CraftStudioCommon.ProjectData.Script script = new CraftStudioCommon.ProjectData.Script(5);
             script.IsVisual = true;
             ScriptNode node = script.CreateNode(Point.Zero, new ScriptNodeData(ScriptNodeType.For, new List<object> { "i", new ScriptNodeHoleNumber() { RawValue = 1 }, new ScriptNodeHoleNumber() { RawValue = 10 } }));
-            ScriptTab scriptTab = (ScriptTab)FormatterServices.GetUninitializedObject(typeof(ScriptTab));
-            SetProperty(scriptTab, "ProjectPane", mPane);
-            SetProperty(scriptTab, "AssetEntry", new ProjectAssetEntry(5, ProjectEntry.kuiRootEntryId, "Loop", ProjectEntryType.Script, false));
-            SetField(scriptTab, "muiRevisionId", (ushort)65535);
+            ScriptTab scriptTab = CreateTab<ScriptTab>(new ProjectAssetEntry(5, ProjectEntry.kuiRootEntryId, "Loop", ProjectEntryType.Script, false));
             SetProperty(scriptTab, "Script", script);
             VisualScriptEditor editor = (VisualScriptEditor)FormatterServices.GetUninitializedObject(typeof(VisualScriptEditor));
             SetProperty(editor, "Screen", mPane.Screen);
@@ -252,24 +212,13 @@ namespace CraftStudio.Tests
         public void SceneComponentEditIsSentAndEchoesApplied()
         {
             ConnectPremiumMember();
-            ContentManager content = new ContentManager(null);
-            SetProperty(mPane.Manager, "Content", content);
-            SetField(mPane.Manager, "TransformFieldFrames", new Texture2D[3]);
-            SetProperty(mPane.Client.Game, "Settings", new Settings());
 
             // The scene tab showing a game object with a text renderer
             Scene scene = new Scene(3);
             SceneNode sceneNode = new SceneNode(scene.NodeTree, scene.NodeTree.GenerateNextNodeId(), 65535, "Sign");
             scene.NodeTree.AddNode(sceneNode);
             var textRenderer = (CraftStudioCommon.ProjectData.Components.TextRenderer)sceneNode.AddComponent(GameObjectComponentType.TextRenderer);
-            SceneTab sceneTab = (SceneTab)FormatterServices.GetUninitializedObject(typeof(SceneTab));
-            SetProperty(sceneTab, "ProjectPane", mPane);
-            SetProperty(sceneTab, "AssetEntry", new ProjectAssetEntry(3, ProjectEntry.kuiRootEntryId, "Level", ProjectEntryType.Scene, false));
-            SetField(sceneTab, "muiRevisionId", (ushort)65535);
-            SetProperty(sceneTab, "Scene", scene);
-            AssetNotebookTab notebookTab = (AssetNotebookTab)FormatterServices.GetUninitializedObject(typeof(AssetNotebookTab));
-            SetProperty(notebookTab, "Screen", mPane.Screen);
-            SetProperty(sceneTab, "NotebookTab", notebookTab);
+            SceneTab sceneTab = CreateSceneTab(scene);
             SetProperty(sceneTab, "NodeInstances", new Dictionary<ushort, SceneNodeInstance> { { sceneNode.NodeId, null } });
             sceneTab.NodeInstances[sceneNode.NodeId] = new SceneNodeInstance(sceneTab, sceneNode);
 
@@ -311,10 +260,7 @@ namespace CraftStudio.Tests
         public void ImportedSoundIsSentAndEchoPlayable()
         {
             ConnectPremiumMember();
-            SoundTab soundTab = (SoundTab)FormatterServices.GetUninitializedObject(typeof(SoundTab));
-            SetProperty(soundTab, "ProjectPane", mPane);
-            SetProperty(soundTab, "AssetEntry", new ProjectAssetEntry(8, ProjectEntry.kuiRootEntryId, "Jump", ProjectEntryType.Sound, false));
-            SetField(soundTab, "muiRevisionId", (ushort)65535);
+            SoundTab soundTab = CreateTab<SoundTab>(new ProjectAssetEntry(8, ProjectEntry.kuiRootEntryId, "Jump", ProjectEntryType.Sound, false));
             SetProperty(soundTab, "Sound", new CraftStudioCommon.ProjectData.Sound(8));
 
             // A 4-sample PCM wave file
@@ -345,10 +291,7 @@ namespace CraftStudio.Tests
             SetProperty(mPane, "Notebook", new Notebook(mPane.Screen));
             CraftStudioCommon.ProjectData.Script script = new CraftStudioCommon.ProjectData.Script(6);
             script.Content = "print(1)";
-            ScriptTab scriptTab = (ScriptTab)FormatterServices.GetUninitializedObject(typeof(ScriptTab));
-            SetProperty(scriptTab, "ProjectPane", mPane);
-            SetProperty(scriptTab, "AssetEntry", new ProjectAssetEntry(6, ProjectEntry.kuiRootEntryId, "Main", ProjectEntryType.Script, false));
-            SetField(scriptTab, "muiRevisionId", (ushort)65535);
+            ScriptTab scriptTab = CreateTab<ScriptTab>(new ProjectAssetEntry(6, ProjectEntry.kuiRootEntryId, "Main", ProjectEntryType.Script, false));
             SetProperty(scriptTab, "Script", script);
             SetField(scriptTab, "mScriptEditorContainer", new Group(mPane.Screen));
             SetField(scriptTab, "mTopBoxGroup", new BoxGroup(mPane.Screen, Orientation.Horizontal));
@@ -380,18 +323,8 @@ namespace CraftStudio.Tests
         public void GameObjectEchoesBuildTheHierarchyAndMovesAreSent()
         {
             ConnectPremiumMember();
-            SetProperty(mPane.Manager, "Content", new ContentManager(null));
-            SetField(mPane.Manager, "TransformFieldFrames", new Texture2D[3]);
-            SetProperty(mPane.Client.Game, "Settings", new Settings());
             Scene scene = new Scene(3);
-            SceneTab sceneTab = (SceneTab)FormatterServices.GetUninitializedObject(typeof(SceneTab));
-            SetProperty(sceneTab, "ProjectPane", mPane);
-            SetProperty(sceneTab, "AssetEntry", new ProjectAssetEntry(3, ProjectEntry.kuiRootEntryId, "Level", ProjectEntryType.Scene, false));
-            SetField(sceneTab, "muiRevisionId", (ushort)65535);
-            SetProperty(sceneTab, "Scene", scene);
-            AssetNotebookTab notebookTab = (AssetNotebookTab)FormatterServices.GetUninitializedObject(typeof(AssetNotebookTab));
-            SetProperty(notebookTab, "Screen", mPane.Screen);
-            SetProperty(sceneTab, "NotebookTab", notebookTab);
+            SceneTab sceneTab = CreateSceneTab(scene);
             SetProperty(sceneTab, "NodeInstances", new Dictionary<ushort, SceneNodeInstance>());
             SetProperty(sceneTab, "ComponentsBoxGroup", new BoxGroup(mPane.Screen, Orientation.Vertical));
             TreeView treeView = new TreeView(mPane.Screen);
@@ -424,9 +357,7 @@ namespace CraftStudio.Tests
             SetProperty(pane.Manager, "Content", new ContentManager(null));
             ScriptTab scriptTab = (ScriptTab)FormatterServices.GetUninitializedObject(typeof(ScriptTab));
             SetProperty(scriptTab, "ProjectPane", pane);
-            AssetNotebookTab notebookTab = (AssetNotebookTab)FormatterServices.GetUninitializedObject(typeof(AssetNotebookTab));
-            SetProperty(notebookTab, "Screen", pane.Screen);
-            SetProperty(scriptTab, "NotebookTab", notebookTab);
+            SetNotebookTab(scriptTab, pane.Screen);
             VisualScriptEditor editor = (VisualScriptEditor)FormatterServices.GetUninitializedObject(typeof(VisualScriptEditor));
             SetProperty(editor, "Screen", pane.Screen);
             SetField(scriptTab, "mVisualScriptEditor", editor);
@@ -447,13 +378,8 @@ namespace CraftStudio.Tests
         {
             ConnectPremiumMember();
             CraftStudioCommon.ProjectData.Script script = new CraftStudioCommon.ProjectData.Script(7);
-            ScriptTab scriptTab = (ScriptTab)FormatterServices.GetUninitializedObject(typeof(ScriptTab));
-            SetProperty(scriptTab, "ProjectPane", mPane);
-            SetProperty(scriptTab, "AssetEntry", new ProjectAssetEntry(7, ProjectEntry.kuiRootEntryId, "Enemy", ProjectEntryType.Script, false));
-            AssetNotebookTab notebookTab = (AssetNotebookTab)FormatterServices.GetUninitializedObject(typeof(AssetNotebookTab));
-            SetProperty(notebookTab, "Screen", mPane.Screen);
-            SetProperty(scriptTab, "NotebookTab", notebookTab);
-            SetField(scriptTab, "muiRevisionId", (ushort)65535);
+            ScriptTab scriptTab = CreateTab<ScriptTab>(new ProjectAssetEntry(7, ProjectEntry.kuiRootEntryId, "Enemy", ProjectEntryType.Script, false));
+            SetNotebookTab(scriptTab, mPane.Screen);
             SetProperty(scriptTab, "Script", script);
             SetField(scriptTab, "mPropertiesPane", new Panel(mPane.Screen, null, 0));
             SetField(scriptTab, "mScriptPropertiesCheckbox", new CheckBox(mPane.Screen, ""));

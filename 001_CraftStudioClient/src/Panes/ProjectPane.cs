@@ -378,8 +378,7 @@ namespace CraftStudio.Panes
 
             string strRuntimePath = Path.Combine(Manager.Game.ClientPath, "CraftStudioRuntime.exe");
             string strArgs = string.Format("--server={0}:{1} --project={2} --username=\"{3}\"", ListEntry.Address.Hostname, ListEntry.Address.Port, Project.GUID, Manager.Game.Authentication.Username);
-            bool bMono = Type.GetType("Mono.Runtime") != null && Environment.OSVersion.Platform != PlatformID.Win32NT;
-            ProcessStartInfo startInfo = bMono ? new ProcessStartInfo("mono", "\"" + strRuntimePath + "\" " + strArgs) : new ProcessStartInfo(strRuntimePath, strArgs);
+            ProcessStartInfo startInfo = CraftStudioClient.CreateStartInfo(strRuntimePath, strArgs);
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardOutput = true;
             startInfo.RedirectStandardError = true;
@@ -413,7 +412,7 @@ namespace CraftStudio.Panes
             {
                 while (mlRuntimeOutput.TryDequeue(out strLine)) RuntimeReportTab.AppendToLog(strLine);
                 int iExitCode = mRuntimeProcess.ExitCode;
-                RuntimeReportTab.AppendToLog(iExitCode == 0 ? Common.GameExitedProperly : Common.GameExitedWithStatusCode.Replace("{{StatusCode}}", iExitCode.ToString()));
+                RuntimeReportTab.AppendToLog(iExitCode == 0 ? Common.GameExitedProperly : string.Format(Common.GameExitedWithStatusCode, iExitCode));
                 mRuntimeProcess.Dispose();
                 mRuntimeProcess = null;
                 mbRuntimeExited = false;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Lidgren.Network;
 using Lidgren.Network.Xna;
+using CraftStudioCommon.Serialization;
 using Microsoft.Xna.Framework;
 
 namespace CraftStudioCommon.ProjectData.Components
@@ -70,12 +71,6 @@ namespace CraftStudioCommon.ProjectData.Components
                 return copy;
             }
         }
-
-        protected static ushort RemapAssetId(ushort _uiId, Dictionary<ushort, ushort> _oldToNewIds)
-        {
-            ushort uiNewId;
-            return _oldToNewIds.TryGetValue(_uiId, out uiNewId) ? uiNewId : _uiId;
-        }
     }
 
     //--------------------------------------------------------------------------
@@ -89,65 +84,61 @@ namespace CraftStudioCommon.ProjectData.Components
 
         internal override void Serialize(BinaryWriter _writer)
         {
-            Asset.WriteVector3(_writer, Position);
+            _writer.Write(Position);
             Asset.WriteQuaternion(_writer, Orientation);
-            Asset.WriteVector3(_writer, Scale);
+            _writer.Write(Scale);
         }
 
         internal override void Deserialize(BinaryReader _reader)
         {
-            Position = Asset.ReadVector3(_reader);
+            Position = _reader.ReadVector3();
             Orientation = Asset.ReadQuaternion(_reader);
-            Scale = Asset.ReadVector3(_reader);
+            Scale = _reader.ReadVector3();
         }
     }
 
     //--------------------------------------------------------------------------
-    public class ModelRenderer : Component
+    // A model or map renderer: sub-messages 0 (u16 asset id) and 2 (f32 opacity)
+    public abstract class AssetRenderer : Component
+    {
+        public float Opacity = 1f;
+
+        protected abstract ushort AssetId { get; set; }
+
+        public override void ApplyMessage(NetBuffer _msg)
+        {
+            switch (_msg.ReadByte())
+            {
+                case 0: AssetId = _msg.ReadUInt16(); break;
+                case 2: Opacity = _msg.ReadSingle(); break;
+            }
+        }
+
+        internal override void Serialize(BinaryWriter _writer) { _writer.Write(AssetId); _writer.Write(Opacity); }
+        internal override void Deserialize(BinaryReader _reader) { AssetId = _reader.ReadUInt16(); Opacity = _reader.ReadSingle(); }
+        internal override void UpdateAssetReferences(Dictionary<ushort, ushort> _oldToNewIds) { AssetId = Asset.RemapAssetId(AssetId, _oldToNewIds); }
+    }
+
+    //--------------------------------------------------------------------------
+    public class ModelRenderer : AssetRenderer
     {
         public enum MessageType : byte { ModelId = 0, Opacity = 2 }
 
         public ushort ModelId = ushort.MaxValue;
-        public float Opacity = 1f;
 
         public override GameObjectComponentType ComponentType { get { return GameObjectComponentType.ModelRenderer; } }
-
-        public override void ApplyMessage(NetBuffer _msg)
-        {
-            switch ((MessageType)_msg.ReadByte())
-            {
-                case MessageType.ModelId: ModelId = _msg.ReadUInt16(); break;
-                case MessageType.Opacity: Opacity = _msg.ReadSingle(); break;
-            }
-        }
-
-        internal override void Serialize(BinaryWriter _writer) { _writer.Write(ModelId); _writer.Write(Opacity); }
-        internal override void Deserialize(BinaryReader _reader) { ModelId = _reader.ReadUInt16(); Opacity = _reader.ReadSingle(); }
-        internal override void UpdateAssetReferences(Dictionary<ushort, ushort> _oldToNewIds) { ModelId = RemapAssetId(ModelId, _oldToNewIds); }
+        protected override ushort AssetId { get { return ModelId; } set { ModelId = value; } }
     }
 
     //--------------------------------------------------------------------------
-    public class MapRenderer : Component
+    public class MapRenderer : AssetRenderer
     {
         public enum MessageType : byte { MapId = 0, Opacity = 2 }
 
         public ushort MapId = ushort.MaxValue;
-        public float Opacity = 1f;
 
         public override GameObjectComponentType ComponentType { get { return GameObjectComponentType.MapRenderer; } }
-
-        public override void ApplyMessage(NetBuffer _msg)
-        {
-            switch ((MessageType)_msg.ReadByte())
-            {
-                case MessageType.MapId: MapId = _msg.ReadUInt16(); break;
-                case MessageType.Opacity: Opacity = _msg.ReadSingle(); break;
-            }
-        }
-
-        internal override void Serialize(BinaryWriter _writer) { _writer.Write(MapId); _writer.Write(Opacity); }
-        internal override void Deserialize(BinaryReader _reader) { MapId = _reader.ReadUInt16(); Opacity = _reader.ReadSingle(); }
-        internal override void UpdateAssetReferences(Dictionary<ushort, ushort> _oldToNewIds) { MapId = RemapAssetId(MapId, _oldToNewIds); }
+        protected override ushort AssetId { get { return MapId; } set { MapId = value; } }
     }
 
     //--------------------------------------------------------------------------
@@ -236,7 +227,7 @@ namespace CraftStudioCommon.ProjectData.Components
             Opacity = _reader.ReadSingle();
         }
 
-        internal override void UpdateAssetReferences(Dictionary<ushort, ushort> _oldToNewIds) { FontId = RemapAssetId(FontId, _oldToNewIds); }
+        internal override void UpdateAssetReferences(Dictionary<ushort, ushort> _oldToNewIds) { FontId = Asset.RemapAssetId(FontId, _oldToNewIds); }
     }
 
     //--------------------------------------------------------------------------
@@ -292,7 +283,7 @@ namespace CraftStudioCommon.ProjectData.Components
             }
         }
 
-        internal override void UpdateAssetReferences(Dictionary<ushort, ushort> _oldToNewIds) { ScriptId = RemapAssetId(ScriptId, _oldToNewIds); }
+        internal override void UpdateAssetReferences(Dictionary<ushort, ushort> _oldToNewIds) { ScriptId = Asset.RemapAssetId(ScriptId, _oldToNewIds); }
     }
 
     //--------------------------------------------------------------------------
@@ -345,7 +336,7 @@ namespace CraftStudioCommon.ProjectData.Components
             _writer.Write((byte)BodyType);
             _writer.Write(Mass);
             _writer.Write((byte)ColliderType);
-            Asset.WriteVector3(_writer, BoxSize);
+            _writer.Write(BoxSize);
             _writer.Write(SphereRadius);
             _writer.Write(CapsuleRadius);
             _writer.Write(CapsuleHeight);
@@ -360,7 +351,7 @@ namespace CraftStudioCommon.ProjectData.Components
             BodyType = (RigidBodyType)_reader.ReadByte();
             Mass = _reader.ReadSingle();
             ColliderType = (PhysicsColliderType)_reader.ReadByte();
-            BoxSize = Asset.ReadVector3(_reader);
+            BoxSize = _reader.ReadVector3();
             SphereRadius = _reader.ReadSingle();
             CapsuleRadius = _reader.ReadSingle();
             CapsuleHeight = _reader.ReadSingle();
@@ -372,9 +363,9 @@ namespace CraftStudioCommon.ProjectData.Components
 
         internal override void UpdateAssetReferences(Dictionary<ushort, ushort> _oldToNewIds)
         {
-            ModelId = RemapAssetId(ModelId, _oldToNewIds);
-            MapId = RemapAssetId(MapId, _oldToNewIds);
-            TileSetId = RemapAssetId(TileSetId, _oldToNewIds);
+            ModelId = Asset.RemapAssetId(ModelId, _oldToNewIds);
+            MapId = Asset.RemapAssetId(MapId, _oldToNewIds);
+            TileSetId = Asset.RemapAssetId(TileSetId, _oldToNewIds);
         }
     }
 

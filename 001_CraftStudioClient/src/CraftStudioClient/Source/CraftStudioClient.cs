@@ -406,12 +406,17 @@ namespace CraftStudio
             }
         }
 
+        // .NET programs run through Mono where Windows doesn't run them itself
+        public static ProcessStartInfo CreateStartInfo(string _strExePath, string _strArgs)
+        {
+            bool bMono = Type.GetType("Mono.Runtime") != null && Environment.OSVersion.Platform != PlatformID.Win32NT;
+            return bMono ? new ProcessStartInfo("mono", "\"" + _strExePath + "\" " + _strArgs) : new ProcessStartInfo(_strExePath, _strArgs);
+        }
+
         static void StartProgram(string _strExePath, string _strArgs, bool _bRaiseEvents, Action<int> _exitedHandler)
         {
-            // .NET programs run through Mono where Windows doesn't run them itself
-            bool bMono = Type.GetType("Mono.Runtime") != null && Environment.OSVersion.Platform != PlatformID.Win32NT;
             var process = new Process();
-            process.StartInfo = bMono ? new ProcessStartInfo("mono", "\"" + _strExePath + "\" " + _strArgs) : new ProcessStartInfo(_strExePath, _strArgs);
+            process.StartInfo = CreateStartInfo(_strExePath, _strArgs);
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.WorkingDirectory = Path.GetDirectoryName(_strExePath);
             if (_bRaiseEvents)

@@ -467,7 +467,8 @@ namespace CraftStudio.Project.Model
 
             mKeyFramesListView = new ListView(_screen);
             mKeyFramesListView.AddColumn(Common.CurrentFrame, 60);
-            foreach (Texture2D iconTex in new[] { mPositionIconTex, mAngleIconTex, mBlockSizeIconTex, mPivotOffsetIconTex, mScaleIconTex })
+            // One column per transform: position, orientation, block size, pivot offset, stretch
+            for (int i = 0; i < 5; i++)
             {
                 mKeyFramesListView.AddColumn("", 30);
             }

@@ -100,13 +100,7 @@ namespace CraftStudio.Project
 
         void SetSelection(int _iStart, int _iEnd)
         {
-            int iBlock, iOffset;
-            FromContentOffset(mstrLocalContent, _iStart, out iBlock, out iOffset);
-            mTextArea.Caret.StartTextBlockIndex = iBlock;
-            mTextArea.Caret.StartOffset = iOffset;
-            FromContentOffset(mstrLocalContent, _iEnd, out iBlock, out iOffset);
-            mTextArea.Caret.EndTextBlockIndex = iBlock;
-            mTextArea.Caret.EndOffset = iOffset;
+            SetCaret(mTextArea.Caret, _iStart, _iEnd);
             maLastCaret = new int[] { mTextArea.Caret.StartTextBlockIndex, mTextArea.Caret.StartOffset, mTextArea.Caret.EndTextBlockIndex, mTextArea.Caret.EndOffset };
         }
 
@@ -124,15 +118,14 @@ namespace CraftStudio.Project
                 int iStart = ToContentOffset(_strPreviousContent, caret.StartTextBlockIndex, caret.StartOffset);
                 int iEnd = ToContentOffset(_strPreviousContent, caret.EndTextBlockIndex, caret.EndOffset);
                 _transform.TransformCaret(ref iStart, ref iEnd, pair.Key);
-
-                int iBlock, iOffset;
-                FromContentOffset(mstrLocalContent, iStart, out iBlock, out iOffset);
-                caret.StartTextBlockIndex = iBlock;
-                caret.StartOffset = iOffset;
-                FromContentOffset(mstrLocalContent, iEnd, out iBlock, out iOffset);
-                caret.EndTextBlockIndex = iBlock;
-                caret.EndOffset = iOffset;
+                SetCaret(caret, iStart, iEnd);
             }
+        }
+
+        void SetCaret(RichTextCaret _caret, int _iStart, int _iEnd)
+        {
+            FromContentOffset(mstrLocalContent, _iStart, out _caret.StartTextBlockIndex, out _caret.StartOffset);
+            FromContentOffset(mstrLocalContent, _iEnd, out _caret.EndTextBlockIndex, out _caret.EndOffset);
         }
 
         public void AddCaret(ushort _uiMemberId, string _strUsername, int _iCaretStart, int _iCaretEnd)

@@ -26,13 +26,18 @@ namespace CraftStudio.Render.Primitives
 
         protected void AddQuad(Vector3 _v0, Vector3 _v1, Vector3 _v2, Vector3 _v3, Vector2 _vUVScale)
         {
+            AddQuad(new[] { _v0, _v1, _v2, _v3 }, new[] { new Vector2(0, 0) * _vUVScale, new Vector2(1, 0) * _vUVScale, new Vector2(1, 1) * _vUVScale, new Vector2(0, 1) * _vUVScale });
+        }
+
+        protected void AddQuad(Vector3[] _aCorners, Vector2[] _aUVs)
+        {
             short iBase = (short)mlVertices.Count;
-            Vector3 vNormal = Vector3.Cross(_v3 - _v1, _v2 - _v0);
+            Vector3 vNormal = Vector3.Cross(_aCorners[3] - _aCorners[1], _aCorners[2] - _aCorners[0]);
             if (vNormal != Vector3.Zero) vNormal.Normalize();
-            mlVertices.Add(new VertexPositionNormalTexture(_v0, vNormal, new Vector2(0, 0) * _vUVScale));
-            mlVertices.Add(new VertexPositionNormalTexture(_v1, vNormal, new Vector2(1, 0) * _vUVScale));
-            mlVertices.Add(new VertexPositionNormalTexture(_v2, vNormal, new Vector2(1, 1) * _vUVScale));
-            mlVertices.Add(new VertexPositionNormalTexture(_v3, vNormal, new Vector2(0, 1) * _vUVScale));
+            for (int i = 0; i < 4; i++)
+            {
+                mlVertices.Add(new VertexPositionNormalTexture(_aCorners[i], vNormal, _aUVs[i]));
+            }
             mlIndices.AddRange(new short[] { iBase, (short)(iBase + 1), (short)(iBase + 2), iBase, (short)(iBase + 2), (short)(iBase + 3) });
         }
 

@@ -26,32 +26,16 @@ namespace CraftStudio.Render.Model
             var lQuads = new List<Vector3[]>();
             BaseBlock.AddBox(lQuads, -vHalfSize, vHalfSize, 0, 1, 2, 3, 4, 5);
 
-            var aVertices = new VertexPositionNormalTexture[24];
-            var aIndices = new short[36];
             for (int i = 0; i < 6; i++)
             {
                 Point offset = i < _aUVQuadOffsets.Length ? _aUVQuadOffsets[i] : Point.Zero;
                 BlockUVQuadTransform transform = i < _aUVQuadTransforms.Length ? _aUVQuadTransforms[i] : (BlockUVQuadTransform)0;
                 Point[] aUVPoints = BaseBlock.ApplyQuadUVTransform(GetUVPoints(i, offset, _size), offset, transform);
-                Vector3[] q = lQuads[i];
-                Vector3 vNormal = Vector3.Cross(q[3] - q[1], q[2] - q[0]);
-                if (vNormal != Vector3.Zero) vNormal.Normalize();
-                for (int j = 0; j < 4; j++)
-                {
-                    aVertices[i * 4 + j] = new VertexPositionNormalTexture(q[j], vNormal,
-                        new Vector2(aUVPoints[j].X / _vTextureSize.X, aUVPoints[j].Y / _vTextureSize.Y));
-                }
-                short iBase = (short)(i * 4);
-                short[] aQuadIndices = { iBase, (short)(iBase + 1), (short)(iBase + 2), iBase, (short)(iBase + 2), (short)(iBase + 3) };
-                aQuadIndices.CopyTo(aIndices, i * 6);
+                AddQuad(lQuads[i], Array.ConvertAll(aUVPoints, _point => new Vector2(_point.X / _vTextureSize.X, _point.Y / _vTextureSize.Y)));
             }
-            Vertices = aVertices;
-            Indices = aIndices;
-            if (LineIndices == null)
-            {
-                // Edges of the box: front quad, back quad and the 4 edges joining them
-                LineIndices = new short[] { 0, 1, 1, 2, 2, 3, 3, 0, 8, 9, 9, 10, 10, 11, 11, 8, 0, 9, 1, 8, 2, 11, 3, 10 };
-            }
+            Build();
+            // Edges of the box: front quad, back quad and the 4 edges joining them
+            LineIndices = new short[] { 0, 1, 1, 2, 2, 3, 3, 0, 8, 9, 9, 10, 10, 11, 11, 8, 0, 9, 1, 8, 2, 11, 3, 10 };
         }
 
         /// <summary>
