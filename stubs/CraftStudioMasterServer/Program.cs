@@ -38,6 +38,7 @@ namespace CraftStudioMasterServer
         static readonly byte[] saKeySecret = Guid.NewGuid().ToByteArray();
         static NetServer sServer;
         static string sstrLiveProjectsPath;
+        static readonly Dictionary<string, long> saLaunchTicksByGuid = new Dictionary<string, long>();
         static long slNextEntryId = 1;
 
         static int Main(string[] _args)
@@ -177,13 +178,13 @@ namespace CraftStudioMasterServer
                             m.Write(new Guid(project[0]).ToByteArray());
                             m.Write(project[1]);
                             m.Write(int.Parse(project[2]));
-                            m.Write(DateTime.UtcNow.Ticks);
+                            m.Write(saLaunchTicksByGuid[project[0]]);
                             m.Write(byte.Parse(project[3]));
                             m.Write(project[4]);
                             m.Write(byte.Parse(project[5]));
-                            m.Write(project.Length > 7 ? project[7] : "");
-                            m.Write((ushort)0);
-                            m.Write((ushort)0);
+                            m.Write(project.Length > 9 ? project[9] : "");
+                            m.Write(ushort.Parse(project[7]));
+                            m.Write(ushort.Parse(project[8]));
                         }
                     });
                     break;
@@ -310,7 +311,7 @@ namespace CraftStudioMasterServer
             return true;
         }
 
-        // Each line of the live projects file: guid|host|port|project type byte|name|membership policy byte|featured 0/1|description
+        // Each line of the live projects file: guid|host|port|project type byte|name|membership policy byte|featured 0/1|online members|members|description
         static List<string[]> ReadLiveProjects(ProjectFilter _filter)
         {
             List<string[]> lProjects = new List<string[]>();
@@ -319,7 +320,8 @@ namespace CraftStudioMasterServer
             foreach (string strLine in File.ReadAllLines(sstrLiveProjectsPath))
             {
                 string[] project = strLine.Split('|');
-                if (project.Length < 7) continue;
+                if (project.Length < 9) continue;
+                if (!saLaunchTicksByGuid.ContainsKey(project[0])) saLaunchTicksByGuid[project[0]] = DateTime.UtcNow.Ticks;
                 bool bKeep = _filter == ProjectFilter.All || _filter == ProjectFilter.None
                     || (_filter == ProjectFilter.Featured && project[6] == "1")
                     || (_filter == ProjectFilter.Game && project[3] == "0")

@@ -250,7 +250,7 @@ namespace NuclearWinter.UI
             }
             var target = mlVisibleNodes[iIndex].Node;
             int iWithin = iY - iIndex * NodeHeight;
-            if(target.IsContainer && iWithin > NodeHeight / 4 && iWithin < NodeHeight * 3 / 4 && !IsSelfOrDescendant(target, mPressedNode))
+            if(iWithin > NodeHeight / 4 && iWithin < NodeHeight * 3 / 4 && !IsSelfOrDescendant(target, mPressedNode))
             {
                 mDropParent = target;
                 miDropIndex = target.Children.Count;

@@ -393,17 +393,9 @@ namespace CraftStudio
         //----------------------------------------------------------------------
         // Child programs
 
-        // Links and folders: Mono on Linux doesn't hand them to the desktop itself, xdg-open does
         public static void OpenURL(string _strURL)
         {
-            try
-            {
-                Process.Start(_strURL);
-            }
-            catch (System.ComponentModel.Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix)
-            {
-                Process.Start("xdg-open", "\"" + _strURL + "\"");
-            }
+            Shell.OpenURL(_strURL);
         }
 
         // .NET programs run through Mono where Windows doesn't run them itself

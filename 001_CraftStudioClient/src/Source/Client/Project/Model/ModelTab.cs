@@ -391,7 +391,7 @@ namespace CraftStudio.Project.Model
                     Point vUVOffset = new Point(iU + vSize.Z, iV + vSize.Z);
 
 
-                    ProjectPane.Client.CreateNode(AssetEntry.Id, ushort.MaxValue, strName, vPosition, delegate(ushort _uiNodeId, ushort _uiCommandId)
+                    ProjectPane.Client.CreateNode(AssetEntry.Id, ushort.MaxValue, strName, vPosition, delegate(ushort _uiModelId, ushort _uiNodeId)
                     {
                         ProjectPane.Client.SetNodeOrientation(AssetEntry.Id, _uiNodeId, qOrientation);
                         ProjectPane.Client.SetModelBlockSize(AssetEntry.Id, _uiNodeId, vSize);
