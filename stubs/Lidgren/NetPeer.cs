@@ -177,9 +177,9 @@ namespace Lidgren.Network
         internal void OnApproved(NetConnection _connection, NetOutgoingMessage _hail)
         {
             lock (mConnections) mConnections.Add(_connection);
-            _connection.SendFrame(FrameKind.Approve, w => WriteBuffer(w, _hail ?? CreateMessage()));
             _connection.Status = NetConnectionStatus.Connected;
             EnqueueStatus(_connection, NetConnectionStatus.Connected, "");
+            _connection.SendFrame(FrameKind.Approve, w => WriteBuffer(w, _hail ?? CreateMessage()));
         }
     }
 

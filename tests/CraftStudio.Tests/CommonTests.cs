@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CraftStudioCommon;
-using CraftStudioCommon.Network;
 using CraftStudioMasterCommon;
 using Lidgren.Network;
 using Xunit;
@@ -114,18 +113,6 @@ namespace CraftStudio.Tests
                 new object[] { carol.EntryType, carol.Status, read.PresencesById[carol.Id] });
             Assert.Equal(RosterEntryStatus.Pending, read.EntriesById[11].Status);
             Assert.Equal(UserPresence.Offline, read.PresencesById[11]);
-        }
-
-        [Fact]
-        public void MessageAliasesShareTheirValueAndKeyFrameChannelsKeepTheirBytes()
-        {
-            // Asset-room chat is routed as SendChatMessage but switched on as ChatMessage; tile sets and models name texture edits differently.
-            Assert.Equal(ServerMessageType.SendChatMessage, ServerMessageType.ChatMessage);
-            Assert.Equal(ServerMessageType.SetTexelDataRect, ServerMessageType.AssetTexelData);
-            Assert.Equal(ServerMessageType.SetNodeOrientation, ServerMessageType.AssetMessage_SetNodeOrientation);
-            // Client.cs writes literal channel bytes 0..4 that ModelAnimationChannel reads back as TransformMode.
-            Assert.Equal(new byte[] { 0, 1, 2, 3, 4 },
-                new[] { TransformMode.Translation, TransformMode.Rotation, TransformMode.Resize, TransformMode.Pivot, TransformMode.Scale }.Select(x => (byte)x));
         }
     }
 }

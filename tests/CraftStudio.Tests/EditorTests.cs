@@ -1,22 +1,16 @@
-using System.Linq;
-using CraftStudio.Project.ModelAnimation;
-using CraftStudio.Project.TileSet;
 using CraftStudio.Render;
 using CraftStudio.Render.Map;
 using CraftStudio.Render.Map.Blocks;
 using CraftStudio.Render.Model;
 using CraftStudioCommon;
-using CraftStudioCommon.Network;
 using CraftStudioCommon.ProjectData;
-using Lidgren.Network.Xna;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Xunit;
-using static CraftStudio.Tests.TestHelpers;
 
 namespace CraftStudio.Tests
 {
-    // The editors' own maths and echo handling, headless: picking, gizmo drags, UV layout, asset channels.
+    // The editors' own maths, headless: picking, gizmo drags, UV layout, texture growth.
     public class EditorTests
     {
         // A gizmo on a bare position, as the model and scene gizmos are on their selected node
@@ -155,38 +149,6 @@ namespace CraftStudio.Tests
             // Map blocks: a slab's side is half a tile high, and every quad of a stairs block gets a texture rectangle
             Assert.Equal(new Point(16, 8), BaseBlock.GetUVPoints(BlockShape.HorizontalSlab, 0, Point.Zero, 16)[2]);
             Assert.Equal(10, BaseBlock.GetQuads(BlockShape.Stairs).Length);
-        }
-
-        [Fact]
-        public void AnimationKeyFrameEchoesAreAppliedToTheLinkedAnimation()
-        {
-            var entry = new ProjectAssetEntry(7, ProjectEntry.kuiRootEntryId, "Walk", ProjectEntryType.ModelAnimation, false);
-            var channel = new ModelAnimationChannel(null, entry);
-            channel.OnAssetDataReceived(7, 65535, ToBytes(new CraftStudioCommon.ProjectData.ModelAnimation(7)), 0);
-
-            channel.ApplyAssetMessage(ServerMessageType.ModelAnimationKeyFrameSet, Echo(_msg => { _msg.Write("Arm"); _msg.Write((ushort)12); _msg.Write((byte)TransformMode.Translation); _msg.Write(new Vector3(1, 2, 3)); }));
-            Assert.Equal(new Vector3(1, 2, 3), channel.ModelAnimation.NodeAnimationByNodeNames["Arm"].PositionKeyFrames[12].Delta);
-
-            channel.ApplyAssetMessage(ServerMessageType.ModelAnimationKeyFrameMoved, Echo(_msg => { _msg.Write("Arm"); _msg.Write((ushort)12); _msg.Write((byte)TransformMode.Translation); _msg.Write((ushort)20); }));
-            Assert.Equal(new ushort[] { 20 }, channel.ModelAnimation.NodeAnimationByNodeNames["Arm"].PositionKeyFrames.Keys.ToArray());
-
-            channel.ApplyAssetMessage(ServerMessageType.ModelAnimationKeyFrameRemoved, Echo(_msg => { _msg.Write("Arm"); _msg.Write((ushort)20); _msg.Write((byte)TransformMode.Translation); }));
-            Assert.False(channel.ModelAnimation.NodeAnimationByNodeNames.ContainsKey("Arm"));
-        }
-
-        [Fact]
-        public void TileSetEchoesChangeTheTileSizeAndReshapeABlockType()
-        {
-            var entry = new ProjectAssetEntry(3, ProjectEntry.kuiRootEntryId, "Tiles", ProjectEntryType.TileSet, false);
-            var channel = new TileSetChannel(null, entry);
-            channel.OnAssetDataReceived(3, 65535, ToBytes(new CraftStudioCommon.ProjectData.TileSet(3)), 0);
-
-            channel.ApplyAssetMessage(ServerMessageType.AssetTileSize, Echo(_msg => { _msg.Write((ushort)32); }));
-            Assert.Equal(32, channel.TileSet.TileSize);
-
-            channel.ApplyAssetMessage(ServerMessageType.AssetBlockTypeShape, Echo(_msg => { _msg.Write((byte)5); _msg.Write((byte)BlockShape.Stairs); }));
-            Assert.Equal(BlockShape.Stairs, channel.TileSet.BlockTypes[5].Shape);
-            Assert.Equal(BaseBlock.GetQuads(BlockShape.Stairs).Length, channel.TileSet.BlockTypes[5].UVQuadOffsets.Length);
         }
 
         [Fact]

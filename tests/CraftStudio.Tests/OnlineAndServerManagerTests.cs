@@ -2,31 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
-using System.Runtime.Serialization;
-using System.Threading;
+using System.Reflection;
 using CraftStudioCommon;
 using CraftStudioMasterCommon;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.Graphics;
-using NuclearWinter.UI;
+using NuclearWinter;
 using Xunit;
 using static CraftStudio.Tests.TestHelpers;
 
 namespace CraftStudio.Tests
 {
     // The client's MasterClient against the master stand-in (child process on a free loopback port), and the server manager's
-    // local server. Runs in ClientStartTests' (implicit) collection: both set XDG_CONFIG_HOME, which the local server reads.
+    // local server. Every client has its own data folder (AppData = $XDG_CONFIG_HOME under Mono).
     [Collection("AppData")]
     public class OnlineAndServerManagerTests : IDisposable
     {
-        readonly string mstrTempPath = Path.Combine(Path.GetTempPath(), "craftstudio-online-" + Guid.NewGuid().ToString("N"));
-        readonly string mstrOldHost = Environment.GetEnvironmentVariable("CRAFTSTUDIO_MASTER_HOST");
-        readonly string mstrOldPort = Environment.GetEnvironmentVariable("CRAFTSTUDIO_MASTER_PORT");
-        readonly List<MasterClient> mlClients = new List<MasterClient>();
-        object mServerManager;
+        readonly string mstrAppData = Path.Combine(Path.GetTempPath(), "craftstudio-online-" + Guid.NewGuid().ToString("N"));
+        readonly string mstrMasterPort = FreePort().ToString();
+        readonly List<CraftStudioClient> mlGames = new List<CraftStudioClient>();
         Process mMasterProcess;
 
         class RosterRecorder : IRosterHandler
@@ -43,85 +36,62 @@ namespace CraftStudio.Tests
 
         public OnlineAndServerManagerTests()
         {
-            Directory.CreateDirectory(mstrTempPath);
             Environment.SetEnvironmentVariable("CRAFTSTUDIO_MASTER_HOST", "127.0.0.1");
-            Environment.SetEnvironmentVariable("CRAFTSTUDIO_MASTER_PORT", FreePort().ToString());
+            Environment.SetEnvironmentVariable("CRAFTSTUDIO_MASTER_PORT", mstrMasterPort);
         }
 
         public void Dispose()
         {
-            foreach (MasterClient client in mlClients) client.Disconnect();
-            if (mMasterProcess != null && !mMasterProcess.HasExited)
-            {
-                mMasterProcess.Kill();
-                mMasterProcess.WaitForExit(5000);
-            }
-            if (mServerManager != null) Call(mServerManager, "OnExiting");
+            foreach (CraftStudioClient game in mlGames) game.Dispose();
+            foreach (CraftStudioClient game in mlGames) game.MasterClient.Disconnect();
+            Stop(mMasterProcess);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-            Environment.SetEnvironmentVariable("CRAFTSTUDIO_MASTER_HOST", mstrOldHost);
-            Environment.SetEnvironmentVariable("CRAFTSTUDIO_MASTER_PORT", mstrOldPort);
-            try { Directory.Delete(mstrTempPath, true); } catch (IOException) { }
-        }
-
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int iPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return iPort;
+            Environment.SetEnvironmentVariable("CRAFTSTUDIO_MASTER_HOST", null);
+            Environment.SetEnvironmentVariable("CRAFTSTUDIO_MASTER_PORT", null);
+            try { Directory.Delete(mstrAppData, true); } catch (IOException) { }
         }
 
         void StartMaster()
         {
-            string strAccounts = Path.Combine(mstrTempPath, "accounts.txt");
+            string strAccounts = Path.Combine(mstrAppData, "accounts.txt");
+            Directory.CreateDirectory(mstrAppData);
             File.WriteAllLines(strAccounts, new[] { "alice pw-a", "bob pw-b" });
-            string strExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CraftStudioMasterServer.exe");
-            string strArgs = "--port=" + Environment.GetEnvironmentVariable("CRAFTSTUDIO_MASTER_PORT") + " --accounts=\"" + strAccounts + "\"";
-            bool bMono = Type.GetType("Mono.Runtime") != null;
-            var startInfo = bMono ? new ProcessStartInfo("mono", "\"" + strExe + "\" " + strArgs) : new ProcessStartInfo(strExe, strArgs);
-            startInfo.UseShellExecute = false;
-            startInfo.RedirectStandardOutput = true;
-            mMasterProcess = Process.Start(startInfo);
-            var readLine = mMasterProcess.StandardOutput.ReadLineAsync();
-            Assert.True(readLine.Wait(10000) && readLine.Result != null && readLine.Result.Contains("listening"), "master stand-in did not start");
+            mMasterProcess = StartStandIn("CraftStudioMasterServer.exe", "--port=" + mstrMasterPort + " --accounts=\"" + strAccounts + "\"");
         }
 
-        MasterClient NewClient(string _strUsername, string _strPassword, IRosterHandler _rosterHandler = null)
+        // A user's client program, started online in its own data folder
+        CraftStudioClient NewGame(string _strUsername, string _strPassword)
         {
-            string strDataPath = Path.Combine(mstrTempPath, _strUsername);
-            Directory.CreateDirectory(strDataPath);
-            File.WriteAllLines(Path.Combine(strDataPath, Authentication.FileName), new[] { _strUsername, _strPassword });
-            CraftStudioClient game = (CraftStudioClient)FormatterServices.GetUninitializedObject(typeof(CraftStudioClient));
-            SetProperty(game, "Authentication", new Authentication(strDataPath));
-            var client = new MasterClient(game, false) { RosterHandler = _rosterHandler };
-            mlClients.Add(client);
-            return client;
+            string strAppData = Path.Combine(mstrAppData, _strUsername);
+            CreateDataFolder(strAppData, _strUsername, _strPassword);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", strAppData);
+            CraftStudioClient game = new CraftStudioClient(false);
+            mlGames.Add(game);
+            return game;
         }
 
+        // The master clients of programs not run, updated by hand
         void PumpUntil(Func<bool> _condition, float _fElapsedTime = 0.05f)
         {
-            var stopwatch = Stopwatch.StartNew();
-            while (!_condition() && stopwatch.ElapsedMilliseconds < 10000)
+            Until(() =>
             {
-                foreach (MasterClient client in mlClients) client.Update(_fElapsedTime);
-                Thread.Sleep(10);
-            }
-            Assert.True(_condition());
+                foreach (CraftStudioClient game in mlGames) game.MasterClient.Update(_fElapsedTime);
+                return _condition();
+            });
         }
 
         [Fact]
-        public void SignInAnswersTheUnpaidAccountType()
+        public void SignInGivesTheAccountTypeTheMasterAnswers()
         {
             StartMaster();
-            UserAccountType? accountType = null;
-            MasterClient client = NewClient("alice", "pw-a");
-            client.ConnectedHandler = _type => accountType = _type;
-
-            PumpUntil(() => accountType != null);
-            Assert.Equal(UserAccountType.Free, accountType);
-            Assert.True(client.IsConnected);
-            Assert.False(client.OfflineMode);
+            CraftStudioClient game = NewGame("alice", "pw-a");
+            game.Authentication.AccountType = UserAccountType.Premium;
+            Run(game, () =>
+            {
+                Until(() => game.MasterClient.IsConnected && !game.Authentication.IsPremium);
+                Assert.False(game.MasterClient.OfflineMode);
+                Assert.Equal(UserAccountType.Free, game.Authentication.AccountType);
+            });
         }
 
         [Fact]
@@ -130,8 +100,10 @@ namespace CraftStudio.Tests
             StartMaster();
             var aliceRoster = new RosterRecorder();
             var bobRoster = new RosterRecorder();
-            MasterClient alice = NewClient("alice", "pw-a", aliceRoster);
-            MasterClient bob = NewClient("bob", "pw-b", bobRoster);
+            MasterClient alice = NewGame("alice", "pw-a").MasterClient;
+            MasterClient bob = NewGame("bob", "pw-b").MasterClient;
+            alice.RosterHandler = aliceRoster;
+            bob.RosterHandler = bobRoster;
             PumpUntil(() => alice.IsConnected && bob.IsConnected);
 
             bool? bAdded = null;
@@ -156,16 +128,11 @@ namespace CraftStudio.Tests
         public void ThreeFailedAttemptsGoOffline()
         {
             bool bWentOffline = false;
-            MasterClient client = NewClient("alice", "pw-a");
+            MasterClient client = NewGame("alice", "pw-a").MasterClient;
             client.GoOfflineHandler = () => bWentOffline = true;
 
             PumpUntil(() => bWentOffline, 100f);
             Assert.True(client.OfflineMode);
-        }
-    
-        static object Call(object _target, string _strName, params object[] _args)
-        {
-            return _target.GetType().GetMethod(_strName).Invoke(_target, _args);
         }
 
         static bool IsListening(int _iPort)
@@ -174,52 +141,61 @@ namespace CraftStudio.Tests
             catch (SocketException) { return false; }
         }
 
+        // The project server that the manager started: a child of this process running CraftStudioServer.exe
+        static Process LocalServer()
+        {
+            string strParentId = Process.GetCurrentProcess().Id.ToString();
+            foreach (string strFolder in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    string strStat = File.ReadAllText(Path.Combine(strFolder, "stat"));
+                    if (strStat.Substring(strStat.LastIndexOf(')') + 2).Split(' ')[1] == strParentId && File.ReadAllText(Path.Combine(strFolder, "cmdline")).Contains("CraftStudioServer.exe"))
+                        return Process.GetProcessById(int.Parse(Path.GetFileName(strFolder)));
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+                catch (ArgumentException) { }
+            }
+            return null;
+        }
+
         [Fact]
-        public void LocalServerStartsIsRestartedWhenItDiesAndStops()
+        public void LocalServerStartsIsRestartedWhenItDiesAndStopsOnExit()
         {
             // The local server reads its port from AppData/CraftStudio/ServerManagerSettings.cfg
-            string strDataPath = Path.Combine(mstrTempPath, "CraftStudio");
-            Directory.CreateDirectory(strDataPath);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", mstrTempPath);
-            var settings = new ServerSettings { Port = FreePort() };
-            settings.WriteToFile(Path.Combine(strDataPath, "ServerManagerSettings.cfg"));
+            string strDataPath = CreateDataFolder(mstrAppData, "alice");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", mstrAppData);
+            int iPort = FreePort();
+            new ServerSettings { Port = iPort }.WriteToFile(Path.Combine(strDataPath, "ServerManagerSettings.cfg"));
 
-            Type gameType = Type.GetType("CraftStudio.CraftStudioServerManager, CraftStudioServerManager", true);
-            object game = FormatterServices.GetUninitializedObject(gameType);
-            UIFont font = new UIFont(new ContentManager(null).Load<SpriteFont>("Fonts/MediumFont"), 20, 0);
-            SetField(game, "ServerManagerPath", AppDomain.CurrentDomain.BaseDirectory);
-            SetField(game, "DataPath", strDataPath);
-            SetProperty(game, "Settings", settings);
-            SetProperty(game, "MediumMonoFont", font);
-            SetProperty(game, "UIStyle", new Style() { SmallFont = font, MediumFont = font, LargeFont = font });
-            // A device with a viewport only, for the screen's layout
-            var graphics = (GraphicsDeviceManager)FormatterServices.GetUninitializedObject(typeof(GraphicsDeviceManager));
-            var device = (GraphicsDevice)FormatterServices.GetUninitializedObject(typeof(GraphicsDevice));
-            device.Viewport = new Viewport(0, 0, 800, 600);
-            SetProperty(graphics, "GraphicsDevice", device);
-            SetField(game, "GraphicsManager", graphics);
-            object manager = mServerManager = Activator.CreateInstance(gameType.Assembly.GetType("CraftStudio.MainMenuManager", true), game);
-            Func<bool> isRunning = () => (bool)manager.GetType().GetProperty("IsLocalServerRunning").GetValue(manager);
-
-            Call(manager, "StartLocalServer");
-            Process first = (Process)GetField(manager, "mServerProcess");
-            PumpUntil(() => IsListening(settings.Port));
-
-            first.Kill();
-            first.WaitForExit(5000);
-            var stopwatch = Stopwatch.StartNew();
-            while (!(isRunning() && IsListening(settings.Port)) && stopwatch.ElapsedMilliseconds < 10000)
+            // The manager's own game, started as --local-server starts it (its types are internal: their public members are used by name)
+            Assembly serverManager = Assembly.Load("CraftStudioServerManager");
+            FieldInfo autoStartLocalServer = serverManager.GetType("CraftStudio.Program", true).GetField("AutoStartLocalServer");
+            autoStartLocalServer.SetValue(null, true);
+            string strCurrentDirectory = Environment.CurrentDirectory;
+            Process first = null, second = null;
+            using (NuclearGame game = (NuclearGame)Activator.CreateInstance(serverManager.GetType("CraftStudio.CraftStudioServerManager", true), "alice"))
             {
-                Call(manager, "Update", 0.1f);
-                Thread.Sleep(50);
+                try
+                {
+                    Run(game, () =>
+                    {
+                        Answer("Yes"); // On exit: the server is running, exit anyway
+                        Until(() => (first = LocalServer()) != null && IsListening(iPort));
+                        first.Kill();
+                        first.WaitForExit(5000);
+                        Until(() => (second = LocalServer()) != null && second.Id != first.Id && IsListening(iPort));
+                    });
+                }
+                finally
+                {
+                    autoStartLocalServer.SetValue(null, false);
+                    Environment.CurrentDirectory = strCurrentDirectory;
+                }
             }
-            Process second = (Process)GetField(manager, "mServerProcess");
-            Assert.NotEqual(first.Id, second.Id);
-            Assert.True(IsListening(settings.Port));
-
-            Call(manager, "StopLocalServer");
             Assert.True(second.HasExited);
-            Assert.False(isRunning());
+            Assert.False(IsListening(iPort));
         }
     }
 }
