@@ -176,6 +176,10 @@ namespace CraftStudio.Project.Scene.Components
             {
                 NodeInstance.SceneTab.ProjectPane.Client.DownloadAsset(Component.ScriptId, null, OnScriptDataReceived, null);
             }
+            else
+            {
+                mScript = null;
+            }
 
             UpdateScriptName();
         }
@@ -397,6 +401,7 @@ namespace CraftStudio.Project.Scene.Components
 
             if (mGroup != null)
             {
+                ClearScriptProperties();
                 foreach (ScriptProperty lProperty in mScript.ScriptProperties)
                 {
                     UpdateScriptProperty(lProperty, true);
