@@ -253,7 +253,7 @@ namespace CraftStudio.Render.Camera
                     AngleY -= MathHelper.ToRadians(vDiff.X / 2f);
                     break;
                 case CameraAction.Panning:
-                    Matrix matCamera = Matrix.CreateRotationY(mfLerpAngleY) * Matrix.CreateRotationX(AngleX);
+                    Matrix matCamera = Matrix.CreateRotationX(AngleX) * Matrix.CreateRotationY(mfLerpAngleY);
                     Vector3 vLeft = Vector3.Transform(Vector3.Left, matCamera);
                     Vector3 vUp = Vector3.Up;
                     Offset += vDiff.X * vLeft / 50f + vDiff.Y * vUp / 50f;
