@@ -198,7 +198,7 @@ namespace CraftStudio.Project.Map
                             if (mbHasDragged)
                             {
                                 mbHasDragged = false;
-                                if (mMapTab.CanEditAsset)
+                                if (mMapTab.CanEditTileSet)
                                 {
                                     BlockUVUnwrapMode unwrapMode;
                                     unwrapMode = mMapTab.ActiveBlockType.UVUnwrapMode;

@@ -601,6 +601,11 @@ namespace CraftStudio.Project.Map
 				if (revisionPair.Key == muiActiveTileSetRevisionId)
 					mTileSetRevisionDropDownBox.SelectedItemIndex = 1;
 			}
+			for (int i = 0; i < mTileSetRevisionDropDownBox.Items.Count; i++)
+			{
+				if ((ushort)mTileSetRevisionDropDownBox.Items[i].Tag == muiActiveTileSetRevisionId)
+					mTileSetRevisionDropDownBox.SelectedItemIndex = i;
+			}
 			mSaveOrRestoreTileSetRevisionButton.Text = (muiActiveTileSetRevisionId == 0xffff) ? Common.SaveAssetRevision : Common.RestoreAssetRevision;
 		}
 		public override void ApplyAssetMessage(ServerMessageType _msgType, NetBuffer _msg)
@@ -993,7 +998,7 @@ namespace CraftStudio.Project.Map
 		}
 		private void OnRotateUVQuad(RadioButtonSet _buttonSet, int _iSelectedButtonIndex)
 		{
-			if (CanEditAsset && mBlockUVLayoutViewport.SelectedQuad != -1)
+			if (CanEditTileSet && mBlockUVLayoutViewport.SelectedQuad != -1)
 			{
 				BlockUVQuadTransform transform = ActiveBlockType.UVQuadTransforms[mBlockUVLayoutViewport.SelectedQuad];
 				transform &= ~BlockUVQuadTransform.Rotate90;
@@ -1016,7 +1021,7 @@ namespace CraftStudio.Project.Map
 		}
 		private void OnMirrorUVQuadHorizontally(Button _button)
 		{
-			if (CanEditAsset && mBlockUVLayoutViewport.SelectedQuad != -1)
+			if (CanEditTileSet && mBlockUVLayoutViewport.SelectedQuad != -1)
 			{
 				BlockUVQuadTransform transform = ActiveBlockType.UVQuadTransforms[mBlockUVLayoutViewport.SelectedQuad];
 				transform ^= BlockUVQuadTransform.MirrorH;
@@ -1025,7 +1030,7 @@ namespace CraftStudio.Project.Map
 		}
 		private void OnMirrorUVQuadVertically(Button _button)
 		{
-			if (CanEditAsset && mBlockUVLayoutViewport.SelectedQuad != -1)
+			if (CanEditTileSet && mBlockUVLayoutViewport.SelectedQuad != -1)
 			{
 				BlockUVQuadTransform transform = ActiveBlockType.UVQuadTransforms[mBlockUVLayoutViewport.SelectedQuad];
 				transform ^= BlockUVQuadTransform.MirrorV;
