@@ -104,6 +104,7 @@ namespace CraftStudio.Project
 
             Hostname = _strHostname;
             Port = _iPort;
+            mServerIpAddress = null;
 
             NetPeerConfiguration config = new NetPeerConfiguration("CraftStudio");
             config.EnableMessageType(NetIncomingMessageType.DiscoveryResponse);
