@@ -110,7 +110,7 @@ namespace CraftStudio.Project.Map
                 this.mfBlockSize = (float)this.Renderer.Game.GraphicsDevice.Viewport.Width / this.mBlockSelectionGridRenderer.BlocksPerRow;
                 int iTotalBlocksHeight = (int)(Math.Ceiling(
                     this.mMapTab.ActiveTileSet.BlockTypes.Length / (float)this.mBlockSelectionGridRenderer.BlocksPerRow) * this.mfBlockSize);
-                this.miScrollMax = iTotalBlocksHeight - this.Renderer.Game.GraphicsDevice.Viewport.Height;
+                this.miScrollMax = Math.Max(0, iTotalBlocksHeight - this.Renderer.Game.GraphicsDevice.Viewport.Height);
                 this.ScrollOffset = Math.Min(this.ScrollOffset, this.miScrollMax);
                 if (this.miScrollMax > 0)
                 {
@@ -283,7 +283,7 @@ namespace CraftStudio.Project.Map
                 = (int)((_hitPoint.Y + this.mfLerpScrollOffset) / (this.Camera.Viewport.Width * this.mBlockSelectionGridRenderer.BlockSpacing));
             int iBlockIndex = iCurRow * this.mBlockSelectionGridRenderer.BlocksPerRow + iCurColumn;
 
-            if (this.mMapTab.ActiveTileSet == null || iBlockIndex >= this.mMapTab.ActiveTileSet.BlockTypes.Length)
+            if (this.mMapTab.ActiveTileSet == null || iBlockIndex < 0 || iBlockIndex >= this.mMapTab.ActiveTileSet.BlockTypes.Length)
             {
                 iBlockIndex = 255;
             }
