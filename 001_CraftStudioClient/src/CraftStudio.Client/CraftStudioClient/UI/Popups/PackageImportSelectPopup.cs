@@ -213,7 +213,7 @@ namespace CraftStudio.Project.Popups
             using (System.IO.MemoryStream stream = new System.IO.MemoryStream(1024))
             {
                 this.mPackageZipFile[System.IO.Path.Combine(strFilePath, strFileName)].Extract(stream);
-                arrData = stream.GetBuffer();
+                arrData = stream.ToArray();
             }
             _dataReceivedCallback(_uiAssetId, 0xffff, arrData, 0xffff);
 
