@@ -784,7 +784,7 @@ namespace CraftStudio.Project
                     {
                         try
                         {
-                            bitmap = (Bitmap)Bitmap.FromStream(stream, true);
+                            bitmap = new Bitmap(Bitmap.FromStream(stream, true));
                             stream.Dispose();
                             hasObject = true;
                         }
@@ -913,6 +913,7 @@ namespace CraftStudio.Project
                 }
                 else
                 {
+                    stream.Seek(0, System.IO.SeekOrigin.Begin);
                     var image = System.Drawing.Image.FromStream(stream);
 
                     var image2 = new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb);
