@@ -80,6 +80,8 @@ namespace CraftStudio.Project
                 ServerMessageType type = (ServerMessageType) msg.ReadByte();
                 msg.ReadUInt16(); /* Discard _uiAssetId */
                 ApplyAssetMessage(type, msg);
+                if (mbHasReceivedAsset == false)
+                    return; /* A reload was requested: the new asset data holds the rest */
             }/* End of loop */
             mlPendingMessages.Clear();
         }/* End of function OnAssetDataReceived */
