@@ -225,11 +225,11 @@ namespace CraftStudio.Project.Scene.Components
                             NodeInstance.SceneTab.ProjectPane.Client.SetGameObjectPhysicsColliderType
                                 ( NodeInstance.SceneTab.Scene.Id, NodeInstance.SceneNode.NodeId, Component.ComponentId, colliderType );
                         };
+                    }
 
-                        if( Component.ColliderType != Physics.PhysicsColliderType.Model )
-                        {
-                            mColliderTypeDropDownBox.SelectedItemIndex = mColliderTypeDropDownBox.Items.IndexOf( mColliderTypeDropDownBox.Items.First( x => (Physics.PhysicsColliderType) x.Tag == Component.ColliderType ) );
-                        }
+                    if( Component.ColliderType != Physics.PhysicsColliderType.Model )
+                    {
+                        mColliderTypeDropDownBox.SelectedItemIndex = mColliderTypeDropDownBox.Items.IndexOf( mColliderTypeDropDownBox.Items.First( x => (Physics.PhysicsColliderType) x.Tag == Component.ColliderType ) );
                     }
                 }
                 else
@@ -398,6 +398,7 @@ namespace CraftStudio.Project.Scene.Components
                         break;
 
                     case Physics.PhysicsColliderType.Model:
+                        UpdateModel();
                         mBVPrimitive = null;
                         break;
 
