@@ -73,6 +73,15 @@ namespace CraftStudio.Tests
                 Assert.Equal(ProjectType.Movie, loadedEntry.CachedType);
                 Assert.Equal(4232, loadedEntry.Address.Port);
             }
+
+            // A save cut short: the client starts with the entries read before the cut
+            string strListPath = Path.Combine(mstrDataPath, "Projects.dat");
+            byte[] aListData = File.ReadAllBytes(strListPath);
+            File.WriteAllBytes(strListPath, aListData.Take(aListData.Length - 4).ToArray());
+            using (var client = new CraftStudioClient(true))
+            {
+                Assert.Equal(ProjectListEntry.FeaturedProjects.Select(x => x.Address.ProjectGUID), client.ProjectEntries.Select(x => x.Address.ProjectGUID));
+            }
         }
 
         [Fact]

@@ -111,6 +111,10 @@ namespace CraftStudio
             {
                 ProjectEntries.AddRange(ProjectListEntry.FeaturedProjects);
             }
+            catch (EndOfStreamException)
+            {
+                // Truncated list: keep the entries read so far
+            }
 
             ProjectEntriesByGuid = new Dictionary<Guid, ProjectListEntry>();
             foreach (ProjectListEntry entry in ProjectEntries)
