@@ -62,7 +62,7 @@ namespace CraftStudioCommon.ProjectData
             "*StringValue S;*Subtract PP;TextAlignment S;*ToDeg SN;*TransformGetEulerAngles PR;*TransformGetLocalScale P;" +
             "*TransformGetOrientation PR;*TransformGetPosition PR;TransformLookAt PP;TransformMove PPS;TransformRotate PPR;" +
             "TransformRotateEulerAngles PPR;TransformSetEulerAngles PPR;TransformSetLocalScale PP;TransformSetOrientation PPR;" +
-            "TransformSetPosition PPR;Until B;*VariableRead SP;VariableSet SP;*Vector2 N;*Vector3 NNN;*Vector3Angle PP;" +
+            "TransformSetPosition PPR;Until B;*VariableRead SP;VariableSet SP;*Vector2 NN;*Vector3 NNN;*Vector3Angle PP;" +
             "*Vector3Cross PP;*Vector3Distance PP;*Vector3Dot PP;*Vector3Interpolation PPNS;*Vector3Length PR;*Vector3New NNN;" +
             "*Vector3NewSingle N;Vector3Normalize P;*Vector3Normalized P;*Vector3Rotate PP;*VectorConstant PR;ViewportSize PNN;" +
             "WakeUpBody P;While B;*WorldToScreen NN;";

@@ -86,7 +86,7 @@ namespace CraftStudio.Project.Script
 
                         mToolboxEntriesBoxGroup.AddChild(CreateTitlePanel(VisualScripting.ToolboxVectors));
                         mToolboxEntriesBoxGroup.AddChild(new ToolboxNodeWidget(mVisualScriptEditor, new ScriptNodeData(ScriptNodeType.Vector3, new List<object>() { new ScriptNodeHoleNumber(), new ScriptNodeHoleNumber(), new ScriptNodeHoleNumber() })));
-                        mToolboxEntriesBoxGroup.AddChild(new ToolboxNodeWidget(mVisualScriptEditor, new ScriptNodeData(ScriptNodeType.Vector2, new List<object>() { new ScriptNodeHoleNumber() })));
+                        mToolboxEntriesBoxGroup.AddChild(new ToolboxNodeWidget(mVisualScriptEditor, new ScriptNodeData(ScriptNodeType.Vector2, new List<object>() { new ScriptNodeHoleNumber(), new ScriptNodeHoleNumber() })));
                         mToolboxEntriesBoxGroup.AddChild(new ToolboxNodeWidget(mVisualScriptEditor, new ScriptNodeData(ScriptNodeType.VectorConstant, new List<object>() { new ScriptNodeHoleVector3(), false })));
                         mToolboxEntriesBoxGroup.AddChild(new ToolboxNodeWidget(mVisualScriptEditor, new ScriptNodeData(ScriptNodeType.Length, new List<object>() { new ScriptNodeHoleVector3() })));
                         mToolboxEntriesBoxGroup.AddChild(new ToolboxNodeWidget(mVisualScriptEditor, new ScriptNodeData(ScriptNodeType.LengthSquared, new List<object>() { new ScriptNodeHoleVector3() })));
