@@ -400,12 +400,17 @@ internal partial class ModelTab : RendererAssetTab
             return;
 
         ProjectAssetEntry entry = (ProjectAssetEntry)ProjectPane.Project.EntriesById[muiActiveAnimationId];
+        int iActiveRevisionIndex = 0;
         foreach (var revision in entry.Revisions)
         {
             mAnimationRevisionDropDownBox.Items.Insert(1, new DropDownItem(NotebookTab.Screen, revision.Value, revision.Key));
+            if (iActiveRevisionIndex > 0)
+                iActiveRevisionIndex++;
             if (revision.Key == muiActiveAnimationRevisionId)
-                mAnimationRevisionDropDownBox.SelectedItemIndex = 1;
+                iActiveRevisionIndex = 1;
         }
+        if (iActiveRevisionIndex > 0)
+            mAnimationRevisionDropDownBox.SelectedItemIndex = iActiveRevisionIndex;
 
         mSaveOrRestoreAnimRevisionButton.Text = muiActiveAnimationRevisionId == 65535 ? Common.SaveAssetRevision : Common.RestoreAssetRevision;
     }
