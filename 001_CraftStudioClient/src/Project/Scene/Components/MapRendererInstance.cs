@@ -161,6 +161,10 @@ namespace CraftStudio.Project.Scene.Components {
 		}
 
 		private void SetupMap() {
+			if(muiMapStreamingChannelId != ushort.MaxValue) {
+				NodeInstance.SceneTab.ProjectPane.Client.CancelMapStreamingChannel(muiMapStreamingChannelId);
+				muiMapStreamingChannelId = ushort.MaxValue;
+			}
 			ClearMapRenderer();
 			ProjectEntry assetEntry;
 			if(Component.MapId != ushort.MaxValue && NodeInstance.SceneTab.ProjectPane.Project.EntriesById.TryGetValue(Component.MapId, out assetEntry) && !((ProjectAssetEntry)assetEntry).IsTrashed) {
@@ -195,7 +199,7 @@ namespace CraftStudio.Project.Scene.Components {
 		}
 
 		private void OnMapDataReceived(ushort _uiAssetId, ushort _uiRevisionId, byte[] _data, ushort _uiTicketId) {
-			if(NodeInstance.IsDisposed) {
+			if(NodeInstance.IsDisposed || Component == null) {
 				return;
 			}
 
