@@ -100,6 +100,11 @@ namespace CraftStudio.Tests
                 Until(() => tab.Model != null);
                 Assert.Equal(new[] { "Body" }, tab.Model.NodeTree.NodesById.Values.Select(x => x.Name));
 
+                // A revision saved meanwhile leaves the viewed one selected
+                mPane.Client.CreateAssetRevision(tab.AssetEntry.Id, "Evening");
+                Until(() => revisions.Items.Any(x => x.Text == "Evening"));
+                Assert.Equal("Before lunch", revisions.SelectedItem.Text);
+
                 Say("nice");
                 Until(() => ChatShows("<alice> nice"));
             });

@@ -169,6 +169,14 @@ namespace CraftStudio.Project
                     mAssetRevisionDropDownBox.SelectedItemIndex = 1;
                 }
             }
+
+            for (int i = 1; i < mAssetRevisionDropDownBox.Items.Count; i++)
+            {
+                if ((ushort)mAssetRevisionDropDownBox.Items[i].Tag == muiRevisionId)
+                {
+                    mAssetRevisionDropDownBox.SelectedItemIndex = i;
+                }
+            }
         }
 
         public override void OnAssetRevisionCreated(ushort _uiRevisionId, string _strRevisionName)
