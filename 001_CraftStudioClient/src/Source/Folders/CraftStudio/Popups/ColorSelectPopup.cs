@@ -25,6 +25,8 @@ namespace CraftStudio.Popups
                 this.mColor = value;
                 this.SetupKnobs();
                 this.ComputeColor();
+                this.mColor = value;
+                this.mColorPreview.Color = value;
             }
         }
         private Color mColor = Color.Black;
@@ -65,12 +67,14 @@ namespace CraftStudio.Popups
                 {
                     string text = e.Text.Insert(x, y);
                     int.TryParse(text, out this.maModeValues[index]);
+                    this.maModeValues[index] = Math.Max(0, Math.Min(255, this.maModeValues[index]));
                     this.ComputeColor();
                 };
                 editBox.TextRemovedHandler = delegate(EditBox e, int x, int y)
                 {
                     string text = e.Text.Remove(x, y);
                     int.TryParse(text, out this.maModeValues[index]);
+                    this.maModeValues[index] = Math.Max(0, Math.Min(255, this.maModeValues[index]));
                     this.ComputeColor();
                 };
                 this.maEditBoxes[i] = editBox;
