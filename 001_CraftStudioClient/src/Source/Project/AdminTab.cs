@@ -1292,15 +1292,25 @@ namespace CraftStudio.Project
             }
 
             // Read data package
-            using (MemoryStream lDataPackageMemoryStream = new MemoryStream(1 << 10))
+            try
             {
-                this.mPackageZipFile["DataPackage.dat"].Extract(lDataPackageMemoryStream);
-                lDataPackageMemoryStream.Position = 0;
-
-                using (BinaryReader lDataPackageMemoryStreamReader = new BinaryReader(lDataPackageMemoryStream))
+                using (MemoryStream lDataPackageMemoryStream = new MemoryStream(1 << 10))
                 {
-                    this.mDataPackage = DataPackage.Deserialize(lDataPackageMemoryStreamReader);
+                    this.mPackageZipFile["DataPackage.dat"].Extract(lDataPackageMemoryStream);
+                    lDataPackageMemoryStream.Position = 0;
+
+                    using (BinaryReader lDataPackageMemoryStreamReader = new BinaryReader(lDataPackageMemoryStream))
+                    {
+                        this.mDataPackage = DataPackage.Deserialize(lDataPackageMemoryStreamReader);
+                    }
                 }
+            }
+            catch
+            {
+                this.mPackageZipFile.Dispose();
+                this.mPackageZipFile = null;
+                this.mDataPackage = null;
+                return;
             }
 
             PackageImportSelectPopup lPopup = new PackageImportSelectPopup(this.ProjectPane, this.mDataPackage, this.mPackageZipFile);
@@ -1397,6 +1407,7 @@ namespace CraftStudio.Project
                         this.ProjectPane.Client.CreateProjectFolderEntry(_uiNewParentId, _entry.Name, _entry.Type,
                             (_uiTicketId, _uiNewId) =>
                         {
+                            if (this.maEntryMappings == null) return;
                             this.maEntryMappings[_entry.Id] = _uiNewId;
                             _callback(_uiNewId);
                         });
@@ -1407,6 +1418,7 @@ namespace CraftStudio.Project
                     this.ProjectPane.Client.CreateProjectFolderEntry(Client.InvalidTicketId, _entry.Name, _entry.Type,
                         (_uiTicketId, _uiNewId) =>
                     {
+                        if (this.maEntryMappings == null) return;
                         this.maEntryMappings[_entry.Id] = _uiNewId;
                         _callback(_uiNewId);
                     });
