@@ -311,6 +311,7 @@ namespace CraftStudio.Project.Model
 
 							var rectDataBounds = new Rectangle(uiXpos, uiYpos, texTexelData.Width, texTexelData.Height);
 							OnTexelDataRectUpdated(rectDataBounds, aTexelData);
+							texTexelData.Dispose();
 						}
 					}
 					break;

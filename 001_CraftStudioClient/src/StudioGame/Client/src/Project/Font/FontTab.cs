@@ -238,8 +238,8 @@ namespace CraftStudio.Project.Font
                         Font.Texture.SetRect(uiX, uiY, aPngData);
 
                         using (MemoryStream stream = new MemoryStream(aPngData))
+                        using (Texture2D texelTexture = Texture2D.FromStream(ProjectPane.Manager.Game.GraphicsDevice, stream))
                         {
-                            Texture2D texelTexture = Texture2D.FromStream(ProjectPane.Manager.Game.GraphicsDevice, stream);
                             Rectangle rect = new Rectangle(uiX, uiY, texelTexture.Width, texelTexture.Height);
                             rect.Width = Math.Min(rect.Width, Texture.Width - uiX);
                             rect.Height = Math.Min(rect.Height, Texture.Height - uiY);

@@ -98,6 +98,7 @@ namespace CraftStudio.Project.TileSet
 						tex.GetData(colors);
 
 						var updateRect = new Rectangle(left, top, tex.Width, tex.Height);
+						tex.Dispose();
 						
 						foreach (var mapTab in this.MapTabs)
 							mapTab.OnTileSetTexelDataRectUpdated(updateRect, colors);
