@@ -61,7 +61,7 @@ namespace CraftStudio.Store
 			const int iGameWidth = 100;
 			const int iGameHeight = 120;
 			
-			int iColumnCount = (this.LayoutRect.Width - this.Padding.Horizontal) / iGameWidth;
+			int iColumnCount = Math.Max(1, (this.LayoutRect.Width - this.Padding.Horizontal) / iGameWidth);
 			this.ContentHeight = (mlGameWidgets.Count / iColumnCount + 1) * iGameHeight + this.Padding.Vertical;
 		}
 
@@ -72,7 +72,7 @@ namespace CraftStudio.Store
 			const int iGameWidth = 100;
 			const int iGameHeight = 120;
 			
-			int iColumnCount = (this.LayoutRect.Width - this.Padding.Horizontal) / iGameWidth;
+			int iColumnCount = Math.Max(1, (this.LayoutRect.Width - this.Padding.Horizontal) / iGameWidth);
 			
 			int i = 0;
 			foreach (var widget in this.mlGameWidgets)
