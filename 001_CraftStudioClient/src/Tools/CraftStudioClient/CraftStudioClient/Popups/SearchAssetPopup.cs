@@ -129,6 +129,7 @@ namespace CraftStudio.Project.Popups
             }
             else if(mSearchEditBox.Text != "")
             {
+                DoSearch(mSearchEditBox.Text);
                 mSearchEditBox.SelectAll();
             }
 
