@@ -51,7 +51,7 @@ namespace CraftStudioCommon.ProjectData
             {
                 ScriptNodeType type = node.Data.NodeType;
                 ScriptNodeType nextType = node.DownNodeId != NoNodeId ? NodesById[node.DownNodeId].Data.NodeType : type;
-                bool bContinuesIf = nextType == ScriptNodeType.Else || nextType == ScriptNodeType.ElseIf;
+                bool bContinuesIf = node.DownNodeId != NoNodeId && (nextType == ScriptNodeType.Else || nextType == ScriptNodeType.ElseIf);
                 switch (type)
                 {
                     case ScriptNodeType.If:
@@ -174,7 +174,7 @@ namespace CraftStudioCommon.ProjectData
 
         static string Quote(string _strValue)
         {
-            return "\"" + (_strValue ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n") + "\"";
+            return "\"" + (_strValue ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n") + "\"";
         }
 
         string GetExpressionLua(ScriptNode _node)
@@ -199,7 +199,7 @@ namespace CraftStudioCommon.ProjectData
                 case ScriptNodeType.BooleanNot:
                     return "not " + GetHoleLua(_node, 0);
                 case ScriptNodeType.Negative:
-                    return "-" + GetHoleLua(_node, 0);
+                    return "-( " + GetHoleLua(_node, 0) + " )";
                 case ScriptNodeType.Concatenate:
                     return "( " + GetHoleLua(_node, 0) + " .. " + GetHoleLua(_node, 1) + " )";
                 case ScriptNodeType.Arithmetic:

@@ -225,6 +225,12 @@ namespace CraftStudio.Tests
             script.DeleteNodeString(ifNode.NodeId, ifNode.NodeId);
             Assert.False(script.NodesById.ContainsKey(print.NodeId));
             Assert.Equal(Script.NoNodeId, after.UpNodeId);
+
+            // The Lua export closes an if whose last block is an elseif
+            ScriptNode lastIf = script.CreateNode(new Point(0, 9), new ScriptNodeData(ScriptNodeType.If, new List<object> { new ScriptNodeHolePluggable() }));
+            ScriptNode elseIf = script.CreateNode(Point.Zero, new ScriptNodeData(ScriptNodeType.ElseIf, new List<object> { new ScriptNodeHolePluggable() }));
+            script.AttachNode(elseIf.NodeId, lastIf.NodeId, false);
+            Assert.EndsWith("if nil then" + Environment.NewLine + "elseif nil then" + Environment.NewLine + "end" + Environment.NewLine, script.SerializeToLua(1));
         }
 
         [Fact]
