@@ -33,18 +33,18 @@ namespace CraftStudio.Popups
         private Action<Color> mCloseHandler;
         public ColorSelectPopup(CraftStudio.UIManager _manager) : base(_manager)
         {
-            int num = 40;
-            Group child = new Group(base.Screen);
-            child.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, num * 3);
-            base.AddChild(child);
+            int iRowHeight = 40;
+            Group knobsGroup = new Group(base.Screen);
+            knobsGroup.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, iRowHeight * 3);
+            base.AddChild(knobsGroup);
             for (int i = 0; i < 3; i++)
             {
                 Label label = new Label(base.Screen, "", Anchor.TopLeft);
-                label.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(0, i * num, 20, num);
+                label.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(0, i * iRowHeight, 20, iRowHeight);
                 this.maLabels[i] = label;
                 int index = i;
                 ColorSlider colorSlider = new ColorSlider(base.Screen);
-                colorSlider.AnchoredRect = AnchoredRect.CreateTopAnchored(20, i * num, 50, num);
+                colorSlider.AnchoredRect = AnchoredRect.CreateTopAnchored(20, i * iRowHeight, 50, iRowHeight);
                 colorSlider.ChangeHandler = delegate
                 {
                     this.maEditBoxes[index].Text = colorSlider.Value.ToString();
@@ -52,9 +52,9 @@ namespace CraftStudio.Popups
                     this.ComputeColor();
                 };
                 this.maSliders[i] = colorSlider;
-                EditBox editBox = new EditBox(base.Screen, "0", new Func<char, bool>(EditBox.IntegerValidator));
-                editBox.AnchoredRect = AnchoredRect.CreateTopRightAnchored(0, i * num, 50, num);
-                editBox.FocusHandler = new Action<EditBox>(EditBox.SelectAll);
+                EditBox editBox = new EditBox(base.Screen, "0", EditBox.IntegerValidator);
+                editBox.AnchoredRect = AnchoredRect.CreateTopRightAnchored(0, i * iRowHeight, 50, iRowHeight);
+                editBox.FocusHandler = EditBox.SelectAll;
                 editBox.BlurHandler = delegate(EditBox e)
                 {
                     e.ClearSelection();
@@ -63,24 +63,24 @@ namespace CraftStudio.Popups
                     this.maSliders[index].Value = this.maModeValues[index];
                     e.Text = this.maModeValues[index].ToString();
                 };
-                editBox.TextInsertedHandler = delegate(EditBox e, int x, string y)
+                editBox.TextInsertedHandler = delegate(EditBox e, int iPosition, string strInsertedText)
                 {
-                    string text = e.Text.Insert(x, y);
+                    string text = e.Text.Insert(iPosition, strInsertedText);
                     int.TryParse(text, out this.maModeValues[index]);
                     this.maModeValues[index] = Math.Max(0, Math.Min(255, this.maModeValues[index]));
                     this.ComputeColor();
                 };
-                editBox.TextRemovedHandler = delegate(EditBox e, int x, int y)
+                editBox.TextRemovedHandler = delegate(EditBox e, int iPosition, int iLength)
                 {
-                    string text = e.Text.Remove(x, y);
+                    string text = e.Text.Remove(iPosition, iLength);
                     int.TryParse(text, out this.maModeValues[index]);
                     this.maModeValues[index] = Math.Max(0, Math.Min(255, this.maModeValues[index]));
                     this.ComputeColor();
                 };
                 this.maEditBoxes[i] = editBox;
-                child.AddChild(label);
-                child.AddChild(colorSlider);
-                child.AddChild(editBox);
+                knobsGroup.AddChild(label);
+                knobsGroup.AddChild(colorSlider);
+                knobsGroup.AddChild(editBox);
             }
             BoxGroup boxGroup = new BoxGroup(base.Screen, Orientation.Horizontal, 0, Anchor.TopLeft);
             boxGroup.AnchoredRect = AnchoredRect.CreateBottomAnchored(0, 0, 0, 40);
@@ -118,47 +118,47 @@ namespace CraftStudio.Popups
                 this.maLabels[0].Text = "H";
                 this.maLabels[1].Text = "S";
                 this.maLabels[2].Text = "L";
-                float num = (float)this.mColor.R / 255f;
-                float num2 = (float)this.mColor.G / 255f;
-                float num3 = (float)this.mColor.B / 255f;
-                float num4 = Math.Max(Math.Max(num, num2), num3);
-                float num5 = Math.Min(Math.Min(num, num2), num3);
-                float num6 = 0f;
-                float num7 = 0f;
-                float num8 = (num5 + num4) / 2f;
-                if (num5 != num4)
+                float fRed = this.mColor.R / 255f;
+                float fGreen = this.mColor.G / 255f;
+                float fBlue = this.mColor.B / 255f;
+                float fMax = Math.Max(Math.Max(fRed, fGreen), fBlue);
+                float fMin = Math.Min(Math.Min(fRed, fGreen), fBlue);
+                float fHue = 0f;
+                float fSaturation = 0f;
+                float fLightness = (fMin + fMax) / 2f;
+                if (fMin != fMax)
                 {
-                    float num9 = num4 - num5;
-                    num7 = ((num8 <= 0.5) ? (num9 / (num4 + num5)) : (num9 / (2f - num4 - num5)));
-                    if (num4 == num)
+                    float fDelta = fMax - fMin;
+                    fSaturation = ((fLightness <= 0.5) ? (fDelta / (fMax + fMin)) : (fDelta / (2f - fMax - fMin)));
+                    if (fMax == fRed)
                     {
-                        num6 = (num2 - num3) / num9 + (float)((num2 < num3) ? 6 : 0);
+                        fHue = (fGreen - fBlue) / fDelta + ((fGreen < fBlue) ? 6 : 0);
                     }
                     else
                     {
-                        if (num4 == num2)
+                        if (fMax == fGreen)
                         {
-                            num6 = (num3 - num) / num9 + 2f;
+                            fHue = (fBlue - fRed) / fDelta + 2f;
                         }
                         else
                         {
-                            num6 = (num - num2) / num9 + 4f;
+                            fHue = (fRed - fGreen) / fDelta + 4f;
                         }
                     }
-                    num6 /= 6f;
+                    fHue /= 6f;
                 }
-                this.maModeValues[0] = (int)(num6 * 255f);
-                this.maModeValues[1] = (int)(num7 * 255f);
-                this.maModeValues[2] = (int)(num8 * 255f);
+                this.maModeValues[0] = (int)(fHue * 255f);
+                this.maModeValues[1] = (int)(fSaturation * 255f);
+                this.maModeValues[2] = (int)(fLightness * 255f);
             }
             else
             {
                 this.maLabels[0].Text = "R";
                 this.maLabels[1].Text = "G";
                 this.maLabels[2].Text = "B";
-                this.maModeValues[0] = (int)this.mColor.R;
-                this.maModeValues[1] = (int)this.mColor.G;
-                this.maModeValues[2] = (int)this.mColor.B;
+                this.maModeValues[0] = this.mColor.R;
+                this.maModeValues[1] = this.mColor.G;
+                this.maModeValues[2] = this.mColor.B;
             }
             this.maEditBoxes[0].Text = this.maModeValues[0].ToString();
             this.maEditBoxes[1].Text = this.maModeValues[1].ToString();
@@ -197,86 +197,86 @@ namespace CraftStudio.Popups
             {
                 return new Color(_lightness, _lightness, _lightness);
             }
-            float num = (float)_hue / 255f;
-            float num2 = (float)_saturation / 255f;
-            float num3 = (float)_lightness / 255f;
-            float num4 = (float)((num3 <= 0.5f) ? (num3 * (1f + num2)) : (num3 + num2 - num3 * num2));
-            float p = 2f * num3 - num4;
-            return new Color((int)(byte)Math.Round((double)(this.HueToRGB(p, num4, num + 0.33333334f) * 255f), MidpointRounding.AwayFromZero), (int)(byte)Math.Round((double)(this.HueToRGB(p, num4, num) * 255f), MidpointRounding.AwayFromZero), (int)(byte)Math.Round((double)(this.HueToRGB(p, num4, num - 0.33333334f) * 255f), MidpointRounding.AwayFromZero));
+            float fHue = _hue / 255f;
+            float fSaturation = _saturation / 255f;
+            float fLightness = _lightness / 255f;
+            float q = ((fLightness <= 0.5f) ? (fLightness * (1f + fSaturation)) : (fLightness + fSaturation - fLightness * fSaturation));
+            float p = 2f * fLightness - q;
+            return new Color((byte)Math.Round((this.HueToRGB(p, q, fHue + 0.33333334f) * 255f), MidpointRounding.AwayFromZero), (byte)Math.Round((this.HueToRGB(p, q, fHue) * 255f), MidpointRounding.AwayFromZero), (byte)Math.Round((this.HueToRGB(p, q, fHue - 0.33333334f) * 255f), MidpointRounding.AwayFromZero));
         }
         private void UpdateRamps()
         {
-            int num = 255 + base.Manager.Game.UIStyle.SliderHandleSize;
-            Color[] array = new Color[num];
+            int iRampLength = 255 + base.Manager.Game.UIStyle.SliderHandleSize;
+            Color[] aRampColors = new Color[iRampLength];
             if (this.mMode == ColorSelectPopup.ColorSelectMode.HSL)
             {
-                int[] array2 = new int[3];
+                int[] aHSLValues = new int[3];
                 for (int i = 0; i < 3; i++)
                 {
                     Texture2D frame = this.maSliders[i].Frame;
-                    array2[0] = this.maModeValues[0];
-                    array2[1] = this.maModeValues[1];
-                    array2[2] = this.maModeValues[2];
-                    for (int j = 0; j < num; j++)
+                    aHSLValues[0] = this.maModeValues[0];
+                    aHSLValues[1] = this.maModeValues[1];
+                    aHSLValues[2] = this.maModeValues[2];
+                    for (int j = 0; j < iRampLength; j++)
                     {
-                        int num2 = j - base.Manager.Game.UIStyle.SliderHandleSize / 2;
-                        if (num2 < 0 || num2 > 255)
+                        int iValue = j - base.Manager.Game.UIStyle.SliderHandleSize / 2;
+                        if (iValue < 0 || iValue > 255)
                         {
-                            array[j] = Color.Transparent;
+                            aRampColors[j] = Color.Transparent;
                         }
                         else
                         {
                             switch (i)
                             {
                                 case 0:
-                                    array2[0] = num2;
-                                    array2[1] = 255;
-                                    array2[2] = 128;
+                                    aHSLValues[0] = iValue;
+                                    aHSLValues[1] = 255;
+                                    aHSLValues[2] = 128;
                                     break;
                                 case 1:
-                                    array2[1] = num2;
+                                    aHSLValues[1] = iValue;
                                     break;
                                 case 2:
-                                    array2[2] = num2;
+                                    aHSLValues[2] = iValue;
                                     break;
                             }
-                            array[j] = this.HSLToRGB(array2[0], array2[1], array2[2]);
+                            aRampColors[j] = this.HSLToRGB(aHSLValues[0], aHSLValues[1], aHSLValues[2]);
                         }
                     }
-                    frame.SetData<Color>(array);
+                    frame.SetData<Color>(aRampColors);
                 }
             }
             else
             {
                 for (int k = 0; k < 3; k++)
                 {
-                    Texture2D frame2 = this.maSliders[k].Frame;
+                    Texture2D frame = this.maSliders[k].Frame;
                     Color color = this.mColor;
-                    for (int l = 0; l < num; l++)
+                    for (int l = 0; l < iRampLength; l++)
                     {
-                        int num3 = l - base.Manager.Game.UIStyle.SliderHandleSize / 2;
-                        if (num3 < 0 || num3 > 255)
+                        int iValue = l - base.Manager.Game.UIStyle.SliderHandleSize / 2;
+                        if (iValue < 0 || iValue > 255)
                         {
-                            array[l] = Color.Transparent;
+                            aRampColors[l] = Color.Transparent;
                         }
                         else
                         {
                             switch (k)
                             {
                                 case 0:
-                                    color.R = (byte)num3;
+                                    color.R = (byte)iValue;
                                     break;
                                 case 1:
-                                    color.G = (byte)num3;
+                                    color.G = (byte)iValue;
                                     break;
                                 case 2:
-                                    color.B = (byte)num3;
+                                    color.B = (byte)iValue;
                                     break;
                             }
-                            array[l] = color;
+                            aRampColors[l] = color;
                         }
                     }
-                    frame2.SetData<Color>(array);
+                    frame.SetData<Color>(aRampColors);
                 }
             }
         }
@@ -299,8 +299,8 @@ namespace CraftStudio.Popups
         {
             this.mCloseHandler = _closeHandler;
             base.Manager.PushPopup(this);
-            this.AnchoredRect.Left = new int?(_x);
-            this.AnchoredRect.Top = new int?(_y);
+            this.AnchoredRect.Left = _x;
+            this.AnchoredRect.Top = _y;
             this.AnchoredRect.Width = 395;
             this.AnchoredRect.Height = 220;
             base.Screen.Focus(this);
