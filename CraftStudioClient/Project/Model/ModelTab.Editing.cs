@@ -400,17 +400,17 @@ internal partial class ModelTab : RendererAssetTab
             return;
 
         ProjectAssetEntry entry = (ProjectAssetEntry)ProjectPane.Project.EntriesById[muiActiveAnimationId];
-        int iActiveRevisionIndex = 0;
         foreach (var revision in entry.Revisions)
         {
             mAnimationRevisionDropDownBox.Items.Insert(1, new DropDownItem(NotebookTab.Screen, revision.Value, revision.Key));
-            if (iActiveRevisionIndex > 0)
-                iActiveRevisionIndex++;
             if (revision.Key == muiActiveAnimationRevisionId)
-                iActiveRevisionIndex = 1;
+                mAnimationRevisionDropDownBox.SelectedItemIndex = 1;
         }
-        if (iActiveRevisionIndex > 0)
-            mAnimationRevisionDropDownBox.SelectedItemIndex = iActiveRevisionIndex;
+        for (int i = 1; i < mAnimationRevisionDropDownBox.Items.Count; i++)
+        {
+            if ((ushort)mAnimationRevisionDropDownBox.Items[i].Tag == muiActiveAnimationRevisionId)
+                mAnimationRevisionDropDownBox.SelectedItemIndex = i;
+        }
 
         mSaveOrRestoreAnimRevisionButton.Text = muiActiveAnimationRevisionId == 65535 ? Common.SaveAssetRevision : Common.RestoreAssetRevision;
     }
