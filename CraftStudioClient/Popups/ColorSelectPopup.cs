@@ -200,9 +200,9 @@ namespace CraftStudio.Popups
             float fHue = _hue / 255f;
             float fSaturation = _saturation / 255f;
             float fLightness = _lightness / 255f;
-            float q = ((fLightness <= 0.5f) ? (fLightness * (1f + fSaturation)) : (fLightness + fSaturation - fLightness * fSaturation));
+            float q = (fLightness <= 0.5f) ? (fLightness * (1f + fSaturation)) : (fLightness + fSaturation - fLightness * fSaturation);
             float p = 2f * fLightness - q;
-            return new Color((byte)Math.Round((this.HueToRGB(p, q, fHue + 0.33333334f) * 255f), MidpointRounding.AwayFromZero), (byte)Math.Round((this.HueToRGB(p, q, fHue) * 255f), MidpointRounding.AwayFromZero), (byte)Math.Round((this.HueToRGB(p, q, fHue - 0.33333334f) * 255f), MidpointRounding.AwayFromZero));
+            return new Color((byte)Math.Round(this.HueToRGB(p, q, fHue + 0.33333334f) * 255f, MidpointRounding.AwayFromZero), (byte)Math.Round(this.HueToRGB(p, q, fHue) * 255f, MidpointRounding.AwayFromZero), (byte)Math.Round(this.HueToRGB(p, q, fHue - 0.33333334f) * 255f, MidpointRounding.AwayFromZero));
         }
         private void UpdateRamps()
         {
