@@ -149,6 +149,18 @@ namespace CraftStudio.Tests
             // Map blocks: a slab's side is half a tile high, and every quad of a stairs block gets a texture rectangle
             Assert.Equal(new Point(16, 8), BaseBlock.GetUVPoints(BlockShape.HorizontalSlab, 0, Point.Zero, 16)[2]);
             Assert.Equal(10, BaseBlock.GetQuads(BlockShape.Stairs).Length);
+
+            // Corner blocks close their outside: the pane corner's right side, the stairs corner's second upper arm
+            Assert.Contains(BaseBlock.GetQuads(BlockShape.InwardPaneCorner), x => Covers(x, new Vector3(9 / 16f, 0.5f, 8 / 16f)));
+            Assert.Contains(BaseBlock.GetQuads(BlockShape.InwardStairsCorner), x => Covers(x, new Vector3(0.25f, 1, 0.75f)));
+        }
+
+        // Whether the flat quad _aQuad holds the point _v
+        static bool Covers(Vector3[] _aQuad, Vector3 _v)
+        {
+            Vector3 vMin = Vector3.Min(Vector3.Min(_aQuad[0], _aQuad[1]), Vector3.Min(_aQuad[2], _aQuad[3]));
+            Vector3 vMax = Vector3.Max(Vector3.Max(_aQuad[0], _aQuad[1]), Vector3.Max(_aQuad[2], _aQuad[3]));
+            return Vector3.Min(Vector3.Max(_v, vMin), vMax) == _v && (vMin.X == vMax.X || vMin.Y == vMax.Y || vMin.Z == vMax.Z);
         }
 
         [Fact]
