@@ -52,7 +52,7 @@ namespace CraftStudioCommon.ProjectData
             "SetGameObjectPositionXZ PR;SetGameObjectRotation PPR;SetGameObjectRotationAnYZ PR;SetGameObjectScale PP;" +
             "SetLinearFactor PP;SetLinearVelocity PP;SetMap PP;SetMapBlock P;SetMapBlockEx PNNNNM;SetMapSize PNNN;SetMass PN;" +
             "SetModel PP;SetMusicAssetPitch P;SetMusicAssetPlayPosition P;SetMusicAssetVolume P;SetOpacity PN;SetParent PP;" +
-            "SetSceneFog SPP;SetTargetProjectionMode S;SetText PS;SetTextFromLocalisation PS;SetTextRendererAlphaReferenceValue S;" +
+            "SetSceneFog SPP;SetTargetProjectionMode S;SetText PS;SetTextFromLocalisation PS;SetTextRendererAlphaReferenceValue PN;" +
             "SetTextRendererSpriteFont P;SetTextRendererString PP;SetTextRendererTextAlignment PS;SetTile PN;SetTileSet PP;" +
             "SetValue SP;SetVariableDeclaration S;SetVariableSet;*Slerp PPN;*SoundCreateInstance P;*SoundInstanceGetLoop P;" +
             "*SoundInstanceGetPan P;*SoundInstanceGetPitch P;*SoundInstanceGetState P;*SoundInstanceGetVolume P;" +

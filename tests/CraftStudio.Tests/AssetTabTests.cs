@@ -1,11 +1,13 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using CraftStudio.Project.Document;
 using CraftStudio.Project.Model;
 using CraftStudio.Project.ModelAnimation;
 using CraftStudio.Project.Scene;
 using CraftStudio.Project.Script;
+using CraftStudio.Project.Script.Visual;
 using CraftStudio.Project.Sound;
 using CraftStudioCommon;
 using CraftStudioCommon.ProjectData;
@@ -189,6 +191,15 @@ namespace CraftStudio.Tests
 
                 ConnectBob().SetScriptNodeHoleValue(tab.AssetEntry.Id, uiNodeId, 2, ScriptNodeHoleType.Number, new ScriptNodeHoleNumber { RawValue = 7 });
                 Until(() => endEditBox.Text == "7");
+
+                // The components toolbox's alpha reference node takes a text renderer and a number, which another member sets
+                Pick((RadioButtonSet)Find<Button>(x => x.Text == i18n.VisualScripting.ToolboxComponents).Parent, i18n.VisualScripting.ToolboxComponents);
+                var toolbox = (List<Widget>)typeof(Group).GetField("mlChildren", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Find<ToolboxNodeWidget>(x => true).Parent);
+                ScriptNodeData alphaReference = toolbox.OfType<ToolboxNodeWidget>().Single(x => x.NodeData.NodeType == ScriptNodeType.SetTextRendererAlphaReferenceValue).NodeData;
+                mPane.Client.CreateScriptNode(tab.AssetEntry.Id, new Point(20, 200), alphaReference, (_uiScriptId, _uiNodeId) => uiNodeId = _uiNodeId);
+                Until(() => tab.Script.NodesById[uiNodeId].Data.NodeType == ScriptNodeType.SetTextRendererAlphaReferenceValue);
+                ConnectBob().SetScriptNodeHoleValue(tab.AssetEntry.Id, uiNodeId, 1, ScriptNodeHoleType.Number, new ScriptNodeHoleNumber { RawValue = 0.5 });
+                Until(() => ((ScriptNodeHoleNumber)tab.Script.NodesById[uiNodeId].Data.HoleValues[1]).RawValue == 0.5);
             });
         }
 
