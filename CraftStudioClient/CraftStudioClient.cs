@@ -463,7 +463,7 @@ namespace CraftStudio
                     ShowMessage(_strTitle, i18n.Common.ErrorDownloadingGame + "\n" + _exception.Message);
                 }
             });
-            webClient.DownloadDataAsync(new Uri("http://store.games-portal.example/games/" + _strSlug + "/" + _strSlug + ".zip"));
+            webClient.DownloadDataAsync(new Uri("https://store.games-portal.example/games/" + _strSlug + "/" + _strSlug + ".zip"));
         }
     }
 }
