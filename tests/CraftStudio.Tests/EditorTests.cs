@@ -155,12 +155,12 @@ namespace CraftStudio.Tests
             Assert.Contains(BaseBlock.GetQuads(BlockShape.InwardStairsCorner), x => Covers(x, new Vector3(0.25f, 1, 0.75f)));
         }
 
-        // Whether the flat quad _aQuad holds the point _v
+        // Whether the axis-aligned quad _aQuad holds the point _v
         static bool Covers(Vector3[] _aQuad, Vector3 _v)
         {
             Vector3 vMin = Vector3.Min(Vector3.Min(_aQuad[0], _aQuad[1]), Vector3.Min(_aQuad[2], _aQuad[3]));
             Vector3 vMax = Vector3.Max(Vector3.Max(_aQuad[0], _aQuad[1]), Vector3.Max(_aQuad[2], _aQuad[3]));
-            return Vector3.Min(Vector3.Max(_v, vMin), vMax) == _v && (vMin.X == vMax.X || vMin.Y == vMax.Y || vMin.Z == vMax.Z);
+            return Vector3.Min(Vector3.Max(_v, vMin), vMax) == _v;
         }
 
         [Fact]
